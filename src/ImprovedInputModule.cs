@@ -1,0 +1,21 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+/// <summary>
+/// Gives static access to left-mouse event data; Active is the most recently awakened instance.
+/// </summary>
+public class ImprovedInputModule : StandaloneInputModule
+{
+    public static ImprovedInputModule Active;
+
+    public static PointerInputModule.MouseButtonEventData GetEventDataLeftMouse()
+    {
+        return Active.GetMousePointerEventData().GetButtonState(PointerEventData.InputButton.Left).eventData;
+    }
+
+    protected override void Awake()
+    {
+        Active = this;
+        base.Awake();
+    }
+}

@@ -1,0 +1,21 @@
+using Welremex;
+using UnityEngine;
+
+namespace Lighting
+{
+    public interface IBlockTypeLightSettings
+    {
+        int Radius { get; }
+
+        float Volume { get; }
+
+        Color Color { get; }
+
+        /// <summary>
+        /// Spawns the light for a block at the given position. The result holds two light slots.
+        /// </summary>
+        LightInstanceCombination Spawn(Vector3Int position);
+
+        Vector3 GetOffset(Vector3Int voxel);
+    }
+}

@@ -1,0 +1,606 @@
+using Welremex;
+using Welremex.JSON;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+/// <summary>
+/// Loads .obj or ASCII .ply data into an unindexed Unity Mesh where each triangle corner is its own
+/// vertex.
+/// </summary>
+public static class MeshImporter
+{
+  /// <summary>
+  /// One shared scratch result reused across calls; the lock makes imports run one at a time.
+  /// </summary>
+  private static MeshImporter.ObjImporterResult ImportResultsCache = new MeshImporter.ObjImporterResult();
+  private static char[] SPLIT_CHARS = new char[1]{ ' ' };
+
+  public static Mesh ImportFile(MeshImporter.MeshSettings settings, byte[] data)
+  {
+    lock (MeshImporter.ImportResultsCache)
+    {
+      if (MeshImporter.ImportResultsCache.verts == null)
+      {
+        MeshImporter.ImportResultsCache.verts = new List<Vector3>();
+        MeshImporter.ImportResultsCache.triangles = new List<int>();
+        MeshImporter.ImportResultsCache.uv = new List<Vector2>();
+        MeshImporter.ImportResultsCache.colors = new List<Color32>();
+        MeshImporter.ImportResultsCache.vertUVTriIndex = new List<Welremex.Vector2Int>();
+      }
+      else
+      {
+        MeshImporter.ImportResultsCache.verts.Clear();
+        MeshImporter.ImportResultsCache.triangles.Clear();
+        MeshImporter.ImportResultsCache.uv.Clear();
+        MeshImporter.ImportResultsCache.colors.Clear();
+        MeshImporter.ImportResultsCache.vertUVTriIndex.Clear();
+      }
+      try
+      {
+        // The format is picked by file extension only, with a case-sensitive match.
+        if (settings.MeshPath.EndsWith(".obj"))
+          MeshImporter.ImportObj(data, MeshImporter.ImportResultsCache);
+        else if (settings.MeshPath.EndsWith(".ply"))
+        {
+          MeshImporter.ImportPly(data, MeshImporter.ImportResultsCache, settings.ColorReplacements);
+        }
+        else
+        {
+          Log.WriteWarning("Unexpected mesh path filetype: " + settings.MeshPath);
+          return null;
+        }
+      }
+      catch (Exception ex)
+      {
+        Log.WriteException("Exception loading mesh " + settings.MeshPath + ":", ex);
+        return null;
+      }
+      Mesh mesh = new Mesh();
+      List<Vector3> normals = null;
+      List<Vector4> tangents = null;
+      // Without UVs, tangents come from OrthoNormalize alone rather than from the UV gradients.
+      if (MeshImporter.ImportResultsCache.uv.Count > 0)
+        MeshImporter.CalculateNormalsAndTangents(MeshImporter.ImportResultsCache.verts, MeshImporter.ImportResultsCache.triangles, MeshImporter.ImportResultsCache.uv, ref normals, ref tangents);
+      else
+        MeshImporter.CalculateNormalsAndTangents(MeshImporter.ImportResultsCache.verts, MeshImporter.ImportResultsCache.triangles, ref normals, ref tangents);
+      // The cap is checked after normals are computed, so work is done even for meshes that get
+      // rejected.
+      if (MeshImporter.ImportResultsCache.verts.Count > 65000)
+      {
+        Log.WriteError<string, int>("Mesh {0} contains {1} vertices (max 65000 allowed)", settings.MeshPath, MeshImporter.ImportResultsCache.verts.Count);
+        return null;
+      }
+      mesh.SetVertices(MeshImporter.ImportResultsCache.verts);
+      mesh.SetTriangles(MeshImporter.ImportResultsCache.triangles, 0);
+      if (MeshImporter.ImportResultsCache.uv.Count > 0)
+        mesh.SetUVs(0, MeshImporter.ImportResultsCache.uv);
+      if (MeshImporter.ImportResultsCache.colors.Count > 0)
+        mesh.SetColors(MeshImporter.ImportResultsCache.colors);
+      mesh.SetNormals(normals);
+      mesh.SetTangents(tangents);
+      // Every vertex gets the same UV2, so the whole mesh carries one value in channel 1.
+      List<Vector2> vector2List = new List<Vector2>(MeshImporter.ImportResultsCache.verts.Count);
+      for (int index = 0; index < MeshImporter.ImportResultsCache.verts.Count; ++index)
+        vector2List.Add(settings.UV2);
+      mesh.SetUVs(1, vector2List);
+      // Passing true frees the CPU copy, so the returned mesh cannot be read back.
+      mesh.UploadMeshData(true);
+      return mesh;
+    }
+  }
+
+  private static void ImportPly(
+    byte[] data,
+    MeshImporter.ObjImporterResult result,
+    (Color32, Color32)[] colorMappings)
+  {
+    using (MemoryStream input = new MemoryStream(data))
+    {
+      using (StreamReader streamReader = new StreamReader(input))
+      {
+        // Wrong magic or format only logs and returns, leaving result empty, so the caller builds
+        // an empty mesh.
+        if (streamReader.ReadLine() != "ply")
+        {
+          Log.WriteError("Ply file format incorrect");
+        }
+        else
+        {
+          if (!streamReader.ReadLine().StartsWith("format ascii"))
+          {
+            Log.WriteError("Currently only supports ascii ply");
+          }
+          else
+          {
+            int num1 = 0;
+            int num2 = 0;
+            bool hasUV = false;
+            bool hasColor = false;
+            string str;
+            // The header is read up to end_header; a missing end_header ends in a null ReadLine
+            // and throws, which ImportFile catches.
+            while (true)
+            {
+              str = streamReader.ReadLine();
+              if (str.StartsWith("element vertex "))
+                num2 = int.Parse(str.Remove(0, "element vertex ".Length));
+              else if (str.StartsWith("element face "))
+                num1 = int.Parse(str.Remove(0, "element face ".Length));
+              else if (str == "end_header")
+                break;
+              else if (str.Contains("float s"))
+                hasUV = true;
+              else if (str.Contains("uchar red"))
+                hasColor = true;
+            }
+            if (num2 == 0 || num1 == 0)
+            {
+              Log.WriteError("Unsupported ply format (no verts or tris)");
+              return;
+            }
+            for (int index1 = 0; index1 < num2; ++index1)
+            {
+              string[] strArray = streamReader.ReadLine().Split(MeshImporter.SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
+              int index2 = 0;
+              result.verts.Add(new Vector3(MeshImporter.ParseFloat(strArray[index2++]), MeshImporter.ParseFloat(strArray[index2++]), MeshImporter.ParseFloat(strArray[index2++])));
+              if (hasUV)
+                result.uv.Add(new Vector2(MeshImporter.ParseFloat(strArray[index2++]), MeshImporter.ParseFloat(strArray[index2++])));
+              if (hasColor)
+                result.colors.Add(new Color32(MeshImporter.ParseByte(strArray[index2++]), MeshImporter.ParseByte(strArray[index2++]), MeshImporter.ParseByte(strArray[index2++]), byte.MaxValue).Linear());
+            }
+            // Mappings are applied one after another, so a later source color can match an earlier
+            // mapping's output.
+            if (hasColor && colorMappings != null)
+            {
+              foreach ((Color32 color1, Color32 color2) in colorMappings)
+              {
+                Color32 color32 = color1;
+                for (int index = 0; index < result.colors.Count; ++index)
+                {
+                  if (result.colors[index].r == color32.r && result.colors[index].g == color32.g && result.colors[index].b == color32.b)
+                    result.colors[index] = color2;
+                }
+              }
+            }
+            // Counts taken before expansion; the originals are removed at the end so only
+            // per-corner copies remain.
+            int count1 = result.verts.Count;
+            int count2 = result.uv.Count;
+            int count3 = result.colors.Count;
+            Action<int> addVert = index =>
+            {
+              // The triangle index is simply the running position, because every corner is a new
+              // vertex.
+              result.triangles.Add(result.triangles.Count);
+              result.verts.Add(result.verts[index]);
+              if (hasUV)
+                result.uv.Add(result.uv[index]);
+              if (hasColor)
+                result.colors.Add(result.colors[index]);
+            };
+            bool flag = false;
+            for (int index = 0; index < num1; ++index)
+            {
+              string[] strArray = streamReader.ReadLine().Split(MeshImporter.SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
+              int num3 = MeshImporter.ParseInt(strArray[0]);
+              int num4 = strArray.Length <= 1 ? 0 : MeshImporter.ParseInt(strArray[1]);
+              int num5 = strArray.Length <= 2 ? 0 : MeshImporter.ParseInt(strArray[2]);
+              int num6 = strArray.Length <= 3 ? 0 : MeshImporter.ParseInt(strArray[3]);
+              int num7 = strArray.Length <= 4 ? 0 : MeshImporter.ParseInt(strArray[4]);
+              switch (num3)
+              {
+                case 3:
+                  addVert(num4);
+                  addVert(num5);
+                  addVert(num6);
+                  continue;
+                case 4:
+                  addVert(num4);
+                  addVert(num5);
+                  // A quad is split along its shorter diagonal: 0-2 longer gives triangles (0,1,3)
+                  // and (1,2,3), otherwise (0,1,2) and (2,0,3).
+                  float sqrMagnitude1 = Vector3.SqrMagnitude(result.verts[num4] - result.verts[num6]);
+                  float sqrMagnitude2 = Vector3.SqrMagnitude(result.verts[num5] - result.verts[num7]);
+                  if (sqrMagnitude1 > sqrMagnitude2)
+                  {
+                    addVert(num7);
+                    addVert(num5);
+                  }
+                  else
+                  {
+                    addVert(num6);
+                    addVert(num4);
+                  }
+                  addVert(num6);
+                  addVert(num7);
+                  continue;
+                default:
+                  // Other polygon sizes are skipped; the error is logged only once per file.
+                  if (!flag)
+                  {
+                    flag = true;
+                    Log.WriteError(string.Format("Unsupported polygon size, {0} vertices in 1 face (must be triangles or quads)", (object) num3));
+                  }
+                  continue;
+              }
+            }
+            result.verts.RemoveRange(0, count1);
+            result.uv.RemoveRange(0, count2);
+            result.colors.RemoveRange(0, count3);
+          }
+        }
+      }
+    }
+  }
+
+  private static void ImportObj(byte[] data, MeshImporter.ObjImporterResult results)
+  {
+    using (MemoryStream input = new MemoryStream(data))
+    {
+      using (StreamReader streamReader = new StreamReader(input))
+      {
+        string s = streamReader.ReadLine();
+        char[] chArray = new char[1]{ ' ' };
+        while (s != null)
+        {
+          // Only v, vt and f lines are read, so normals, groups and materials are ignored.
+          if (s.StartsWith("f ") || s.StartsWith("v ") || s.StartsWith("vt "))
+          {
+            // The limit of 4 keeps a fourth face corner and anything after it inside strArray[3],
+            // so faces must be triangles written as v/vt.
+            string[] strArray = s.Trim().Split(chArray, 4);
+            switch (strArray[0])
+            {
+              case "f":
+                string[] collection1 = strArray[1].Split('/');
+                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(collection1[0]), MeshImporter.ParseInt(collection1[1])));
+                string[] collection2 = strArray[2].Split('/');
+                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(collection2[0]), MeshImporter.ParseInt(collection2[1])));
+                string[] collection3 = strArray[3].Split('/');
+                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(collection3[0]), MeshImporter.ParseInt(collection3[1])));
+                break;
+              case "v":
+                results.verts.Add(new Vector3(MeshImporter.ParseFloat(strArray[1]), MeshImporter.ParseFloat(strArray[2]), MeshImporter.ParseFloat(strArray[3])));
+                break;
+              case "vt":
+                results.uv.Add(new Vector2(MeshImporter.ParseFloat(strArray[1]), MeshImporter.ParseFloat(strArray[2])));
+                break;
+            }
+          }
+          s = streamReader.ReadLine();
+        }
+      }
+    }
+    int count1 = results.verts.Count;
+    int count2 = results.uv.Count;
+    int num = 0;
+    foreach (Welremex.Vector2Int vector2Int in results.vertUVTriIndex)
+    {
+      // OBJ indices start at 1; negative relative indices are not handled and throw.
+      results.verts.Add(results.verts[vector2Int.x - 1]);
+      results.uv.Add(results.uv[vector2Int.y - 1]);
+      results.triangles.Add(num++);
+    }
+    results.verts.RemoveRange(0, count1);
+    results.uv.RemoveRange(0, count2);
+  }
+
+  /// <summary>
+  /// Invariant culture so "1.5" parses the same whatever the system locale is.
+  /// </summary>
+  private static byte ParseByte(string str) => byte.Parse(str, CultureInfo.InvariantCulture);
+
+  private static int ParseInt(string str) => int.Parse(str, CultureInfo.InvariantCulture);
+
+  private static float ParseFloat(string str) => float.Parse(str, CultureInfo.InvariantCulture);
+
+  /// <summary>
+  /// Normals are area-weighted by the unnormalized cross product per triangle; tangents are
+  /// whatever OrthoNormalize derives from a zero vector.
+  /// </summary>
+  public static void CalculateNormalsAndTangents(
+    List<Vector3> verts,
+    List<int> triangles,
+    ref List<Vector3> normals,
+    ref List<Vector4> tangents)
+  {
+    normals = new List<Vector3>(verts.Count);
+    Extensions.FillWithDefault<Vector3>(normals, verts.Count);
+    tangents = new List<Vector4>(verts.Count);
+    int index = 0;
+    for (int count = triangles.Count; index < count; index += 3)
+    {
+      int num1 = triangles[index];
+      int num2 = triangles[index + 1];
+      int num3 = triangles[index + 2];
+      Vector3 vert1 = verts[num1];
+      Vector3 vert2 = verts[num2];
+      Vector3 vert3 = verts[num3];
+      // The cross product (v2-v1)x(v3-v1) written out; its length is twice the triangle area, so
+      // bigger faces weigh more.
+      Vector3 vector3_1 = new Vector3()
+      {
+        x = vert1.y * (vert2.z - vert3.z) - vert2.y * (vert1.z - vert3.z) + vert3.y * (vert1.z - vert2.z),
+        y = vert1.x * (vert3.z - vert2.z) + vert2.x * (vert1.z - vert3.z) + vert3.x * (vert2.z - vert1.z),
+        z = vert1.x * (vert2.y - vert3.y) - vert2.x * (vert1.y - vert3.y) + vert3.x * (vert1.y - vert2.y)
+      };
+      Vector3 vector3_2 = normals[num1];
+      normals[num1] = new Vector3()
+      {
+        x = vector3_2.x + vector3_1.x,
+        y = vector3_2.y + vector3_1.y,
+        z = vector3_2.z + vector3_1.z
+      };
+      Vector3 vector3_3 = normals[num2];
+      normals[num2] = new Vector3()
+      {
+        x = vector3_3.x + vector3_1.x,
+        y = vector3_3.y + vector3_1.y,
+        z = vector3_3.z + vector3_1.z
+      };
+      Vector3 vector3_4 = normals[num3];
+      normals[num3] = new Vector3()
+      {
+        x = vector3_4.x + vector3_1.x,
+        y = vector3_4.y + vector3_1.y,
+        z = vector3_4.z + vector3_1.z
+      };
+    }
+    int index1 = 0;
+    for (int count = normals.Count; index1 < count; ++index1)
+    {
+      Vector3 normal = normals[index1];
+      Vector3 vector = Vector3.zero;
+      // OrthoNormalize normalizes the normal and builds some perpendicular unit tangent when the
+      // given vector is zero.
+      Vector3.OrthoNormalize(ref normal, ref vector);
+      normals[index1] = normal;
+      // The Vector3 becomes a Vector4 with w of 0, so no handedness is set.
+      tangents.Add(vector);
+    }
+  }
+
+  /// <summary>
+  /// Tangents follow the standard per-triangle UV derivative method: sdir goes along increasing U
+  /// and tdir along increasing V, with w giving handedness.
+  /// </summary>
+  public static void CalculateNormalsAndTangents(
+    List<Vector3> verts,
+    List<int> triangles,
+    List<Vector2> uv,
+    ref List<Vector3> normals,
+    ref List<Vector4> tangents)
+  {
+    normals = new List<Vector3>(verts.Count);
+    Extensions.FillWithDefault<Vector3>(normals, verts.Count);
+    tangents = new List<Vector4>(verts.Count);
+    Vector3[] vector3Array1 = new Vector3[verts.Count];
+    Vector3[] vector3Array2 = new Vector3[verts.Count];
+    int index1 = 0;
+    for (int count = triangles.Count; index1 < count; index1 += 3)
+    {
+      int index2 = triangles[index1];
+      int index3 = triangles[index1 + 1];
+      int index4 = triangles[index1 + 2];
+      Vector3 vert1 = verts[index2];
+      Vector3 vert2 = verts[index3];
+      Vector3 vert3 = verts[index4];
+      Vector2 vector2_1 = uv[index2];
+      Vector2 vector2_2 = uv[index3];
+      Vector2 vector2_3 = uv[index4];
+      Vector3 vector3_1 = new Vector3()
+      {
+        x = vert1.y * (vert2.z - vert3.z) - vert2.y * (vert1.z - vert3.z) + vert3.y * (vert1.z - vert2.z),
+        y = vert1.x * (vert3.z - vert2.z) + vert2.x * (vert1.z - vert3.z) + vert3.x * (vert2.z - vert1.z),
+        z = vert1.x * (vert2.y - vert3.y) - vert2.x * (vert1.y - vert3.y) + vert3.x * (vert1.y - vert2.y)
+      };
+      Vector3 vector3_2 = normals[index2];
+      normals[index2] = new Vector3()
+      {
+        x = vector3_2.x + vector3_1.x,
+        y = vector3_2.y + vector3_1.y,
+        z = vector3_2.z + vector3_1.z
+      };
+      Vector3 vector3_3 = normals[index3];
+      normals[index3] = new Vector3()
+      {
+        x = vector3_3.x + vector3_1.x,
+        y = vector3_3.y + vector3_1.y,
+        z = vector3_3.z + vector3_1.z
+      };
+      Vector3 vector3_4 = normals[index4];
+      normals[index4] = new Vector3()
+      {
+        x = vector3_4.x + vector3_1.x,
+        y = vector3_4.y + vector3_1.y,
+        z = vector3_4.z + vector3_1.z
+      };
+      float num1 = vert2.x - vert1.x;
+      float num2 = vert2.y - vert1.y;
+      float num3 = vert2.z - vert1.z;
+      float num4 = vert3.x - vert1.x;
+      float num5 = vert3.y - vert1.y;
+      float num6 = vert3.z - vert1.z;
+      float num7 = vector2_2.x - vector2_1.x;
+      float num8 = vector2_2.y - vector2_1.y;
+      float num9 = vector2_3.x - vector2_1.x;
+      float num10 = vector2_3.y - vector2_1.y;
+      float num11 = num7 * num10 - num9 * num8;
+      // A zero UV determinant means degenerate UVs; using 1e10 instead of dividing avoids
+      // infinity, and the result is normalized later.
+      float num12 = num11 == 0f ? 1E+10f : 1f / num11;
+      Vector3 vector3_5 = new Vector3()
+      {
+        x = (num10 * num1 - num8 * num4) * num12,
+        y = (num10 * num2 - num8 * num5) * num12,
+        z = (num10 * num3 - num8 * num6) * num12
+      };
+      Vector3 vector3_6 = vector3Array1[index2];
+      vector3Array1[index2] = new Vector3()
+      {
+        x = vector3_6.x + vector3_5.x,
+        y = vector3_6.y + vector3_5.y,
+        z = vector3_6.z + vector3_5.z
+      };
+      Vector3 vector3_7 = vector3Array1[index3];
+      vector3Array1[index3] = new Vector3()
+      {
+        x = vector3_7.x + vector3_5.x,
+        y = vector3_7.y + vector3_5.y,
+        z = vector3_7.z + vector3_5.z
+      };
+      Vector3 vector3_8 = vector3Array1[index4];
+      vector3Array1[index4] = new Vector3()
+      {
+        x = vector3_8.x + vector3_5.x,
+        y = vector3_8.y + vector3_5.y,
+        z = vector3_8.z + vector3_5.z
+      };
+      vector3_5 = new Vector3()
+      {
+        x = (num7 * num4 - num9 * num1) * num12,
+        y = (num7 * num5 - num9 * num2) * num12,
+        z = (num7 * num6 - num9 * num3) * num12
+      };
+      Vector3 vector3_9 = vector3Array2[index2];
+      vector3Array2[index2] = new Vector3()
+      {
+        x = vector3_9.x + vector3_5.x,
+        y = vector3_9.y + vector3_5.y,
+        z = vector3_9.z + vector3_5.z
+      };
+      Vector3 vector3_10 = vector3Array2[index3];
+      vector3Array2[index3] = new Vector3()
+      {
+        x = vector3_10.x + vector3_5.x,
+        y = vector3_10.y + vector3_5.y,
+        z = vector3_10.z + vector3_5.z
+      };
+      Vector3 vector3_11 = vector3Array2[index4];
+      vector3Array2[index4] = new Vector3()
+      {
+        x = vector3_11.x + vector3_5.x,
+        y = vector3_11.y + vector3_5.y,
+        z = vector3_11.z + vector3_5.z
+      };
+    }
+    int index5 = 0;
+    for (int count = normals.Count; index5 < count; ++index5)
+    {
+      Vector3 normal = normals[index5];
+      Vector3 vector = vector3Array1[index5];
+      Vector3 vector3 = vector3Array2[index5];
+      Vector3.OrthoNormalize(ref normal, ref vector);
+      normals[index5] = normal;
+      Vector3 vector3_1 = new Vector3()
+      {
+        x = normal.y * vector.z - normal.z * vector.y,
+        y = normal.z * vector.x - normal.x * vector.z,
+        z = normal.x * vector.y - normal.y * vector.x
+      };
+      tangents.Add(new Vector4()
+      {
+        x = vector.x,
+        y = vector.y,
+        z = vector.z,
+        w = vector3_1.x * vector3.x + vector3_1.y * vector3.y + vector3_1.z * vector3.z < 0f ? -1f : 1f
+      });
+    }
+  }
+
+  /// <summary>
+  /// Cache key for imported meshes; two settings are equal when path, UV2 and the ordered color
+  /// pairs all match.
+  /// </summary>
+  public struct MeshSettings : IEquatable<MeshImporter.MeshSettings>
+  {
+    public string MeshPath;
+    public (Color32, Color32)[] ColorReplacements;
+    public Vector2 UV2;
+
+    public MeshSettings(ItemTypes.ItemType type, JSONNode colors) : this(type.Mesh.MeshPath, colors, Rendering.CompressUV(TerrainMaterial.GetUVs(type.SideXPlus ?? type.SideAll ?? "error")))
+    {
+    }
+
+    public MeshSettings(ItemTypes.ItemType type) : this(type, type.CustomDataNode?.GetAsOrDefault<JSONNode>("colors", (JSONNode) null))
+    {
+    }
+
+    /// <summary>
+    /// Each color entry is read as a fixed-layout string: source hex at chars 0-6, target hex at
+    /// chars 9-15.
+    /// </summary>
+    public MeshSettings(string path, JSONNode colorReplacementsNode, Vector2 uv2)
+    {
+      this.MeshPath = path;
+      this.UV2 = uv2;
+      if (colorReplacementsNode != null)
+        this.ColorReplacements = colorReplacementsNode.LoopArray().Select<JSONNode, (Color32, Color32)>(node =>
+        {
+          string str = node.GetAs<string>();
+          Welremex.Math.TryParseColor(str.Substring(0, 7), out Color32 color32_1);
+          Welremex.Math.TryParseColor(str.Substring(9, 7), out Color32 color32_2);
+          // Only the target color is turned linear; the source is matched against PLY colors that
+          // were already made linear.
+          color32_2 = ((Color) color32_2).linear;
+          return (color32_1, color32_2);
+        }).ToArray<(Color32, Color32)>();
+      else
+        this.ColorReplacements = null;
+    }
+
+    public bool Equals(MeshImporter.MeshSettings other)
+    {
+      if (!string.Equals(this.MeshPath, other.MeshPath, StringComparison.Ordinal) || this.UV2 != other.UV2)
+        return false;
+      if (this.ColorReplacements == null)
+        return other.ColorReplacements == null;
+      if (other.ColorReplacements == null || this.ColorReplacements.Length != other.ColorReplacements.Length)
+        return false;
+      for (int index = 0; index < this.ColorReplacements.Length; ++index)
+      {
+        ValueTuple<Color32, Color32> colorReplacement1 = this.ColorReplacements[index];
+        ValueTuple<Color32, Color32> colorReplacement2 = other.ColorReplacements[index];
+        if (colorReplacement1.Item1.a != colorReplacement2.Item1.a || colorReplacement1.Item1.r != colorReplacement2.Item1.r || colorReplacement1.Item1.g != colorReplacement2.Item1.g || colorReplacement1.Item1.b != colorReplacement2.Item1.b || colorReplacement1.Item2.a != colorReplacement2.Item2.a || colorReplacement1.Item2.r != colorReplacement2.Item2.r || colorReplacement1.Item2.g != colorReplacement2.Item2.g || colorReplacement1.Item2.b != colorReplacement2.Item2.b)
+          return false;
+      }
+      return true;
+    }
+
+    public override int GetHashCode()
+    {
+      int num1 = 27;
+      if (this.MeshPath != null)
+        num1 += this.MeshPath.GetHashCode();
+      int num2 = num1 * 13 + this.UV2.x.GetHashCode();
+      int num3 = num2 * 13 + this.UV2.y.GetHashCode();
+      int num4 = 27;
+      if (this.ColorReplacements != null)
+      {
+        for (int index = 0; index < this.ColorReplacements.Length; ++index)
+        {
+          ValueTuple<Color32, Color32> colorReplacement = this.ColorReplacements[index];
+          // The four channels are packed into one int, so 0xRRGGBBAA-style colors hash the same no
+          // matter how Color32 fields are laid out.
+          num4 = num4 * 13 + (colorReplacement.Item1.a | colorReplacement.Item1.r << 8 | colorReplacement.Item1.g << 16 | colorReplacement.Item1.b << 24);
+          num4 = num4 * 13 + (colorReplacement.Item2.a | colorReplacement.Item2.r << 8 | colorReplacement.Item2.g << 16 | colorReplacement.Item2.b << 24);
+        }
+      }
+      int num7 = num3 * 13 + num4;
+      return num7;
+    }
+  }
+
+  public class ObjImporterResult
+  {
+    public List<Vector3> verts;
+    public List<int> triangles;
+    public List<Vector2> uv;
+    public List<Color32> colors;
+    public List<Welremex.Vector2Int> vertUVTriIndex;
+  }
+}

@@ -1,0 +1,8 @@
+namespace Shared
+{
+    public enum ECommandToolServerType
+    {
+        Invalid,
+        MinMaxBlocks
+    }
+}

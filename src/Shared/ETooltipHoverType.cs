@@ -1,0 +1,15 @@
+namespace Shared
+{
+    /// <summary>
+    /// What a tooltip is describing.
+    /// </summary>
+    public enum ETooltipHoverType : byte
+    {
+        Item,
+        PlayerRecipe,
+        NPCRecipe,
+        Science,
+        ScienceCondition,
+        ScienceUnlock
+    }
+}

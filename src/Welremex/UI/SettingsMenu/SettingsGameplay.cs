@@ -1,0 +1,42 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Welremex.UI.SettingsMenu
+{
+    public class SettingsGameplay : MonoBehaviour
+    {
+        [SerializeField] SettingsGameplayMouse GameplayMouse;
+        [SerializeField] SettingsGameplayKeyMapping GameplayKeyMapping;
+
+        void OnEnable()
+        {
+            SetMouseSettings();
+        }
+
+        public void SetActive(bool state)
+        {
+            if (gameObject.activeSelf != state)
+            {
+                gameObject.SetActive(state);
+            }
+        }
+
+        /// <summary>
+        /// The other page is deactivated first, so its OnDisable save runs before the mouse page
+        /// opens.
+        /// </summary>
+        public void SetMouseSettings()
+        {
+            GameplayKeyMapping.SetActive(false);
+            GameplayMouse.SetActive(true);
+            Log.Write("Set mouse to true");
+        }
+
+        public void SetKeyMappingSettings()
+        {
+            GameplayMouse.SetActive(false);
+            GameplayKeyMapping.SetActive(true);
+            Log.Write("Set mouse to false");
+        }
+    }
+}
