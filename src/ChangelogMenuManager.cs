@@ -11,7 +11,7 @@ public class ChangelogMenuManager : MonoBehaviour
 
 	[SerializeField] private Text changelogText;
 
-	private int index;
+	private int index = -1;
 
 	private JSONNode versionIndex;
 

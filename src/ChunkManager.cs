@@ -129,6 +129,8 @@ public static class ChunkManager
 
                 switch (type)
                 {
+                    case ClientMessageType.ReceiveChunkAir:
+                    case ClientMessageType.ReceiveChunkUniform:
                     case ClientMessageType.ReceiveChunkSimple:
                         {
                             Vector3Int chunk = chunkData.ReadChunkPosition();
@@ -205,7 +207,7 @@ public static class ChunkManager
         //try to sleep if there is no work to do
         if (!receivedChunk &&
             !madeChunk &&
-            !Application.IsQuiting)
+            !Application.IsQuitQueued)
         {
             DebugStats.StopGraph(GraphType.ChunkManager);
             // A fill or mesh event can wake the thread early. The 500 ms timeout keeps shutdown

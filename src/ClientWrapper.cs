@@ -11,9 +11,7 @@ using Shared.Networking;
 using SharedNetworking = Shared.Networking;
 using ItemManagementAction = Shared.ItemManagementAction;
 
-using NPC = BlockEntities.Implementations.NPCs;
-
-using Scenes;
+using ConnectionScreen = Scenes.ConnectionScreen;
 using Scenes.ConnectionScreen;
 using Localization = Welremex.UI.Localization;
 using ControlledMeshes = Client.ControlledMeshes.ControlledMeshes;
@@ -22,7 +20,6 @@ using UnityEngine;
 using Client.Science;
 using Client.NPCs;
 using MelroRia;
-using ColonySurvival.Client.UI.Ingame.Tooltips;
 
 /// <summary>
 /// Static facade over one lazily created instance that holds the active network manager. Incoming
@@ -274,6 +271,7 @@ public class ClientWrapper
             //map data
             case ClientMessageType.ReceiveChunkAir:
             case ClientMessageType.ReceiveChunkUniform:
+            case ClientMessageType.ReceiveChunkSimple:
             case ClientMessageType.ReceiveChunkCompressed:
                 ChunkManager.AddNetworkChunk(data);
                 return true;
@@ -359,7 +357,7 @@ public class ClientWrapper
 
                 int colonyID = data.ReadS32();
 
-                worldContext.World = new World(position, colonyID);
+                worldContext.World = new World(position, SavedVariables.Get.DrawDistance);
                 break;
 
             //set position

@@ -3,7 +3,7 @@ using Shared.Networking;
 
 using UnityEngine;
 
-using ModLoader;
+using static ModLoader;
 using MelroRia;
 using SharedNetworking = Shared.Networking;
 

@@ -50,7 +50,7 @@ public class DevConsole : MonoBehaviour
                 Directory.CreateDirectory(ServerLogPath);
 
             logWatcher = new FileSystemWatcher(ServerLogPath, "*.txt");
-            logWatcher.NotifyFilter = NotifyFilters.CreationTime;
+            logWatcher.NotifyFilter = NotifyFilters.FileName;
             logWatcher.Created += LogWatcher_Created;
             logWatcher.EnableRaisingEvents = true;
         }

@@ -39,11 +39,11 @@ public static class GameAction
     ModLoader.Callbacks.OnBlockChange.Invoke(position, oldType, newType);
     if (newType == (ushort) 0)
     {
-      ItemTypesClient.SpecialRemove(position, oldType);
+      ItemTypesClient.SpecialRemove(position, oldType, true);
     }
     else
     {
-      ItemTypesClient.SpecialLoad(position, newType);
+      ItemTypesClient.SpecialLoad(position, newType, true);
       string onPlaceAudio = ItemTypes.GetType(newType).OnPlaceAudio;
       if (onPlaceAudio != null)
         AudioManager.Play(position.Vector, onPlaceAudio, 1f);
@@ -122,8 +122,8 @@ public static class GameAction
       {
         ushort oldType;
         chunk.SetTypeAtSilently(positionLocal, type, out oldType, out changed);
-        ItemTypesClient.SpecialRemove(pos, oldType);
-        ItemTypesClient.SpecialLoad(pos, type);
+        ItemTypesClient.SpecialRemove(pos, oldType, true);
+        ItemTypesClient.SpecialLoad(pos, type, true);
         ModLoader.Callbacks.OnBlockChange.Invoke(pos, oldType, type);
       }
       else

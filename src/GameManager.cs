@@ -20,7 +20,7 @@ using Welremex.Threading;
 using NPC;
 using TMPro;
 using Welremex.Tools;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using Scenes.ConnectionScreen;
 using Steamworks;
@@ -135,6 +135,10 @@ public class GameManager : MonoBehaviour
         }
 
         public int TCPConnectingTimeoutMS;
+        /// <summary>
+        /// Where MultiplayerMenu's LAN discovery sends its query.
+        /// </summary>
+        public string LANDiscoveryAddress = "255.255.255.255";
         public AdvancedVideoSettings AdvancedVideo;
         public MouseLookSettings MouseLook;
         public ScreenshotSettings Screenshots;
@@ -282,11 +286,21 @@ public class GameManager : MonoBehaviour
         // 500_000.
         Welremex.Application.OnQuit(0, () => ModLoader.Callbacks.OnQuit.Invoke(), "OnQuit");
         ModLoader.Initialize();
+        ChunkManager.Initialize();
         // ClientSettings must be assigned before FontConstructor, which reads FallbackFonts from
         // it.
         ClientSettings = clientSettingsTask.Result;
 
         FontConstructor();
+
+        // Steam and the keys of the static toggles are started here, once, like the rest of the client.
+        SteamManager.Initialize();
+        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleStats, DebugStats.Toggle);
+        InputManager.RegisterKeyDown(Shared.EInputKey.TakeScreenshot, () => TakeScreenShot = true);
+        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleFocusPoint, SmoothMouseLook.ToggleFocusPoint);
+        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleExtraSmoothMouse, SmoothMouseLook.ToggleSpecialSmoothing);
+        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleChat, () => InGameMenu.Instance.ActivatePopup("ChatBox"));
+        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleDevMenu, () => InGameMenu.Instance.ToggleDevMenu());
 
         //this will bring us to the title screen
         GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.SplashScreens, replace: true);
@@ -814,7 +828,7 @@ public class GameManager : MonoBehaviour
         }
         // The string is valid if it has a Steam ID, or if it has both a non-zero address and a
         // non-zero port.
-        return steamID != 0 || (ip.Address != new IPAddress(0) && ip.Port != 0);
+        return steamID != 0 || (!ip.Address.Equals(new IPAddress(0)) && ip.Port != 0);
     }
 
     public static void ReceiveHeartbeat(ByteReader data)

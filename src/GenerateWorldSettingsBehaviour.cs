@@ -1,8 +1,6 @@
 using ColonySurvival.Client.Scenes.MainMenu.Base;
-using ModLoaderInterfaces;
 using Welremex;
 using Welremex.Helpers;
-using Welremex.Serialization;
 using Welremex.UI.Localization;
 using Shared.Options;
 using System;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Welremex;
 using Welremex.JSON;
-using ModLoaderInterfaces;
 
 public static class ItemTypes {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using BlockTypes;
-using ModLoader;
+using static ModLoader;
 using ColonySurvival.Client.UI.Ingame;
 using Vector3Int = Welremex.Vector3Int;
 

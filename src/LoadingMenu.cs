@@ -7,7 +7,6 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Welremex;
 using Welremex.Helpers;
-using Welremex.Serialization;
 using Welremex.UI.Localization;
 using TMPro;
 using UnityEngine;

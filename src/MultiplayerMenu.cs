@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Linq;
-using Welremex.UI;
+using Localization = Welremex.UI.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -795,7 +795,7 @@ public class MultiplayerMenu : MonoBehaviour
 			{
 				Dictionary<IPEndPoint, long> pingTimes = new Dictionary<IPEndPoint, long>();
 				Stopwatch stopwatch = Stopwatch.StartNew();
-				IPEndPoint broadcast = new IPEndPoint(IPAddress.Broadcast, PingPort);
+				IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse(GameManager.Instance.ClientSettings.LANDiscoveryAddress), PingPort);
 				byte[] ping;
 				using (var builder = Welremex.ByteBuilder.Get())
 				{

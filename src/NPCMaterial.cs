@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Welremex;
-using ModLoader;
+using static ModLoader;
 using Client;
 using Client.NPCs;
 using UnityEngine;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Client.ControlledMeshes;
 using Client.NPCs;
 using Lighting;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using UnityEngine;
 using Vector3Int = Welremex.Vector3Int;
@@ -165,8 +165,8 @@ public class NetworkBody
     }
 
     private bool StandsInInstance(Bounds bounds) {
-        Vector3 fakePos = FloatingOrigin.RealToFake(usedBody.transform.position);
-        Bounds localBounds = new Bounds(fakePos, new Vector3(0.35f, 1.85f, 0.35f));
+        Vector3 realPos = FloatingOrigin.FakeToReal(usedBody.transform.position);
+        Bounds localBounds = new Bounds(realPos, new Vector3(0.35f, 1.85f, 0.35f));
         return bounds.Intersects(localBounds);
     }
 

@@ -6,7 +6,7 @@ using Steamworks;
 using System;
 using System.Linq;
 using System.Net;
-using VersionTracker;
+using static VersionTracker;
 
 /// <summary>
 /// Wraps one server connection, sending over Steam P2P when built with a Steam ID or over a
@@ -52,7 +52,7 @@ public class NetworkSteam : INetwork
     this.SendInitialPacket();
   }
 
-  public bool TryGetMessage(ref Networking.MessageIn message)
+  public bool TryGetMessage(ref Welremex.Networking.MessageIn message)
   {
     uint pcubMsgSize = 0;
     // Nothing is read while state is None, which happens after Close.

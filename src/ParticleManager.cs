@@ -1,5 +1,5 @@
 using System;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using Shared;
@@ -80,7 +80,7 @@ public static class ParticleManager
 			return;
 		}
 		ParticleManager.GeneralParticleData generalParticleData;
-		generalParticleData.DeltaTime = Time.deltaTime;
+		generalParticleData.DeltaTime = UnityEngine.Time.deltaTime;
 		// Iterates from the end so RemoveAt does not shift entries that are still to be visited.
 		for (int i = ParticleManager.ActiveParticles.Count - 1; i >= 0; i--)
 		{

@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Shared;
 using Shared.Networking;

@@ -1,12 +1,11 @@
 using System.Collections.Generic;
-using Jobs;
-using ModLoader;
+using static ModLoader;
 using NPC;
 using Welremex;
 using Shared.Networking;
 using UnityEngine;
 using UnityEngine.Rendering;
-using VoxelPhysics;
+using static VoxelPhysics;
 using Time = UnityEngine.Time;
 using Vector3Int = Welremex.Vector3Int;
 

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 
 /// <summary> Contains functions for getting block meshes and for compressing UVs into the format used by terrain.shader </summary>
@@ -96,6 +96,30 @@ public static class Rendering
             GameObject.Destroy(m);
         }
         MeshedBlocks = new Dictionary<MeshImporter.MeshSettings, Mesh>();
+    }
+
+    /// <summary> Points one side of a type at the LUT entry with this color and these UVs, adding the entry when no side uses it yet. </summary>
+    public static unsafe void AddMapping(ushort type, BlockSide side, Color32 color, Vector4 uv)
+    {
+        int index = 0;
+        for (; index < BlockLUT.Count; index++)
+        {
+            var entry = BlockLUT[index];
+            if (entry.uv == uv && entry.color.r == color.r && entry.color.g == color.g && entry.color.b == color.b && entry.color.a == color.a)
+                break;
+        }
+        if (index == BlockLUT.Count)
+            BlockLUT.Add((color, uv));
+
+        BlockTypeLUTMapping.TryGetValue(type, out UShort6 mapping);
+        mapping.Data[(int)side] = (ushort)index;
+        BlockTypeLUTMapping[type] = mapping;
+    }
+
+    /// <summary> The LUT entry of one side (0..5, XPlus to ZMinus) of a type; 0 for types without a mapping. </summary>
+    public static unsafe ushort GetLUTIndex(ushort type, int side)
+    {
+        return BlockTypeLUTMapping.TryGetValue(type, out UShort6 mapping) ? mapping.Data[side] : (ushort)0;
     }
 
     /// <summary> Marks the type as using a custom mesh and imports the mesh file if it isn't loaded yet. </summary>

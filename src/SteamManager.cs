@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Networking;
+using Welremex.Networking;
 using Welremex;
-using Scenes;
+using ConnectionScreen = Scenes.ConnectionScreen;
 using Shared.Networking;
 using Steamworks;
 using UnityEngine;
@@ -379,7 +379,7 @@ public static class SteamManager
 		// the client disconnects as if the server had sent it.
 		using (ByteBuilder byteBuilder = ByteBuilder.Get())
 		{
-			byteBuilder.Write(ClientMessageType.Disconnected);
+			byteBuilder.Write(ClientMessageType.OnDisconnect);
 			MessageIn message;
 			using (ByteReader byteReader = message.Reader = ByteReader.Get(byteBuilder.UsedMemoryStream.GetBuffer(), 0, (int)byteBuilder.UsedMemoryStream.Length))
 			{

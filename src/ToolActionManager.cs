@@ -473,7 +473,7 @@ public static class ToolActionManager
 				// The click is consumed before the popup opens, so no later handler breaks the
 				// block.
 				data.ConsumedType = PlayerClickedData.EConsumedType.TriggeredUI;
-				Client.UI.Ingame.SpecialBlockRemoval.SetBlock(voxelHit.BlockHit, voxelHit.TypeHit);
+				ColonySurvival.Client.UI.Ingame.SpecialBlockRemoval.SetBlock(voxelHit.BlockHit, voxelHit.TypeHit);
 				// Selects inventory index -2 before opening the popup.
 				Inventory.Select(-2);
 				ManagementObject.ActivatePopup("SpecialBlockRemoval");

@@ -315,7 +315,7 @@ public static class VersionTracker
         // updater above 0.0.0 and up to the current version will run.
         Version activeVersion = new Version(0, 0, 0, -1);
 
-        JSONNode versionJSON = JSON.Deserialize(file);
+        JSONNode versionJSON = JSON.Deserialize(file, false);
 
         JSONNode activeVersionNode = null;
         bool versionExists = versionJSON != null && versionJSON.TryGetChild("version", out activeVersionNode);

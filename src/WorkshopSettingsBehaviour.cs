@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welremex;
@@ -142,7 +142,7 @@ public class WorkshopSettingsBehaviour : MonoBehaviour{
 		this._SelectedWorldDescription.SetText(this.WorldDescription.description);
 
 		//Get mods from the selected world
-		ModState = ModLoader.ModLoader.GetModSettings(WorldDescription.folder, SteamManager.GetWorkshopFolders()).Result;
+		ModState = ModLoader.GetModSettings(WorldDescription.folder, SteamManager.GetWorkshopFolders()).Result;
 
 		this._ParentMenu.SpawnModSettings(this._ModMenuParent, ModState, false);
 	}

@@ -241,7 +241,10 @@ public class World
         // until x reaches -200.
         Vector3Int mod = pReal - (pReal % FloatingOrigin.MinimalGridSize);
         if (mod.x > 0 || mod.y > 0 || mod.z > 0 || mod.x < -FloatingOrigin.MinimalGridSize || mod.y < -FloatingOrigin.MinimalGridSize || mod.z < -FloatingOrigin.MinimalGridSize)
+        {
             FloatingOrigin.ShiftOrigin(mod);
+            MeshTracker.OnNewOrigin();
+        }
     }
 
     public bool ContainsRoughly(Vector3Int chunk)

@@ -14,8 +14,8 @@ namespace Lighting
         /// <summary>
         /// Spawns the light for a block at the given position. The result holds two light slots.
         /// </summary>
-        LightInstanceCombination Spawn(Vector3Int position);
+        LightInstanceCombination Spawn(Welremex.Vector3Int position);
 
-        Vector3 GetOffset(Vector3Int voxel);
+        Vector3 GetOffset(Welremex.Vector3Int voxel);
     }
 }

@@ -21,9 +21,9 @@ namespace Lighting
         /// <summary>
         /// Called when a block of the given type appears at a position, so the lighting can update.
         /// </summary>
-        void OnAddedBlock(Vector3Int position, ushort type);
+        void OnAddedBlock(Welremex.Vector3Int position, ushort type);
 
-        void OnRemovedBlock(Vector3Int position, ushort type);
+        void OnRemovedBlock(Welremex.Vector3Int position, ushort type);
 #pragma warning restore CA1716 // Identifiers should not match keywords
 
         void OnLateUpdate();

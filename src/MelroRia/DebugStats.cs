@@ -119,9 +119,8 @@ namespace MelroRia {
             SetStat(NumberType.ReceivedBytes, NetworkStatistics.BytesReceived);
             SetStat(NumberType.SendBytes, NetworkStatistics.BytesSent);
             SetStat(NumberType.MonoMemoryUsedMB, GC.GetTotalMemory(false) / 1048576.0);
-            // 10000 ticks per ms assumes 100ns ticks; 100ms maps to a full graph, e.g. 16.6ms
-            // gives 0.166.
-            SetStat(GraphType.FrameTime, frameTicks / 10000.0 / 100.0);
+            // 100ms maps to a full graph, e.g. 16.6ms gives 0.166.
+            SetStat(GraphType.FrameTime, frameTimer.Elapsed.TotalMilliseconds / 100.0);
             for (int i = 0; i < numberCount; i++) {
                 if (numberValueChanged[i]) {
                     numberItems[i].text = string.Format("{0} = {1}", (NumberType) i, numberValue[i]);

@@ -102,6 +102,43 @@ namespace Meshing
             QuadCounts[side] = count;
         }
 
+        /// <summary>
+        /// Turns the gathered quads of all six sides into vertices, colours and indices (two
+        /// triangles, A-B-C and A-C-D, per quad), coloured with the LUT index of the quad's type on
+        /// that side. The quad counts are reset, since sides without surfaces are not gathered
+        /// again for the next chunk.
+        /// </summary>
+        public void ResolveQuads()
+        {
+            if (isDisposed)
+                throw new ObjectDisposedException("QuadSides");
+
+            for (int side = 0; side < 6; side++)
+            {
+                Quad* quads = QuadSides[side];
+                for (int i = 0; i < QuadCounts[side]; i++)
+                {
+                    Quad quad = quads[i];
+                    ushort materialIndex = Rendering.GetLUTIndex(quad.Type, side);
+                    ushort a = AddCorner(materialIndex, quad.CornerA);
+                    ushort b = AddCorner(materialIndex, quad.CornerB);
+                    ushort c = AddCorner(materialIndex, quad.CornerC);
+                    ushort d = AddCorner(materialIndex, quad.CornerD);
+                    TJunctionFix(ref madeVertices[a], ref madeVertices[b], ref madeVertices[c], ref madeVertices[d]);
+
+                    int* indices = madeIndices + madeIndicesCount;
+                    indices[0] = a;
+                    indices[1] = b;
+                    indices[2] = c;
+                    indices[3] = a;
+                    indices[4] = c;
+                    indices[5] = d;
+                    madeIndicesCount += 6;
+                }
+                QuadCounts[side] = 0;
+            }
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void TJunctionFix(ref Vector3 posA, ref Vector3 posB, ref Vector3 posC, ref Vector3 posD)
         {

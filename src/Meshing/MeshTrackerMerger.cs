@@ -1,6 +1,6 @@
 using Welremex;
 using System.Collections.Generic;
-using WorldRenderer;
+using static WorldRenderer;
 
 namespace Meshing
 {
@@ -166,7 +166,7 @@ namespace Meshing
                 16 * ((iChunk % 4) / 2),
                 16 * (iChunk % 2)
               );
-              Renderers[individualRendererIndex] = WorldRenderer.WorldRenderer.GetRenderer();
+              Renderers[individualRendererIndex] = WorldRenderer.GetRenderer();
               Renderers[individualRendererIndex].Set(Buffers[bufferIndex], typeIndex == 0 ? TerrainMaterial.Get() : WaterMaterial.Get(),
                 individualPosition, typeIndex == 0, 8);
             }
@@ -208,7 +208,7 @@ namespace Meshing
 
         if (totalVertices > 0)
         {
-          TerrainRenderWrapper renderWrapper = WorldRenderer.WorldRenderer.GetRenderer();
+          TerrainRenderWrapper renderWrapper = WorldRenderer.GetRenderer();
 
           renderWrapper.Set(Buffers, bufferIndex, 8, meshTypeIndex == 0 ? TerrainMaterial.Get() : WaterMaterial.Get(), mergedPosition, meshTypeIndex == 0, 8);
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using WorldRenderer;
+using static WorldRenderer;
 
 namespace Meshing
 {
@@ -22,12 +22,12 @@ namespace Meshing
 
         if (meshesTerrain != null)
         {
-          TerrainRenderer = WorldRenderer.WorldRenderer.GetRenderer();
+          TerrainRenderer = WorldRenderer.GetRenderer();
           TerrainRenderer.Set(meshesTerrain, TerrainMaterial.Get(), chunkPosition, true, 8);
         }
         if (meshesWater != null)
         {
-          WaterRenderer = WorldRenderer.WorldRenderer.GetRenderer();
+          WaterRenderer = WorldRenderer.GetRenderer();
           WaterRenderer.Set(meshesWater, WaterMaterial.Get(), chunkPosition, false, 8);
         }
       }

@@ -2,7 +2,7 @@ using Client.NPCs;
 using Welremex;
 using Welremex.Collections;
 using UnityEngine;
-using VoxelPhysics;
+using static VoxelPhysics;
 using Vector3Int = Welremex.Vector3Int;
 
 namespace NPC

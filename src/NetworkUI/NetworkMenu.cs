@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using NetworkUI;
 using NetworkUI.Items;
 using Welremex;

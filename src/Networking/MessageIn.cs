@@ -1,6 +1,6 @@
 using Welremex;
 
-namespace Networking
+namespace Welremex.Networking
 {
     /// <summary>
     /// A received message: the reader for its contents and the ID of the sender.

@@ -1,6 +1,6 @@
 using System;
 using ColonySurvival.Client.UI.Ingame;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using ColonySurvival.Client.UI;

@@ -27,7 +27,7 @@ namespace NetworkUI.Items {
         /// pick the item class before Deserialize runs.
         /// </summary>
         public void Serialize(ByteBuilder b) {
-            b.Write((byte) ItemType.InputField);
+            b.Write((byte) ENetworkBlockType.InputField);
 
             b.WriteVariable(Height);
             b.WriteVariable(Width);

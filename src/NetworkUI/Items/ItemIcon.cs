@@ -35,7 +35,7 @@ namespace NetworkUI.Items {
         /// Size is written before ItemIndex, and Deserialize reads in the same order.
         /// </summary>
         public void Serialize(ByteBuilder b) {
-            b.Write((byte) ItemType.Icon);
+            b.Write((byte) ENetworkBlockType.ItemIcon);
             b.WriteVariable(Size);
             b.WriteVariable(ItemIndex);
         }

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Welremex;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -27,7 +28,7 @@ namespace NetworkUI.Items {
             this.height = height;
         }
         public void Serialize(ByteBuilder b) {
-            b.Write((byte) ItemType.Label);
+            b.Write((byte) ENetworkBlockType.Label);
             labelData.WriteTo(b);
             b.WriteVariable(height);
         }

@@ -27,7 +27,7 @@ namespace NetworkUI.Items {
         }
 
         public void Serialize(ByteBuilder b) {
-            b.Write((byte) ItemType.Line);
+            b.Write((byte) ENetworkBlockType.Line);
 
             // Color is sent as four raw floats, then the variable-length ints in the order
             // Deserialize expects.

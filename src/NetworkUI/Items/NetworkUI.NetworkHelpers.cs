@@ -239,7 +239,7 @@ namespace NetworkUI.Items {
 			CommonMethods.CreateButton(rootMenu, UniqueIdentifier, Text, 2f, 2f, 2f, width, Height, container, new UnityAction(() => {
 				using (ByteBuilder b = ByteBuilder.Get()) {
 					b.Write(ServerMessageType.NetworkUI_Callback);
-					b.Write((byte)ENetworkCallbackType.ButtonCallbackClicked);
+					b.Write((byte)ENetworkUIActionType.ButtonCallback);
 					b.Write(UniqueIdentifier);
 
 					b.Write(rootMenu.LocalStorage);

@@ -32,7 +32,7 @@ namespace NetworkUI.Items {
         /// sequence.
         /// </summary>
         public void Serialize(ByteBuilder b) {
-            b.Write((byte) ItemType.Toggle);
+            b.Write((byte) ENetworkBlockType.Toggle);
             b.WriteVariable(Height);
             b.WriteVariable(Togglesize);
             this.Label.WriteTo(b);

@@ -20,7 +20,7 @@ namespace NetworkUI.Items {
         /// Size is written before the storage key, matching Deserialize.
         /// </summary>
         public void Serialize(ByteBuilder b) {
-            b.Write((byte) ItemType.ToggleNoLabel);
+            b.Write((byte) ENetworkBlockType.ToggleNoLabel);
 
             b.WriteVariable(Size);
             b.Write(StorageIndexer);

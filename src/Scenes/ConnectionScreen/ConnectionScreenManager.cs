@@ -6,18 +6,15 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
-using Meta;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Threadsafe;
-using Welremex.Diagnostics;
 using Welremex.JSON;
 using Welremex.Threading;
 using Welremex.Tools;
 using Welremex.UI.Localization;
-using Server;
 using Shared;
 using Shared.Networking;
 using UnityEngine;
@@ -110,7 +107,7 @@ namespace Scenes.ConnectionScreen
 				LastState = connectionState;
 			}
 			// Spins the indicator at 40 degrees per second, clockwise.
-			RotatingUI.Rotate(new Vector3(0f, 0f, Time.deltaTime * -40f));
+			RotatingUI.Rotate(new Vector3(0f, 0f, UnityEngine.Time.deltaTime * -40f));
 			// Escape is ignored once a reload is pending or loading is done, so a cancel cannot
 			// schedule a second reload.
 			if (Input.GetKeyDown(KeyCode.Escape) && connectionState != EConnectionState.WaitingOnReloadToMenu && connectionState != EConnectionState.Done)

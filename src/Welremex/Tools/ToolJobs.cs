@@ -6,7 +6,7 @@ using Welremex.UI.Localization;
 using Shared;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using ColonySurvival.Client.UI.Ingame;
-using ModLoader;
+using static ModLoader;
 
 namespace Welremex.Tools
 {
@@ -586,46 +586,46 @@ namespace Welremex.Tools
 		{
 			{ EAreaType.BerryFarm, new AreaTool("popup.tooljob.berryfarmertool", "welremex.berryfarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "berrybush"}) },
 			{ EAreaType.FishFarm, new AreaTool("popup.tooljob.fishfarmertool", "welremex.fishfarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "fishtank"}) },
-			{ EAreaType.BeeKeeper, new AreaTool("popup.tooljob.beekeepertool", "welremex.beekeeperfarm", AreaTool.ESizeCheckKind.BlockFarm, 4, 8, new [] {"air", "beehive"}) },
-			{ EAreaType.PoultryFarm, new AreaTool("popup.tooljob.chickenfarmertool", "welremex.chickenfarm", AreaTool.ESizeCheckKind.BlockFarm, 4, 8, new [] {"air", "chickencoop"}) },
-			{ EAreaType.TeaFarm, new AreaTool("popup.tooljob.teafarmertool", "welremex.teafarmer", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "leavesgreenlight"}) },
-			{ EAreaType.SilkwormFarm, new AreaTool("popup.tooljob.silkwormfarmertool", "welremex.silkwormfarmer", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "leavesgreendark"}) },
+			{ EAreaType.Beekeeper, new AreaTool("popup.tooljob.beekeepertool", "welremex.beekeeperfarm", AreaTool.ESizeCheckKind.BlockFarm, 4, 8, new [] {"air", "beehive"}) },
+			{ EAreaType.ChickenFarmer, new AreaTool("popup.tooljob.chickenfarmertool", "welremex.chickenfarm", AreaTool.ESizeCheckKind.BlockFarm, 4, 8, new [] {"air", "chickencoop"}) },
+			{ EAreaType.TeaFarmer, new AreaTool("popup.tooljob.teafarmertool", "welremex.teafarmer", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "leavesgreenlight"}) },
+			{ EAreaType.SilkWormFarmer, new AreaTool("popup.tooljob.silkwormfarmertool", "welremex.silkwormfarmer", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "leavesgreendark"}) },
 			{ EAreaType.CoffeebeanFarm, new AreaTool("popup.tooljob.coffeebeanfarmertool", "welremex.coffeebeanfarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "leavesgreendark"}) },
 			{ EAreaType.CacaoFarm, new AreaTool("popup.tooljob.cacaofarmertool", "welremex.cacaofarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "cacaoplant"}) },
 			{ EAreaType.VanillaFarm, new AreaTool("popup.tooljob.vanillafarmertool", "welremex.vanillafarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "leavesgreenlight"}) },
-			{ EAreaType.Banana, new AreaTool("popup.tooljob.bananatool", "welremex.bananafarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "bananatree"}) },
-			{ EAreaType.LinenFarmer, new AreaTool("popup.tooljob.flaxfarmertool", "welremex.flaxfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "flaxstage1", "flaxstage2"}) },
-			{ EAreaType.PotatoFarm, new AreaTool("popup.tooljob.potatotool", "welremex.potatofarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "potatostage1", "potatostage2"}) },
-			{ EAreaType.TomatoFarm, new AreaTool("popup.tooljob.tomatotool", "welremex.tomatofarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "tomatostage1", "tomatostage2"}) },
-			{ EAreaType.Cotton, new AreaTool("popup.tooljob.cottontool", "welremex.cottonfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "cottonstage1", "cottonstage2"}) },
-			{ EAreaType.Cassava, new AreaTool("popup.tooljob.cassavatool", "welremex.cassavafarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "cassavastage1", "cassavastage2"}) },
-			{ EAreaType.Papyrus, new AreaTool("popup.tooljob.papyrustool", "welremex.papyrusfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "papyrusstage1", "papyrusstage2"}) },
-			{ EAreaType.Sugarcane, new AreaTool("popup.tooljob.sugarcanetool", "welremex.sugarcanefarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "sugarcanestage1", "sugarcanestage2"}) },
-			{ EAreaType.Forester, new AreaTool("popup.tooljob.forestertool", "welremex.temperateforest", AreaTool.ESizeCheckKind.Forest, null) },
+			{ EAreaType.BananaFarm, new AreaTool("popup.tooljob.bananatool", "welremex.bananafarm", AreaTool.ESizeCheckKind.BlockFarm, 8, 12, new [] {"air", "bananatree"}) },
+			{ EAreaType.FlaxFarm, new AreaTool("popup.tooljob.flaxfarmertool", "welremex.flaxfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "flaxstage1", "flaxstage2"}) },
+			{ EAreaType.PotatoFarmer, new AreaTool("popup.tooljob.potatotool", "welremex.potatofarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "potatostage1", "potatostage2"}) },
+			{ EAreaType.TomatoFarmer, new AreaTool("popup.tooljob.tomatotool", "welremex.tomatofarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "tomatostage1", "tomatostage2"}) },
+			{ EAreaType.CottonFarmer, new AreaTool("popup.tooljob.cottontool", "welremex.cottonfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "cottonstage1", "cottonstage2"}) },
+			{ EAreaType.CassavaFarm, new AreaTool("popup.tooljob.cassavatool", "welremex.cassavafarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "cassavastage1", "cassavastage2"}) },
+			{ EAreaType.PapyrusFarm, new AreaTool("popup.tooljob.papyrustool", "welremex.papyrusfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "papyrusstage1", "papyrusstage2"}) },
+			{ EAreaType.SugarcaneFarm, new AreaTool("popup.tooljob.sugarcanetool", "welremex.sugarcanefarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "sugarcanestage1", "sugarcanestage2"}) },
+			{ EAreaType.Forestry, new AreaTool("popup.tooljob.forestertool", "welremex.temperateforest", AreaTool.ESizeCheckKind.Forest, null) },
 			{ EAreaType.OliveFarmer, new AreaTool("popup.tooljob.olivefarmertool", "welremex.olivefarmer", AreaTool.ESizeCheckKind.Forest, null) },
-			{ EAreaType.JobBowDay, new BlockTool("popup.tooljob.jobbowday", "guardbowdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobCrossbowDay, new BlockTool("popup.tooljob.jobcrossbowday", "guardcrossbowdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobMatchlockDay, new BlockTool("popup.tooljob.jobmatchlockday", "guardmatchlockdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobSlingerDay, new BlockTool("popup.tooljob.jobslingerday", "guardslingerdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobBowNight, new BlockTool("popup.tooljob.jobbownight", "guardbownightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobCrossbowNight, new BlockTool("popup.tooljob.jobcrossbownight", "guardcrossbownightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobMatchlockNight, new BlockTool("popup.tooljob.jobmatchlocknight", "guardmatchlocknightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.JobSlingerNight, new BlockTool("popup.tooljob.jobslingernight", "guardslingernightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
-			{ EAreaType.WaterGathererJob, new BlockTool("popup.tooljob.watergatherertool", "watergathererjob", BlockTool.EBlockToolHoverType.GreenIfWaterNear) },
-			{ EAreaType.FishermanJob, new BlockTool("popup.tooljob.fishermantool", "fishermanjob", BlockTool.EBlockToolHoverType.GreenIfWaterNear) },
-			{ EAreaType.WheatFarmer, new AreaTool("popup.tooljob.wheatfarmertool", "welremex.wheatfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "wheatstage1", "wheatstage2", "wheatstage3"}) },
-			{ EAreaType.Alkanet, new AreaTool("popup.tooljob.alkanetfarmertool", "welremex.alkanetfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "alkanetstage1", "alkanetstage2"}) },
-			{ EAreaType.Hollyhock, new AreaTool("popup.tooljob.hollyhockfarmertool", "welremex.hollyhockfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "hollyhockstage1", "hollyhockstage2"}) },
-			{ EAreaType.Wolfsbane, new AreaTool("popup.tooljob.wolfsbanefarmertool", "welremex.wolfsbanefarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "wolfsbanestage1", "wolfsbanestage2"}) },
+			{ EAreaType.GuardDayBow, new BlockTool("popup.tooljob.jobbowday", "guardbowdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardDayCrossbow, new BlockTool("popup.tooljob.jobcrossbowday", "guardcrossbowdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardDayMatchlock, new BlockTool("popup.tooljob.jobmatchlockday", "guardmatchlockdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardDaySlinger, new BlockTool("popup.tooljob.jobslingerday", "guardslingerdayjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardNightBow, new BlockTool("popup.tooljob.jobbownight", "guardbownightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardNightCrossbow, new BlockTool("popup.tooljob.jobcrossbownight", "guardcrossbownightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardNightMatchlock, new BlockTool("popup.tooljob.jobmatchlocknight", "guardmatchlocknightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.GuardNightSlinger, new BlockTool("popup.tooljob.jobslingernight", "guardslingernightjob", BlockTool.EBlockToolHoverType.GreenIfNPCCanStand) },
+			{ EAreaType.WaterGatherer, new BlockTool("popup.tooljob.watergatherertool", "watergathererjob", BlockTool.EBlockToolHoverType.GreenIfWaterNear) },
+			{ EAreaType.Fisherman, new BlockTool("popup.tooljob.fishermantool", "fishermanjob", BlockTool.EBlockToolHoverType.GreenIfWaterNear) },
+			{ EAreaType.WheatFarm, new AreaTool("popup.tooljob.wheatfarmertool", "welremex.wheatfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "wheatstage1", "wheatstage2", "wheatstage3"}) },
+			{ EAreaType.AlkanetFarm, new AreaTool("popup.tooljob.alkanetfarmertool", "welremex.alkanetfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "alkanetstage1", "alkanetstage2"}) },
+			{ EAreaType.HollyhockFarm, new AreaTool("popup.tooljob.hollyhockfarmertool", "welremex.hollyhockfarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "hollyhockstage1", "hollyhockstage2"}) },
+			{ EAreaType.WolfsbaneFarm, new AreaTool("popup.tooljob.wolfsbanefarmertool", "welremex.wolfsbanefarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "wolfsbanestage1", "wolfsbanestage2"}) },
 			{ EAreaType.BarleyFarmer, new AreaTool("popup.tooljob.barleyfarmertool", "welremex.barleyfarmer", AreaTool.ESizeCheckKind.Standard, new [] {"air", "barleystage1", "barleystage2"}) },
 			{ EAreaType.CabbageFarmer, new AreaTool("popup.tooljob.cabbagefarmertool", "welremex.cabbagefarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "cabbagestage1", "cabbagestage2"}) },
 			{ EAreaType.RiceFarmer, new AreaTool("popup.tooljob.ricefarmertool", "welremex.ricefarm", AreaTool.ESizeCheckKind.Standard, new [] {"air", "ricestage1", "ricestage2"}) },
-			{ EAreaType.Miner, new BlockTool("popup.tooljob.minertool", "minerjob", BlockTool.EBlockToolHoverType.GreenIfMineable) },
+			{ EAreaType.Mine, new BlockTool("popup.tooljob.minertool", "minerjob", BlockTool.EBlockToolHoverType.GreenIfMineable) },
 			{ EAreaType.ConstructionJob, new BlockTool("popup.tooljob.constructionjob", "constructionjob", BlockTool.EBlockToolHoverType.GreenIfConstructionNear) },
-			{ EAreaType.Nothing, new NoTool() },
-			{ EAreaType.Digger, new ConstructionAreaTool("popup.tooljob.diggerarea", "welremex.digger", ConstructionAreaTool.EConstructionKind.Digger) },
-			{ EAreaType.Builder, new ConstructionAreaTool("popup.tooljob.builderarea", "welremex.builder", ConstructionAreaTool.EConstructionKind.Builder, 1, EAreaItemSelectionFilter.ComboBuildable) },
-			{ EAreaType.Demolisher, new ConstructionAreaTool("popup.tooljob.diggerspecial", "welremex.diggerspecial", ConstructionAreaTool.EConstructionKind.Digger, 1, EAreaItemSelectionFilter.ComboDiggable) },
+			{ EAreaType.None, new NoTool() },
+			{ EAreaType.DiggerArea, new ConstructionAreaTool("popup.tooljob.diggerarea", "welremex.digger", ConstructionAreaTool.EConstructionKind.Digger) },
+			{ EAreaType.BuilderArea, new ConstructionAreaTool("popup.tooljob.builderarea", "welremex.builder", ConstructionAreaTool.EConstructionKind.Builder, 1, EAreaItemSelectionFilter.ComboBuildable) },
+			{ EAreaType.DiggerSpecial, new ConstructionAreaTool("popup.tooljob.diggerspecial", "welremex.diggerspecial", ConstructionAreaTool.EConstructionKind.Digger, 1, EAreaItemSelectionFilter.ComboDiggable) },
 		};
 
 		public static double LastClear
@@ -733,7 +733,7 @@ namespace Welremex.Tools
 
 		public static void Reset()
 		{
-			SetAreaType(AreaDescriptions[EAreaType.Nothing]);
+			SetAreaType(AreaDescriptions[EAreaType.None]);
 			selectionA = Vector3Int.invalidPos;
 			selectionB = Vector3Int.invalidPos;
 			lastClear = 0;
@@ -816,7 +816,7 @@ namespace Welremex.Tools
 				// hover keeps the previous isValid.
 				if (selectionObject.box != box)
 				{
-					selectionObject = new Area(box, EAreaMeshType.Demolisher, EServerAreaType.NoPlanks, true, true, Color.green);
+					selectionObject = new Area(box, EAreaMeshType.AutoSelect, EServerAreaType.Default, true, true, Color.green);
 					int sizeX = box.Size.x + 1;
 					int sizeY = box.Size.y + 1;
 					int sizeZ = box.Size.z + 1;
@@ -862,7 +862,7 @@ namespace Welremex.Tools
 
 				if (selectionObject.box != box)
 				{
-					selectionObject = new Area(box, EAreaMeshType.Digger, EServerAreaType.NoPlanks, true, true, Color.green);
+					selectionObject = new Area(box, EAreaMeshType.ThreeD, EServerAreaType.Default, true, true, Color.green);
 					isValid = constructionAreaDescription.OnHover(box);
 				}
 			}
@@ -910,7 +910,7 @@ namespace Welremex.Tools
 
 					// Unlike the other tools, this one rebuilds the preview in red or green to
 					// match its validity.
-					selectionObject = new Area(box, EAreaMeshType.Demolisher, EServerAreaType.NoPlanks, true, true, isValid ? Color.green : Color.red);
+					selectionObject = new Area(box, EAreaMeshType.AutoSelect, EServerAreaType.Default, true, true, isValid ? Color.green : Color.red);
 				}
 				return;
 			}
@@ -968,7 +968,7 @@ namespace Welremex.Tools
 					{
 						typeToBuild = type.ItemIndex;
 					}
-					GameAction.RequestBlockChange(locationBuild, typeToBuild, data);
+					GameAction.RequestBlockChange(locationBuild, typeToBuild, data, false);
 				}
 			}
 			else if (CurrentAreaDescription is IConstructionAreaTool constructionAreaDescription)
@@ -1028,7 +1028,7 @@ namespace Welremex.Tools
 						// One-area tools fall back to no tool after a single successful placement.
 						if (blockAreaDescription.OneAreaOnly)
 						{
-							SetAreaType(AreaDescriptions[EAreaType.Nothing]);
+							SetAreaType(AreaDescriptions[EAreaType.None]);
 						}
 					}
 				}

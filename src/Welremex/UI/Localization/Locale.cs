@@ -1,5 +1,4 @@
 using Welremex.JSON;
-using Welremex.Text;
 using Shared.Networking;
 using System;
 using System.Threading.Tasks;

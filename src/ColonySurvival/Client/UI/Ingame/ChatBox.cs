@@ -1,4 +1,3 @@
-using ColonySurvival.Client.UI.Ingame.FirstPerson;
 using Welremex;
 using Welremex.UI;
 using Shared;

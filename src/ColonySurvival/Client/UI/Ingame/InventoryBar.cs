@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Welremex;
-using Recipes;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -131,7 +131,7 @@ namespace ColonySurvival.Client.UI.Ingame
 								stockpileLabel, 
 								44, 
 								44, 
-								NetworkUI.Items.HorizontalSplit.ESplitType.Equal, 
+								NetworkUI.Items.HorizontalSplit.ESplitType.Absolute, 
 								8));
 
 						// Only the first requirement of the given type is shown.
@@ -231,7 +231,7 @@ namespace ColonySurvival.Client.UI.Ingame
 		/// </summary>
 		private static void AddCraftingLocation(NetworkUI.NetworkMenu menu, Crafting.Recipe recipe)
 		{
-			menu.Items.Add(new NetworkUI.Items.Line(color: Color.white, thickness: 4));
+			menu.Items.Add(new NetworkUI.Items.Line(color: Color.white, height: 4));
 			menu.Items.Add(new NetworkUI.Items.EmptySpace(5));
 
 			if (Crafting.PlayerRecipes.Contains(recipe.Key))
@@ -263,7 +263,7 @@ namespace ColonySurvival.Client.UI.Ingame
 							menu.Items.Add(new NetworkUI.Items.HorizontalSplit(
 							new NetworkUI.Items.ItemIcon((ushort)itemType.ItemIndex, 40),
 							new NetworkUI.Items.Label(new NetworkUI.LabelData(craftingLimitTranslation, TextAnchor.MiddleLeft, 15, NetworkUI.LabelData.ELocalizationType.Default), 44),
-							44, 44, NetworkUI.Items.HorizontalSplit.ESplitType.Equal, 8));
+							44, 44, NetworkUI.Items.HorizontalSplit.ESplitType.Absolute, 8));
 							menu.Items.Add(new NetworkUI.Items.EmptySpace(10));
 							return;
 						}
@@ -490,7 +490,7 @@ namespace ColonySurvival.Client.UI.Ingame
 			RectTransform component = Instance.GetComponent<RectTransform>();
 			Instance.ClearChildren();
 			Instance.activeMenu = menu;
-			menu.Spawn(component, out float num, applyDefaultScaling: true);
+			menu.Spawn(component, out float num, interactive: true);
 			// The height is kept so Update can clamp the tooltip inside the screen.
 			Instance.tooltipHeight = num + 6f + MARGIN_Y;
 
@@ -587,7 +587,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
 		void Update()
 		{
-			if (Application.isFocused)
+			if (UnityEngine.Application.isFocused)
 			{
 				Stockpile pile = GameManager.WorldContext.ActiveColony?.Stockpile;
 				// Hides the tooltip when there is no colony or a drag starts, even if it is

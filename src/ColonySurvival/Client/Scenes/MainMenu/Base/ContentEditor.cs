@@ -144,7 +144,7 @@ namespace ColonySurvival.Client.Scenes.MainMenu.Base
                     for (int j = 0; j < Tags.Length; ++j)
                         if (Tags[j].Equals (tag))
                         {
-                            i = j;
+                            i = j + 1;
                             found = true;
                             break;
                         }

@@ -1,0 +1,11 @@
+namespace Client.Happiness
+{
+	/// <summary>
+	/// A happiness effect that comes from neither rations nor luxuries, already translated.
+	/// </summary>
+	public struct MiscHappinessCause
+	{
+		public float Effect;
+		public string Description;
+	}
+}

@@ -1,0 +1,51 @@
+using System;
+using ColonySurvival.Client.UI.Ingame;
+using UnityEngine;
+
+namespace ColonySurvival.Client.Scenes.Ingame.FirstPerson
+{
+	/// <summary>
+	/// Drives the in-game scene. It runs OnLoad once the scene has started, and passes the popup and
+	/// selection calls of the tools on to the in-game menu.
+	/// </summary>
+	public class ManagementObject : MonoBehaviour
+	{
+		/// <summary>
+		/// Set by the connecting screen before the scene loads.
+		/// </summary>
+		public static Action OnLoad;
+
+		private void Start()
+		{
+			OnLoad?.Invoke();
+		}
+
+		public static void ActivatePopup(string popupName)
+		{
+			InGameMenu.Instance.ActivatePopup(popupName);
+		}
+
+		public static void ClosePopup(bool lockMouse)
+		{
+			InGameMenu.Instance.TryClosePopups(lockMouse);
+		}
+
+		/// <summary>
+		/// A click on the world starts the fade of the selected item's description.
+		/// </summary>
+		public static void TriggerVoxelSelection()
+		{
+			InGameMenu.Instance.SetInventoryBarDescription(null);
+		}
+
+		public static void ShowSelectionSize(bool show)
+		{
+			InGameMenu.Instance.ShowSelectionSize(show);
+		}
+
+		public static void SetSelectionText(string text)
+		{
+			InGameMenu.Instance.SetSelectionText(text);
+		}
+	}
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using Shared;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using MainMenu = ColonySurvival.Client.Scenes.MainMenu.Base.ManagementObject;
+
+/// <summary>
+/// Reads the bound keys. Registered key-down actions run in Update, except while typing in an
+/// input field, in the splash or main menu, or in a game menu (cursor free), unless their key was
+/// allowed there.
+/// </summary>
+public static class InputManager
+{
+	/// <summary>
+	/// Real time of the last frame the fly fast or fly slow key was held outside menus.
+	/// </summary>
+	public static float FlyingSpeedQuickLast;
+	public static float FlyingSpeedSlowLast;
+
+	private static readonly List<KeyValuePair<EInputKey, Action>> keyDownActions = new List<KeyValuePair<EInputKey, Action>>();
+	private static readonly HashSet<EInputKey> allowedInGameMenu = new HashSet<EInputKey>();
+	private static readonly HashSet<EInputKey> allowedInMainMenu = new HashSet<EInputKey>();
+	private static readonly HashSet<EInputKey> allowedWhileTyping = new HashSet<EInputKey>();
+
+	static InputManager()
+	{
+		// Escape closes the open main menu sub-menu.
+		RegisterKeyDown(EInputKey.Escape, () =>
+		{
+			if (GameSceneManager.IsMainMenuLoaded)
+			{
+				MainMenu.OnEscape();
+			}
+		});
+		AllowKeyWhileMainMenu(EInputKey.Escape);
+	}
+
+	/// <summary>
+	/// The cursor is free whenever a menu, popup or the chat is open.
+	/// </summary>
+	public static bool IsInMenu => !CursorWrapper.IsLocked;
+
+	private static bool IsTyping
+	{
+		get
+		{
+			EventSystem eventSystem = EventSystem.current;
+			GameObject selected = eventSystem == null ? null : eventSystem.currentSelectedGameObject;
+			return selected != null && (selected.GetComponent<InputField>() != null || selected.GetComponent<TMP_InputField>() != null);
+		}
+	}
+
+	public static void RegisterKeyDown(EInputKey key, Action action)
+	{
+		keyDownActions.Add(new KeyValuePair<EInputKey, Action>(key, action));
+	}
+
+	public static void AllowKeyWhileGameMenu(EInputKey key)
+	{
+		allowedInGameMenu.Add(key);
+	}
+
+	public static void AllowKeyWhileMainMenu(EInputKey key)
+	{
+		allowedInMainMenu.Add(key);
+	}
+
+	public static void AllowKeyWhileTyping(EInputKey key)
+	{
+		allowedWhileTyping.Add(key);
+	}
+
+	/// <summary>
+	/// Whether the bound key is held, in or out of menus.
+	/// </summary>
+	public static bool GetKeyState(EInputKey key)
+	{
+		return Input.GetKey(SavedVariables.Get.GetKey(key));
+	}
+
+	public static void Update()
+	{
+		if (!IsInMenu)
+		{
+			if (GetKeyState(EInputKey.FlyFast))
+			{
+				FlyingSpeedQuickLast = Time.realtimeSinceStartup;
+			}
+			if (GetKeyState(EInputKey.FlySlow))
+			{
+				FlyingSpeedSlowLast = Time.realtimeSinceStartup;
+			}
+		}
+
+		bool typing = IsTyping;
+		bool mainMenu = GameSceneManager.IsSplashOrMainMenu;
+		bool gameMenu = !mainMenu && IsInMenu;
+		SavedVariables.Variables variables = SavedVariables.Get;
+		// By index, since an action may register more.
+		for (int i = 0; i < keyDownActions.Count; i++)
+		{
+			EInputKey key = keyDownActions[i].Key;
+			if (!Input.GetKeyDown(variables.GetKey(key))
+				|| (typing && !allowedWhileTyping.Contains(key))
+				|| (mainMenu && !allowedInMainMenu.Contains(key))
+				|| (gameMenu && !allowedInGameMenu.Contains(key)))
+			{
+				continue;
+			}
+			keyDownActions[i].Value();
+		}
+	}
+}

@@ -1,0 +1,37 @@
+// Stand-in for Unity's UnityEngine.Canvas: holds its settings; a screen-space root canvas spans the screen.
+namespace UnityEngine
+{
+    public enum RenderMode
+    {
+        ScreenSpaceOverlay,
+        WorldSpace = 2
+    }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+    }
+}
+
+namespace UnityEngine
+{
+    public sealed class CanvasRenderer : Component
+    {
+        float alpha = 1f;
+
+        public void SetAlpha(float alpha) => this.alpha = alpha;
+    }
+
+    public enum TextAnchor
+    {
+        UpperLeft,
+        UpperCenter,
+        UpperRight,
+        MiddleLeft,
+        MiddleCenter,
+        MiddleRight,
+        LowerLeft,
+        LowerCenter,
+        LowerRight
+    }
+}

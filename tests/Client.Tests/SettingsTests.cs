@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Shared;
+using UnityEngine;
+using UnityEngine.UI;
+using Welremex.UI.SettingsMenu;
+using Xunit;
+
+namespace Client.Tests
+{
+	/// <summary>
+	/// Runs each test in its own empty working directory, as the program runs in its install folder.
+	/// </summary>
+	public abstract class TempDirectoryTest : IDisposable
+	{
+		private readonly string previousDirectory = Environment.CurrentDirectory;
+		private readonly string directory = Path.Combine(Path.GetTempPath(), "client-tests-" + Guid.NewGuid().ToString("N"));
+
+		protected TempDirectoryTest()
+		{
+			Directory.CreateDirectory(directory);
+			Environment.CurrentDirectory = directory;
+			UnityEngine.StandIn.Engine.Reset();
+			SavedVariables.Reload();
+		}
+
+		public void Dispose()
+		{
+			Environment.CurrentDirectory = previousDirectory;
+			Directory.Delete(directory, true);
+		}
+
+		/// <summary>
+		/// Gives a page the control its scene wires into the named field.
+		/// </summary>
+		protected static T Wire<T>(MonoBehaviour page, string field) where T : Component
+		{
+			T control = new GameObject(field).AddComponent<T>();
+			page.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, control);
+			return control;
+		}
+	}
+
+	public class SettingsTests : TempDirectoryTest
+	{
+		[Fact]
+		public void MousePageAppliesToTheSaveFile()
+		{
+			SettingsGameplayMouse page = new GameObject("Mouse").AddComponent<SettingsGameplayMouse>();
+			Slider sensitivityX = Wire<Slider>(page, "uiMouseSensitivityX");
+			Slider sensitivityY = Wire<Slider>(page, "uiMouseSensitivityY");
+			Toggle invertX = Wire<Toggle>(page, "uiMouseSensitivityInvertX");
+			Wire<Toggle>(page, "uiMouseSensitivityLockAxes");
+			Wire<Toggle>(page, "uiMouseSensitivityInvertY");
+			Wire<Slider>(page, "uiMouseSmoothingX");
+			Wire<Slider>(page, "uiMouseSmoothingY");
+			Wire<Toggle>(page, "uiMouseSmoothingOn");
+			Wire<Toggle>(page, "uiMouseSmoothingLockAxes");
+			Wire<Toggle>(page, "DeveloperButtonsToggle");
+
+			// The scene wires the controls to the page's handlers.
+			sensitivityX.onValueChanged.AddListener(page.SetMouseSensitivityX);
+			sensitivityY.onValueChanged.AddListener(page.SetMouseSensitivityY);
+			invertX.onValueChanged.AddListener(page.SetMouseInvertX);
+
+			// No save file yet: the page shows the defaults.
+			page.SetActive(true);
+			Assert.Equal(1f, sensitivityX.value);
+
+			// Axes are locked by default, so X drives Y; inverting X changes only its sign.
+			sensitivityX.value = 0.5f;
+			invertX.isOn = true;
+			page.Apply();
+			Assert.True(File.Exists("gamedata/savegames/client.json"));
+
+			SavedVariables.Variables saved = SavedVariables.Reload();
+			Assert.Equal(-0.25f, saved.MouseSensitivityX);
+			Assert.Equal(0.25f, saved.MouseSensitivityY);
+
+			sensitivityX.value = 0f;
+			page.SetActive(true);
+			Assert.Equal(0.5f, sensitivityX.value, 4);
+			Assert.Equal(0.5f, sensitivityY.value, 4);
+			Assert.True(invertX.isOn);
+		}
+
+		[Fact]
+		public void UnappliedAudioEditsAreDiscarded()
+		{
+			SettingsAudio page = new GameObject("Audio").AddComponent<SettingsAudio>();
+			foreach (string field in new[] { "masterVolume", "effectsVolume", "ambientVolume", "torchVolume", "menuVolume" })
+			{
+				Wire<Slider>(page, field);
+			}
+			page.SetActive(true);
+			page.SetMasterVolume(0.25f);
+			page.InstanceApply();
+			// Hiding the page rereads the file, so this edit never reaches the next apply.
+			page.SetEffectsVolume(0f);
+			page.SetActive(false);
+			page.InstanceApply();
+
+			SavedVariables.Variables saved = SavedVariables.Reload();
+			Assert.Equal(-40f, saved.MasterVolume, 3);
+			Assert.Equal(0f, saved.EffectsVolume);
+			Assert.Equal(2, saved.VolumeVersion);
+		}
+
+		[Fact]
+		public void KeyMappingPageSavesRebindsAndResets()
+		{
+			SettingsGameplayKeyMapping page = new GameObject("Keys").AddComponent<SettingsGameplayKeyMapping>();
+			Wire<RectTransform>(page, "uiListParent");
+			SettingsGameplayKey row = new GameObject("Row").AddComponent<SettingsGameplayKey>();
+			Wire<Text>(row, "uiKeyDescription");
+			Wire<Text>(row, "uiKeySetText");
+			typeof(SettingsGameplayKeyMapping).GetField("uiPrototypeKey", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, row);
+
+			page.SetActive(true);
+			// What a row does once a key is pressed for its action.
+			SavedVariables.Get.SetKey(EInputKey.Jump, KeyCode.J);
+			page.SetActive(false);
+			Assert.Equal(KeyCode.J, SavedVariables.Reload().GetKey(EInputKey.Jump));
+
+			page.SetActive(true);
+			page.OnResetButton();
+			page.SetActive(false);
+			Assert.Equal(KeyCode.Space, SavedVariables.Reload().GetKey(EInputKey.Jump));
+		}
+	}
+}
