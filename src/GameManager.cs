@@ -299,8 +299,6 @@ public class GameManager : MonoBehaviour
         InputManager.RegisterKeyDown(Shared.EInputKey.TakeScreenshot, () => TakeScreenShot = true);
         InputManager.RegisterKeyDown(Shared.EInputKey.ToggleFocusPoint, SmoothMouseLook.ToggleFocusPoint);
         InputManager.RegisterKeyDown(Shared.EInputKey.ToggleExtraSmoothMouse, SmoothMouseLook.ToggleSpecialSmoothing);
-        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleChat, () => InGameMenu.Instance.ActivatePopup("ChatBox"));
-        InputManager.RegisterKeyDown(Shared.EInputKey.ToggleDevMenu, () => InGameMenu.Instance.ToggleDevMenu());
 
         //this will bring us to the title screen
         GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.SplashScreens, replace: true);

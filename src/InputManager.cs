@@ -5,7 +5,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ColonySurvival.Client.UI.Ingame;
 using MainMenu = ColonySurvival.Client.Scenes.MainMenu.Base.ManagementObject;
+using FirstPerson = ColonySurvival.Client.Scenes.Ingame.FirstPerson.ManagementObject;
 
 /// <summary>
 /// Reads the bound keys. Registered key-down actions run in Update, except while typing in an
@@ -27,15 +29,50 @@ public static class InputManager
 
 	static InputManager()
 	{
-		// Escape closes the open main menu sub-menu.
+		// Escape closes the open main menu sub-menu, or in the game the chat, popups or escape menu.
 		RegisterKeyDown(EInputKey.Escape, () =>
 		{
 			if (GameSceneManager.IsMainMenuLoaded)
 			{
 				MainMenu.OnEscape();
 			}
+			else if (GameSceneManager.IsFirstPersonSceneLoaded)
+			{
+				FirstPerson.OnEscape();
+			}
 		});
 		AllowKeyWhileMainMenu(EInputKey.Escape);
+		AllowKeyWhileGameMenu(EInputKey.Escape);
+		AllowKeyWhileTyping(EInputKey.Escape);
+		// Tab 3 is the colony's, as the banner opens it. The toggles also close the open inventory.
+		RegisterInGame(EInputKey.ToggleInventory, menu => menu.ToggleInventory(0));
+		RegisterInGame(EInputKey.ToggleColonyTab, menu => menu.ToggleInventory(3));
+		AllowKeyWhileGameMenu(EInputKey.ToggleInventory);
+		AllowKeyWhileGameMenu(EInputKey.ToggleColonyTab);
+		RegisterInGame(EInputKey.ToggleQuickStartPopup, menu => FirstPerson.ToggleQuickStart());
+		AllowKeyWhileGameMenu(EInputKey.ToggleQuickStartPopup);
+		RegisterInGame(EInputKey.ToggleChat, menu => menu.ActivatePopup("ChatBox"));
+		RegisterInGame(EInputKey.ToggleDevMenu, menu => menu.ToggleDevMenu());
+		for (int i = 0; i < Inventory.SlotCount; i++)
+		{
+			int slot = i;
+			RegisterInGame(EInputKey.Inventory1 + (uint)i, menu => Inventory.Select(slot));
+		}
+	}
+
+	/// <summary>
+	/// The in-game keys act on the in-game menu, which lives while the FirstPerson scene is loaded,
+	/// and not under the escape menu.
+	/// </summary>
+	private static void RegisterInGame(EInputKey key, Action<InGameMenu> action)
+	{
+		RegisterKeyDown(key, () =>
+		{
+			if (GameSceneManager.IsFirstPersonSceneLoaded && !GameSceneManager.IsFirstPersonSceneEscapeMenu)
+			{
+				action(InGameMenu.Instance);
+			}
+		});
 	}
 
 	/// <summary>

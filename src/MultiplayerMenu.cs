@@ -804,8 +804,9 @@ public class MultiplayerMenu : MonoBehaviour
 				}
 				// Two sockets keep the broadcast answers (index 0) apart from the direct data
 				// replies (index 1), so each reply is parsed by its own format.
-				using (UdpClient whereRUp = new UdpClient())
-				using (UdpClient pinger = new UdpClient())
+				// Bound to free ports, as both sockets start receiving before their first send.
+				using (UdpClient whereRUp = new UdpClient(0))
+				using (UdpClient pinger = new UdpClient(0))
 				{
 					pinger.EnableBroadcast = true;
 					int lastPingedSecond = -1;

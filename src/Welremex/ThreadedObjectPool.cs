@@ -6,7 +6,8 @@ namespace Welremex
 	/// <summary>
 	/// Keeps up to a maximum of returned objects for reuse, from any thread. Get makes a new object
 	/// when the pool is empty (with the default constructor when no create function is given);
-	/// Return runs onReturn first, and onDiscard for objects the full pool does not keep.
+	/// Return runs onReturn first, and onDiscard for objects the full pool does not keep; null is
+	/// ignored (TCPWrapper returns its write buffer after it was flushed).
 	/// </summary>
 	public class ThreadedObjectPool<T>
 	{
@@ -38,6 +39,10 @@ namespace Welremex
 
 		public void Return(T item)
 		{
+			if (item == null)
+			{
+				return;
+			}
 			onReturn?.Invoke(item);
 			lock (pool)
 			{

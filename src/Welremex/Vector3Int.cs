@@ -31,13 +31,13 @@ namespace Welremex
         }
 
         /// <summary>
-        /// The block holding the point (each axis floored).
+        /// The block holding the point: blocks are centred on whole coordinates, so each axis rounds.
         /// </summary>
         public Vector3Int(Vector3 position)
         {
-            x = (int)System.Math.Floor(position.x);
-            y = (int)System.Math.Floor(position.y);
-            z = (int)System.Math.Floor(position.z);
+            x = (int)System.Math.Floor(position.x + 0.5f);
+            y = (int)System.Math.Floor(position.y + 0.5f);
+            z = (int)System.Math.Floor(position.z + 0.5f);
         }
 
         public Vector3 Vector { get { return new Vector3(x, y, z); } }

@@ -1,6 +1,10 @@
+using System.Collections.Generic;
+using System.Reflection;
+using ColonySurvival.Client.UI.Ingame;
 using Shared;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 using EScene = GameSceneManager.EScene;
 
@@ -60,6 +64,67 @@ namespace Client.Tests
 			Assert.True(GameSceneManager.IsFirstPersonSceneLoaded);
 			Assert.False(GameSceneManager.IsConnectingScreen);
 			Assert.False(unloaded);
+		}
+
+		[Fact]
+		public void InGameKeysToggleTheInventoryAndSelectSlots()
+		{
+			GameSceneManager.TryLoadSceneHelper(EScene.FirstPerson);
+			Engine.Step();
+			// The in-game menu with the popups that the keys reach; its Start and the bar's redraw stay off.
+			GameObject root = new GameObject("InGameMenu");
+			root.SetActive(false);
+			InGameMenu menu = root.AddComponent<InGameMenu>();
+			menu.enabled = false;
+			void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+			T Child<T>(string name) where T : Component
+			{
+				T child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+				child.transform.SetParent(root.transform, false);
+				return child;
+			}
+			InventoryMenu inventory = Child<InventoryMenu>("Inventory");
+			Set(inventory, "tabParents", new List<RectTransform>());
+			Set(inventory, "activeColonyButtons", new List<Button>());
+			Wire<RectTransform>(inventory, "Tab0IfActiveColony");
+			Wire<RectTransform>(inventory, "Tab0IfNonActiveColony");
+			InventoryBar bar = Child<InventoryBar>("InventoryBar");
+			bar.enabled = false;
+			GameObject spot = new GameObject("Selection", typeof(RectTransform));
+			Set(bar, "SelectionSpot", spot);
+			Child<InventoryHover>("Hover").gameObject.SetActive(false);
+			Set(menu, "crosshair", new GameObject("Crosshair"));
+			Wire<SelectionSizeOverlay>(menu, "sizeOverlay");
+			InventoryBarDescription description = Wire<InventoryBarDescription>(menu, "inventoryBarDescription");
+			Wire<Text>(description, "descriptionText");
+			Wire<Image>(description, "descriptionImage");
+			description.gameObject.SetActive(false);
+			Wire<ChatBox>(menu, "chatBox").gameObject.SetActive(false);
+			root.SetActive(true);
+			menu.TryClosePopups(true);
+			Inventory.SetAt(2, 0, 0);
+			void Press(EInputKey key)
+			{
+				Engine.SetKey(SavedVariables.Get.GetKey(key), true);
+				InputManager.Update();
+				Engine.SetKey(SavedVariables.Get.GetKey(key), false);
+				Engine.Step();
+			}
+
+			Press(EInputKey.ToggleInventory);
+			Assert.True(inventory.gameObject.activeSelf);
+			Press(EInputKey.Escape);
+			Assert.False(inventory.gameObject.activeSelf);
+			Press(EInputKey.Inventory3);
+			Assert.Equal(2, Inventory.GetSelectionIndex());
+			Assert.Equal(-32, spot.transform.localPosition.x);
+
+			// With nothing open, Escape opens the escape menu, under which the game keys rest.
+			Press(EInputKey.Escape);
+			Assert.True(GameSceneManager.IsFirstPersonSceneEscapeMenu);
+			Press(EInputKey.ToggleInventory);
+			Assert.False(inventory.gameObject.activeSelf);
+			Inventory.Select(0);
 		}
 	}
 }

@@ -34,6 +34,8 @@ namespace UnityEngine
     public struct LayerMask
     {
         static readonly string[] builtin = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
+        // The project's own layers (its settings are not here) take the user slots 8-31 by first use.
+        static readonly System.Collections.Generic.List<string> user = new System.Collections.Generic.List<string>();
 
         public static int GetMask(params string[] layerNames)
         {
@@ -41,6 +43,19 @@ namespace UnityEngine
             foreach (string n in layerNames)
             {
                 int layer = Array.IndexOf(builtin, n);
+                if (layer < 0)
+                {
+                    lock (user)
+                    {
+                        layer = user.IndexOf(n);
+                        if (layer < 0 && user.Count < 24)
+                        {
+                            user.Add(n);
+                            layer = user.Count - 1;
+                        }
+                        layer = layer < 0 ? -1 : layer + 8;
+                    }
+                }
                 if (layer >= 0)
                 {
                     mask |= 1 << layer;

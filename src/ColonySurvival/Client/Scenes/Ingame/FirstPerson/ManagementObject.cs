@@ -20,6 +20,40 @@ namespace ColonySurvival.Client.Scenes.Ingame.FirstPerson
 			OnLoad?.Invoke();
 		}
 
+		/// <summary>
+		/// Escape closes the escape menu; else the in-game menu takes it (chat, popups); else it opens
+		/// the escape menu with the cursor free.
+		/// </summary>
+		public static void OnEscape()
+		{
+			if (GameSceneManager.IsFirstPersonSceneEscapeMenu)
+			{
+				if (GameSceneManager.TryUnloadSceneHelper(GameSceneManager.EScene.EscapeMenu))
+				{
+					GameManager.SetCursorLock(true);
+				}
+			}
+			else if (!InGameMenu.Instance.OnEscape() && GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.EscapeMenu))
+			{
+				GameManager.SetCursorLock(false);
+			}
+		}
+
+		/// <summary>
+		/// The quick start key opens the quick start help, or closes it as the F1 event.
+		/// </summary>
+		public static void ToggleQuickStart()
+		{
+			if (!InGameMenu.Instance.IsActivePopup("QuickStart"))
+			{
+				ActivatePopup("QuickStart");
+				return;
+			}
+			InputProcessor.CurrentEventIsF1 = true;
+			ClosePopup(true);
+			InputProcessor.CurrentEventIsF1 = false;
+		}
+
 		public static void ActivatePopup(string popupName)
 		{
 			InGameMenu.Instance.ActivatePopup(popupName);
