@@ -762,8 +762,8 @@ public static partial class ModLoader
 				}	
 			}
 
-			// Throws if Entries is still null, which happens only if GetEntry never ran on a world
-			// loaded without entries.
+			if(WorldConfigFile.Entries == null)
+				WorldConfigFile.Entries = new List<ModConfigurationFile.Entry>();
 			foreach(var item in WorldConfigFile.Entries){
 				item.Enabled = item.EnabledNew;
 			}

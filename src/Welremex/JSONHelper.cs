@@ -1,5 +1,8 @@
+using System.ComponentModel;
 using System.IO;
+using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Linq;
 
 namespace Welremex
@@ -10,7 +13,24 @@ namespace Welremex
     /// </summary>
     public static class JSONHelper
     {
-        public static readonly JsonSerializer DefaultSerializer = JsonSerializer.Create(new JsonSerializerSettings() { Formatting = Formatting.Indented });
+        public static readonly JsonSerializer DefaultSerializer = JsonSerializer.Create(new JsonSerializerSettings() { Formatting = Formatting.Indented, ContractResolver = new DefaultValueResolver() });
+
+        /// <summary>
+        /// Members marked [DefaultValue] are left out when they hold it and get it when the JSON
+        /// leaves them out; other members keep their initial values.
+        /// </summary>
+        private class DefaultValueResolver : DefaultContractResolver
+        {
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                JsonProperty property = base.CreateProperty(member, memberSerialization);
+                if (member.IsDefined(typeof(DefaultValueAttribute), true))
+                {
+                    property.DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate;
+                }
+                return property;
+            }
+        }
 
         public static T Deserialize<T>(string path)
         {

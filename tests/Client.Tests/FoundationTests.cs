@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Welremex;
 using Welremex.JSON;
 using Welremex.Networking;
@@ -105,6 +107,36 @@ namespace Client.Tests
 			string documentation = File.ReadAllText("gamedata/help/mod_callbacks.md");
 			Assert.Contains("0.\t'probe.d' -> 'Client.Tests.ModCallbackProbe.D' index: 10", documentation);
 			Assert.Contains("Parent @ 1 : 'probe.a'", documentation);
+		}
+
+		[Fact]
+		public void ModsAreFoundInModAndWorkshopFoldersNewestVersionKeptAndTheWorldStateUpdated()
+		{
+			Directory.CreateDirectory("gamedata/mods/a");
+			Directory.CreateDirectory("gamedata/mods/b/deep");
+			Directory.CreateDirectory("workshop");
+			Directory.CreateDirectory("gamedata/savegames/w");
+			File.WriteAllText("gamedata/mods/a/modInfo.json", "[{\"name\": \"fancy\", \"version\": \"1.2.0\"}, {\"name\": \"plain\", \"version\": \"1.0.0\"}]");
+			File.WriteAllText("gamedata/mods/b/deep/modInfo.json", "[{\"name\": \"fancy\", \"version\": \"1.10.0\"}]");
+			File.WriteAllText("workshop/modInfo.json", "[{\"name\": \"plain\", \"version\": \"0.9.0\"}, {\"name\": \"extra\", \"version\": \"2.0.0\"}]");
+			File.WriteAllText("gamedata/savegames/w/modstate.json", "{\"entries\": [{\"ModName\": \"fancy\", \"ModVersionLastKnown\": \"1.2.0\", \"Enabled\": true}, {\"ModName\": \"gone\", \"ModVersionLastKnown\": \"1.0.0\", \"Enabled\": true}]}");
+
+			ModLoader.ModLoadingState state = ModLoader.GetModSettings("gamedata/savegames/w/", new List<(ulong, string)> { (77, "workshop") }).Result;
+			// 1.10 is newer than 1.2 by number; the workshop's older plain is dropped.
+			Assert.Equal(new[] { "plain 1.0.0", "fancy 1.10.0", "extra 2.0.0" }, state.ModDescriptions.Select(pair => pair.Item2.name + " " + pair.Item2.version));
+			Assert.True(state.TryGetModByName("extra", out var extra));
+			Assert.Equal(77UL, extra.file.ModID.m_PublishedFileId);
+			Assert.True(state.TryGetModByName("fancy", out var fancy));
+			Assert.Equal(ModLoader.ModLoadingState.ModConfigurationFile.EGetEntryResult.VersionChange, state.WorldConfigFile.GetEntry(fancy.file, fancy.mod, false, out var entry));
+			Assert.True(entry.EnabledNew);
+			Assert.Equal(ModLoader.ModLoadingState.ModConfigurationFile.EGetEntryResult.Missing, state.WorldConfigFile.GetEntry(extra.file, extra.mod, false, out entry));
+			Assert.Equal(ModLoader.ModLoadingState.ModConfigurationFile.EGetEntryResult.NewInstall, state.WorldConfigFile.GetEntry(extra.file, extra.mod, true, out entry));
+			entry.EnabledNew = true;
+
+			// Written for another world with the installed versions; a removed mod's entry stays.
+			state.Serialize("copy", true);
+			JToken saved = JToken.Parse(File.ReadAllText("gamedata/savegames/copy/modstate.json"))["entries"];
+			Assert.Equal(new[] { "fancy 1.10.0 True", "gone 1.0.0 True", "extra 2.0.0 True" }, saved.Select(e => $"{e["ModName"]} {e["ModVersionLastKnown"]} {e["Enabled"]}"));
 		}
 
 		[Fact]

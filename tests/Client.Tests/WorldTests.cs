@@ -54,6 +54,7 @@ namespace Client.Tests
 			BlockTypes.BuiltinBlocks.ReadTypes();
 
 			network = RecordingNetwork.Install();
+			answeredMessages = 0;
 			if (!chunkManagerStarted)
 			{
 				ChunkManager.Initialize();
@@ -216,6 +217,16 @@ namespace Client.Tests
 		[Fact]
 		public void TorchInLoadedChunkIsALightSource()
 		{
+			StartWorld();
+			// A reload disposes the world under the chunk thread, held on the origin chunk's lock
+			// meanwhile; the thread goes on with the next world.
+			Chunk origin = world.GetChunk(Vector3Int.zero);
+			origin.LockWrite();
+			RunUntil(() => answeredMessages > 0);
+			GameManager.ReloadToMainMenu();
+			origin.UnlockWrite();
+			// The swap to the main menu's scene completes.
+			Engine.Run(2);
 			StartWorld();
 			RunUntil(() => world.IsChunkLoadedAndReady(Vector3Int.zero));
 

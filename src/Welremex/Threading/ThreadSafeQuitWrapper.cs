@@ -45,22 +45,25 @@ namespace Welremex.Threading
 
 		private void Run()
 		{
-			try
+			// KeepAlive is read before each pass, so a pass that was running when Join came
+			// still gets one more pass to finish its work (the log thread writes what was
+			// queued last). A pass that throws is logged and the next one runs: the chunk thread
+			// outlives a world disposed under its pass.
+			bool alive;
+			do
 			{
-				// KeepAlive is read before each pass, so a pass that was running when Join came
-				// still gets one more pass to finish its work (the log thread writes what was
-				// queued last).
-				bool alive;
-				do
+				alive = keepAlive;
+				try
 				{
-					alive = keepAlive;
+					if (!body(this))
+						return;
 				}
-				while (body(this) && alive);
+				catch (Exception e)
+				{
+					Log.WriteException("Exception in thread " + thread.Name + ":", e);
+				}
 			}
-			catch (Exception e)
-			{
-				Log.WriteException("Exception in thread " + thread.Name + ":", e);
-			}
+			while (alive);
 		}
 
 		/// <summary>

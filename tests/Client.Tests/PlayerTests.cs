@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using ColonySurvival.Client.UI.Ingame;
+using Shared.Networking;
+using StandardAssets.Characters.Physics;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Welremex;
+using Welremex.Networking;
+using Xunit;
+using static Shared.Networking.ServerMessageType;
+using Vector3Int = Welremex.Vector3Int;
+
+namespace Client.Tests
+{
+	public class PlayerTests : TempDirectoryTest, IDisposable
+	{
+		RecordingNetwork network;
+
+		public new void Dispose()
+		{
+			PlayerController.AllowsFlight = false;
+			ServerProvidedSettings.Instance = new ServerProvidedSettings();
+			CursorWrapper.Unlock();
+			ClientWrapper.Release();
+			GameManager.WorldContext.Clear();
+			base.Dispose();
+		}
+
+		/// <summary>
+		/// The in-game menu with the death popup and its respawn button, and the popups and controls
+		/// that opening and closing popups reach. Its own Start and Update stay off.
+		/// </summary>
+		static Button MakeMenu(out PopupDeath death)
+		{
+			GameObject root = new GameObject("InGameMenu");
+			root.SetActive(false);
+			InGameMenu menu = root.AddComponent<InGameMenu>();
+			menu.enabled = false;
+			T Child<T>(string name) where T : Behaviour
+			{
+				T child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+				child.transform.SetParent(root.transform, false);
+				child.gameObject.SetActive(false);
+				return child;
+			}
+			Child<InventoryMenu>("Inventory");
+			Child<InventoryBar>("InventoryBar").enabled = false;
+			Child<InventoryHover>("Hover");
+			death = Child<PopupDeath>("Death");
+			Button respawn = new GameObject("Respawn").AddComponent<Button>();
+			respawn.transform.SetParent(death.transform, false);
+			respawn.onClick.AddListener(death.DoRespawn);
+			typeof(InGameMenu).GetField("crosshair", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(menu, new GameObject("Crosshair"));
+			Wire<SelectionSizeOverlay>(menu, "sizeOverlay");
+			root.SetActive(true);
+			return respawn;
+		}
+
+		/// <summary>
+		/// One 0.1 s frame of play with the keys held, in GameManager's Update order.
+		/// </summary>
+		static void Frame(params KeyCode[] keys)
+		{
+			foreach (KeyCode key in keys)
+			{
+				Engine.SetKey(key, true);
+			}
+			PlayerController.UpdateStatic();
+			PlayerBody.UpdateStatic();
+			InputManager.Update();
+			Engine.Step(0.1f);
+			foreach (KeyCode key in keys)
+			{
+				Engine.SetKey(key, false);
+			}
+		}
+
+		int Sent(ServerMessageType type) => network.Sent.Count(m => BitConverter.ToUInt16(m, 0) == (ushort)type);
+
+		[Fact]
+		public void PlayerWalksFliesDiesRespawnsAndSendsUpdates()
+		{
+			ThreadManager.SetMainThread();
+			GameManager.WorldContext.Clear();
+			ModLoader.Callbacks.Create();
+			ModLoader.Initialize();
+			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
+			GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
+			manager.enabled = false;
+			manager.ClientSettings = new GameManager.ClientSettingsData { AdvancedVideo = new GameManager.ClientSettingsData.AdvancedVideoSettings() };
+			GameManager.Instance = manager;
+			ItemTypes.Reset();
+			ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>();
+			string[] names = { "air", "torch", "water" };
+			for (ushort i = 0; i < names.Length; i++)
+			{
+				ItemTypes.IndexLookup.Register(names[i], i);
+				ItemTypes.RegisterType(new ItemTypes.ItemType { ItemIndex = i, Name = names[i] });
+			}
+			BlockTypes.BuiltinBlocks.ReadTypes();
+			InputManager.FlyingSpeedQuickLast = InputManager.FlyingSpeedSlowLast = -1f;
+			network = RecordingNetwork.Install();
+			if (typeof(ChunkManager).GetField("ProcessingThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+			{
+				ChunkManager.Initialize();
+			}
+
+			// The scene: the player with its camera, which the mouse turns; the health bar; the menu.
+			GameObject player = new GameObject("Player");
+			PlayerBody body = player.AddComponent<PlayerBody>();
+			body.CameraObject = new GameObject("Camera") { tag = "MainCamera" }.transform;
+			body.CameraObject.SetParent(player.transform, false);
+			body.CameraObject.gameObject.AddComponent<Camera>();
+			body.CameraObject.gameObject.AddComponent<SmoothMouseLook>();
+			body.CharController = player.AddComponent<OpenCharacterController>();
+			body.CharCollider = player.AddComponent<CapsuleCollider>();
+			HealthBar healthBar = new GameObject("HealthBar").AddComponent<HealthBar>();
+			Text healthText = Wire<Text>(healthBar, "percentageText");
+			RectTransform healthFill = Wire<RectTransform>(healthBar, "existingHealth");
+			Button respawn = MakeMenu(out PopupDeath death);
+			Engine.Step(0.1f);
+			Assert.True(CursorWrapper.IsLocked && Cursor.lockState == CursorLockMode.Locked);
+
+			RecordingNetwork.Receive(ClientMessageType.ReceiveWorldData, b =>
+			{
+				b.Write(new Vector3(1f, 5f, 1f));
+				b.Write(new Vector3(20f, 90f, 0f));
+				b.Write(50f);
+				b.Write(100f);
+				b.Write(0);
+			});
+			// The position is sent back at once.
+			Assert.Equal(1, Sent(PlayerUpdate));
+			// The chunk around the player arrives as air and is readied as the frames run.
+			RecordingNetwork.Receive(ClientMessageType.ReceiveChunkAir, b => b.WriteChunkPosition(Vector3Int.zero));
+			for (int i = 0; i < 1000 && !PlayerBody.IsLoaded; i++)
+			{
+				Thread.Sleep(2);
+				ThreadManager.ExecuteMainThread();
+				ModLoader.Callbacks.OnLateUpdate.Invoke();
+			}
+			Engine.Step(0.1f);
+			Near(Quaternion.Euler(20f, 90f, 0f) * Vector3.forward, body.CameraObject.forward);
+			Assert.Equal(("50 / 100", new Vector2(62.5f, 0f)), (healthText.text, healthFill.offsetMax));
+
+			// Flight is not allowed: the key does not lift the walk, which moves along the ground's
+			// plane while falling.
+			Vector3 start = PlayerBody.PositionReal;
+			Frame(KeyCode.V, KeyCode.W);
+			Frame(KeyCode.W);
+			Vector3 walked = PlayerBody.PositionReal - start;
+			Assert.InRange(walked.x, 0.05f, 0.5f);
+			Assert.True(walked.y < -0.1f);
+
+			// Allowed, it flies along the camera's look at the server's fly speed.
+			RecordingNetwork.Receive(ClientMessageType.SetFlight, b => b.Write(true));
+			Frame(KeyCode.V);
+			start = PlayerBody.PositionReal;
+			Frame(KeyCode.W);
+			Near(body.CameraObject.forward * 1.5f, PlayerBody.PositionReal - start);
+
+			// A position is sent at most every 0.16 s.
+			int updates = Sent(PlayerUpdate);
+			Frame();
+			Assert.Equal(updates, Sent(PlayerUpdate));
+			Thread.Sleep(170);
+			Frame();
+			Assert.Equal(updates + 1, Sent(PlayerUpdate));
+
+			// At no health the death is sent and its popup frees the cursor: the keys and the mouse
+			// do nothing until the respawn.
+			RecordingNetwork.Receive(ClientMessageType.SetPlayerHealth, b =>
+			{
+				b.Write(0f);
+				b.Write(100f);
+			});
+			Assert.Equal(1, Sent(PlayerDeath));
+			Assert.True(death.gameObject.activeSelf);
+			Assert.False(CursorWrapper.IsLocked || Cursor.lockState == CursorLockMode.Locked);
+			RecordingNetwork.Receive(ClientMessageType.ReceivePositionRotation, b =>
+			{
+				b.Write(new Vector3(1f, 5f, 1f));
+				b.Write(new Vector3(0f, 180f, 0f));
+			});
+			start = PlayerBody.PositionReal;
+			Frame(KeyCode.W);
+			Assert.Equal(start, PlayerBody.PositionReal);
+			Near(Quaternion.Euler(20f, 90f, 0f) * Vector3.forward, body.CameraObject.forward);
+			Assert.Equal("0 / 100", healthText.text);
+
+			respawn.onClick.Invoke();
+			Assert.Equal(1, Sent(RequestRespawn));
+			Assert.False(death.gameObject.activeSelf);
+			Assert.True(CursorWrapper.IsLocked && Cursor.lockState == CursorLockMode.Locked);
+			Engine.Step(0.1f);
+			Near(Quaternion.Euler(0f, 180f, 0f) * Vector3.forward, body.CameraObject.forward);
+		}
+
+		static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, actual.ToString());
+
+		static byte[] Message(ClientMessageType type, Action<ByteBuilder> write)
+		{
+			using (ByteBuilder builder = ByteBuilder.Get())
+			{
+				builder.Write(type);
+				write(builder);
+				return builder.ToArray();
+			}
+		}
+
+		static Action<ByteBuilder> Settings(float buildDistance) => b =>
+		{
+			b.Write(buildDistance);
+			for (int i = 0; i < 13; i++)
+			{
+				b.Write(1f);
+			}
+		};
+
+		[Fact]
+		public void MetaMessagesAreDispatchedInOrderAndTheRestIsHeldAfterAStop()
+		{
+			List<string> errors = new List<string>();
+			UnityEngine.Application.LogCallback onLog = (message, stackTrace, type) =>
+			{
+				if (type == LogType.Error || type == LogType.Exception)
+					errors.Add(message);
+			};
+			UnityEngine.Application.logMessageReceived += onLog;
+			network = RecordingNetwork.Install();
+			ServerProvidedSettings.Instance = new ServerProvidedSettings();
+			PlayerController.AllowsFlight = false;
+			Assert.True(GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.ConnectingScreen));
+			Engine.Step();
+
+			// While connecting only the setup messages pass; after a refusal the rest of the batch
+			// waits for the next update.
+			byte[][] inner =
+			{
+				Message(ClientMessageType.SetFlight, b => b.Write(true)),
+				Message(ClientMessageType.ReceiveServerPerClientSettings, Settings(5f)),
+				Message(ClientMessageType.ConnectionRefused, b => b.Write((ushort)ConnectionRefusalReason.MaxPlayerCount)),
+				Message(ClientMessageType.ReceiveServerPerClientSettings, Settings(7f))
+			};
+			using (ByteBuilder meta = ByteBuilder.Get())
+			using (ByteBuilder batch = ByteBuilder.Get())
+			{
+				foreach (byte[] message in inner)
+				{
+					batch.WriteVariable((uint)message.Length);
+					batch.Write(message, 0, message.Length);
+				}
+				batch.WriteVariable(0u);
+				meta.Write(ClientMessageType.MetaMessage);
+				meta.WriteCompressed(batch);
+				Assert.True(ClientWrapper.ProcessMessage(new MessageIn { Reader = ByteReader.Get(meta.ToArray()) }));
+			}
+			Assert.False(PlayerController.AllowsFlight);
+			Assert.Equal(5f, ServerProvidedSettings.Instance.BuildDistance);
+			ClientWrapper.Update();
+			Assert.Equal(7f, ServerProvidedSettings.Instance.BuildDistance);
+
+			// In play, an unknown type is reported and the next message is read.
+			GameSceneManager.TryUnloadSceneHelper(GameSceneManager.EScene.ConnectingScreen);
+			Engine.Step();
+			Assert.True(ClientWrapper.ProcessMessage(new MessageIn { Reader = ByteReader.Get(Message((ClientMessageType)60000, b => b.Write(1))) }));
+			Engine.Step();
+			Assert.Contains("Unknown message type received. type = 60000", errors);
+			RecordingNetwork.Receive(ClientMessageType.SetFlight, b => b.Write(true));
+			Assert.True(PlayerController.AllowsFlight);
+			UnityEngine.Application.logMessageReceived -= onLog;
+		}
+	}
+}
