@@ -102,7 +102,6 @@ namespace Client.Tests
 			Wire<ChatBox>(menu, "chatBox").gameObject.SetActive(false);
 			root.SetActive(true);
 			menu.TryClosePopups(true);
-			Inventory.SetAt(2, 0, 0);
 			void Press(EInputKey key)
 			{
 				Engine.SetKey(SavedVariables.Get.GetKey(key), true);
@@ -124,7 +123,6 @@ namespace Client.Tests
 			Assert.True(GameSceneManager.IsFirstPersonSceneEscapeMenu);
 			Press(EInputKey.ToggleInventory);
 			Assert.False(inventory.gameObject.activeSelf);
-			Inventory.Select(0);
 		}
 	}
 }

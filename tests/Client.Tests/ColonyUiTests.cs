@@ -89,7 +89,6 @@ namespace Client.Tests
 			AddType("coin", Coin);
 			Locale.ClearLocale();
 			Locale.LoadAdditionalLocale(JSON.DeserializeString("{\"types\": {\"stone\": \"Stone\", \"coin\": \"Coin\"}}"));
-			GameManager.WorldContext = default(WorldContext);
 			GameManager.WorldContext.ActiveColony = colony;
 			GameManager.WorldContext.Files = new FileTable();
 			ItemManagementAction.ActionQueue.Clear();

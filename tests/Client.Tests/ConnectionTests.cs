@@ -48,8 +48,6 @@ namespace Client.Tests
 			}
 			File.CreateSymbolicLink("colonyserver.x86_64", Path.Combine(build, "colonyserver.x86_64"));
 
-			ThreadManager.SetMainThread();
-			ThreadManager.Clear();
 			UnityEngine.Application.logMessageReceived += OnLog;
 			GameObject root = new GameObject("GameManager");
 			manager = GameManager.Instance = root.AddComponent<GameManager>();
@@ -61,10 +59,7 @@ namespace Client.Tests
 			ModLoader.Callbacks.Create();
 			ModLoader.Initialize();
 			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
-			if (typeof(ChunkManager).GetField("ProcessingThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
-			{
-				ChunkManager.Initialize();
-			}
+			StartChunkManager();
 			SavedVariables.Get.DrawDistance = 32;
 			// The in-game scene's management object and player.
 			SceneManager.sceneLoaded += OnSceneLoaded;
@@ -76,12 +71,17 @@ namespace Client.Tests
 			UnityEngine.Application.logMessageReceived -= OnLog;
 			// Tells the server the client leaves; a server the client started stops on it. The scene
 			// changes this started complete.
-			ClientWrapper.Release();
-			Engine.Step();
-			Engine.Step();
-			StopServer();
-			SteamManager.Disable();
-			base.Dispose();
+			try
+			{
+				ClientWrapper.Release();
+				Engine.Step();
+				Engine.Step();
+			}
+			finally
+			{
+				StopServer();
+				base.Dispose();
+			}
 		}
 
 		void OnLog(string message, string stackTrace, LogType type)
@@ -203,13 +203,15 @@ namespace Client.Tests
 
 		/// <summary>
 		/// Stops the server this test started, or the one GameManager.StartServer started if it is
-		/// still running (its id is in the lock file it holds).
+		/// still running (its id is in the lock file it holds), and waits until it has freed its
+		/// ports for the next test.
 		/// </summary>
 		void StopServer()
 		{
 			if (server != null)
 			{
 				server.Kill();
+				server.WaitForExit(10000);
 				server.Dispose();
 				return;
 			}
@@ -232,6 +234,7 @@ namespace Client.Tests
 			if (server != null && !server.WaitForExit(2000) && server.ProcessName.StartsWith("colonyserver"))
 			{
 				server.Kill();
+				server.WaitForExit(10000);
 			}
 			server?.Dispose();
 		}

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -46,7 +47,6 @@ namespace Client.Tests
 
 		public ConsoleTests()
 		{
-			ThreadManager.SetMainThread();
 			network = RecordingNetwork.Install();
 			GameObject manager = new GameObject("GameManager");
 			manager.SetActive(false);
@@ -234,14 +234,17 @@ namespace Client.Tests
 			CreateMenu();
 			// The actions of the stats and dev menu keys.
 			DebugStats.Toggle();
+			Stopwatch frames = Stopwatch.StartNew();
 			Engine.Step();
 			Thread.Sleep(10);
 			Engine.Step();
+			long most = frames.ElapsedMilliseconds;
 			DebugStats stats = InGameMenu.Instance.GetComponentInChildren<DebugStats>();
-			// The newest column of the frame time graph: a frame of about 10 ms fills a tenth of it
-			// from the bottom, and only one of 100 ms or more fills all of it.
+			// The newest column of the frame time graph fills from the bottom, all of it at 100 ms:
+			// the last frame took at least the 10 ms slept and at most both steps, so it leaves
+			// 45 white rows or fewer of 50, and more than 49 - most / 2.
 			byte[] pixels = ((Texture2D)stats.GetComponentInChildren<Graph>().GetComponent<RawImage>().texture).GetRawTextureData();
-			Assert.InRange(Enumerable.Range(0, 50).Count(y => pixels[3 * (y * 100 + 1)] == 255), 1, 45);
+			Assert.InRange(Enumerable.Range(0, 50).Count(y => pixels[3 * (y * 100 + 1)] == 255), 49 - most / 2, 45);
 			DebugStats.Toggle();
 			Assert.False(stats.gameObject.activeSelf);
 

@@ -88,7 +88,6 @@ namespace Client.Tests
 		[Fact]
 		public void ModCallbacksAreRegisteredAndSortedByTheirDependencies()
 		{
-			ThreadManager.SetMainThread();
 			ModLoader.Callbacks.Create();
 			ModLoader.Initialize();
 			Assert.Contains(ModLoader.Callbacks.OnMainMenuLoaded.CallbackDescriptions, description => description.Name == "welremex.client.gamemanagerclear");

@@ -12,8 +12,6 @@ namespace Client.Tests
 		[Fact]
 		public void LanguagePageSwitchesBetweenLocaleFiles()
 		{
-			// With a connection alive the page asks the server instead of the disk.
-			ClientWrapper.Release();
 			Directory.CreateDirectory("gamedata/localization");
 			File.WriteAllText("gamedata/localization/en-US.json",
 				"{\"coverage\": 1, \"sentences\": {\"menu\": {\"title\": \"Title\", \"quit\": \"Quit\"}, \"settingsmenu\": {\"languagemenu\": {\"coverage\": \"{0:P0}\"}}}}");

@@ -18,7 +18,6 @@ namespace Client.Tests
 	{
 		public new void Dispose()
 		{
-			ClientWrapper.Release();
 			ManagementObject.OnLoad = null;
 			base.Dispose();
 		}
@@ -68,15 +67,7 @@ namespace Client.Tests
 		[Fact]
 		public void TextureMappingBuildsTheArraysAndTheBlockLUT()
 		{
-			ThreadManager.SetMainThread();
-			GameManager.WorldContext.Clear();
-			ModLoader.Callbacks.Create();
-			ModLoader.Initialize();
-			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
-			GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
-			manager.enabled = false;
-			manager.ClientSettings = JSONHelper.Deserialize<GameManager.ClientSettingsData>(Path.Combine(AppContext.BaseDirectory, "gamedata/settings/client.json"));
-			GameManager.Instance = manager;
+			StartGame(JSONHelper.Deserialize<GameManager.ClientSettingsData>(Path.Combine(AppContext.BaseDirectory, "gamedata/settings/client.json")));
 			RecordingNetwork.Install();
 
 			// The connecting screen runs the queued work in its Update.

@@ -27,7 +27,8 @@ namespace Client.Tests
 
 		public MenuJobsTests()
 		{
-			ThreadManager.SetMainThread();
+			ModLoader.Callbacks.Create();
+			ModLoader.Initialize();
 			// Unity messages log what they throw.
 			UnityEngine.Application.logMessageReceived += (message, stackTrace, type) =>
 			{
@@ -39,16 +40,11 @@ namespace Client.Tests
 			manager.enabled = false;
 			root.AddComponent<Locale>();
 			manager.VersionText = New<TextMeshProUGUI>("VersionText", root);
-			GameManager.QueuedServerIP = null;
-			GameManager.QueuedServerID = 0;
 		}
 
 		public new void Dispose()
 		{
-			typeof(Welremex.Application).GetField("isQuitQueued", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 			Environment.SetEnvironmentVariable("TMPDIR", previousTemp);
-			SteamManager.Disable();
-			ClientWrapper.Release();
 			base.Dispose();
 		}
 
@@ -101,8 +97,6 @@ namespace Client.Tests
 		[Fact]
 		public void MainMenuResetsTheRegistriesDisablesSteamButtonsOpensASubMenuAndQuits()
 		{
-			ModLoader.Callbacks.Create();
-			ModLoader.Initialize();
 			Directory.CreateDirectory("gamedata/localization");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "gamedata/localization/en-US.json"), "gamedata/localization/en-US.json");
 			RecordingNetwork.Install();

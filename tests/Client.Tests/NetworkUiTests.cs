@@ -34,7 +34,6 @@ namespace Client.Tests
 			ItemTypes.Reset();
 			ItemTypes.IndexLookup.Register("stone", 1);
 			ItemTypes._TypeByUShort[1] = new ItemTypes.ItemType { Name = "stone", ItemIndex = 1, Icon = "stone.png" };
-			GameManager.WorldContext = default(WorldContext);
 			GameManager.WorldContext.Files = new FileTable();
 			GameObject manager = new GameObject("GameManager");
 			manager.SetActive(false);

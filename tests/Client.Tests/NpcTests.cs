@@ -11,15 +11,9 @@ using Xunit;
 
 namespace Client.Tests
 {
-	public class NpcTests : TempDirectoryTest, IDisposable
+	public class NpcTests : TempDirectoryTest
 	{
 		RecordingNetwork network;
-
-		public new void Dispose()
-		{
-			ClientWrapper.Release();
-			base.Dispose();
-		}
 
 		/// <summary>
 		/// A world at the origin with the NPC type 1 received. The body prefab gets the mesh filter
@@ -27,19 +21,7 @@ namespace Client.Tests
 		/// </summary>
 		void StartWorld()
 		{
-			ThreadManager.SetMainThread();
-			GameManager.WorldContext.Clear();
-			ModLoader.Callbacks.Create();
-			ModLoader.Initialize();
-			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
-
-			GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
-			manager.enabled = false;
-			manager.ClientSettings = new GameManager.ClientSettingsData { AdvancedVideo = new GameManager.ClientSettingsData.AdvancedVideoSettings() };
-			GameManager.Instance = manager;
-			ItemTypes.Reset();
-			ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>();
-
+			StartGame();
 			GameObject prefab = Resources.Load<GameObject>("GenericBodyCollider");
 			prefab.AddComponent<MeshFilter>();
 			prefab.AddComponent<MeshRenderer>();

@@ -26,8 +26,6 @@ namespace Client.Tests
 			PlayerController.AllowsFlight = false;
 			ServerProvidedSettings.Instance = new ServerProvidedSettings();
 			CursorWrapper.Unlock();
-			ClientWrapper.Release();
-			GameManager.WorldContext.Clear();
 			base.Dispose();
 		}
 
@@ -85,17 +83,7 @@ namespace Client.Tests
 		[Fact]
 		public void PlayerWalksFliesDiesRespawnsAndSendsUpdates()
 		{
-			ThreadManager.SetMainThread();
-			GameManager.WorldContext.Clear();
-			ModLoader.Callbacks.Create();
-			ModLoader.Initialize();
-			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
-			GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
-			manager.enabled = false;
-			manager.ClientSettings = new GameManager.ClientSettingsData { AdvancedVideo = new GameManager.ClientSettingsData.AdvancedVideoSettings() };
-			GameManager.Instance = manager;
-			ItemTypes.Reset();
-			ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>();
+			StartGame();
 			string[] names = { "air", "torch", "water" };
 			for (ushort i = 0; i < names.Length; i++)
 			{
@@ -103,12 +91,8 @@ namespace Client.Tests
 				ItemTypes.RegisterType(new ItemTypes.ItemType { ItemIndex = i, Name = names[i] });
 			}
 			BlockTypes.BuiltinBlocks.ReadTypes();
-			InputManager.FlyingSpeedQuickLast = InputManager.FlyingSpeedSlowLast = -1f;
 			network = RecordingNetwork.Install();
-			if (typeof(ChunkManager).GetField("ProcessingThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
-			{
-				ChunkManager.Initialize();
-			}
+			StartChunkManager();
 
 			// The scene: the player with its camera, which the mouse turns; the health bar; the menu.
 			GameObject player = new GameObject("Player");
@@ -138,12 +122,13 @@ namespace Client.Tests
 			Assert.Equal(1, Sent(PlayerUpdate));
 			// The chunk around the player arrives as air and is readied as the frames run.
 			RecordingNetwork.Receive(ClientMessageType.ReceiveChunkAir, b => b.WriteChunkPosition(Vector3Int.zero));
-			for (int i = 0; i < 1000 && !PlayerBody.IsLoaded; i++)
+			Assert.True(SpinWait.SpinUntil(() =>
 			{
 				Thread.Sleep(2);
 				ThreadManager.ExecuteMainThread();
 				ModLoader.Callbacks.OnLateUpdate.Invoke();
-			}
+				return PlayerBody.IsLoaded;
+			}, 30000));
 			Engine.Step(0.1f);
 			Near(Quaternion.Euler(20f, 90f, 0f) * Vector3.forward, body.CameraObject.forward);
 			Assert.Equal(("50 / 100", new Vector2(62.5f, 0f)), (healthText.text, healthFill.offsetMax));
@@ -164,11 +149,11 @@ namespace Client.Tests
 			Frame(KeyCode.W);
 			Near(body.CameraObject.forward * 1.5f, PlayerBody.PositionReal - start);
 
-			// A position is sent at most every 0.16 s.
+			// A position is sent at most every 0.16 s: once after a wait, not again the next frame.
 			int updates = Sent(PlayerUpdate);
-			Frame();
-			Assert.Equal(updates, Sent(PlayerUpdate));
 			Thread.Sleep(170);
+			Frame();
+			Assert.Equal(updates + 1, Sent(PlayerUpdate));
 			Frame();
 			Assert.Equal(updates + 1, Sent(PlayerUpdate));
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Shared;
@@ -17,18 +18,81 @@ namespace Client.Tests
 		private readonly string previousDirectory = Environment.CurrentDirectory;
 		private readonly string directory = Path.Combine(Path.GetTempPath(), "client-tests-" + Guid.NewGuid().ToString("N"));
 
+		/// <summary>
+		/// Each test starts as the program does: the engine reset, and the client's statics that
+		/// earlier tests may have left (a scene change in progress, a connection, a world, Steam,
+		/// the slots, a queued quit or connection) back as they are at its start.
+		/// </summary>
 		protected TempDirectoryTest()
 		{
 			Directory.CreateDirectory(directory);
 			Environment.CurrentDirectory = directory;
 			UnityEngine.StandIn.Engine.Reset();
+			ThreadManager.SetMainThread();
+			ThreadManager.Clear();
+			SetStatic(typeof(GameSceneManager), "pendingOperations", 0);
+			ClientWrapper.Release();
+			// Dropped, not disposed: the chunk thread may still be filling the last test's world.
+			GameManager.WorldContext = default(WorldContext);
+			SteamManager.Disable();
+			foreach (string field in new[] { "DataReady", "IsDirty", "IsUploading" })
+			{
+				SetStatic(typeof(SteamManager.StatsManager), field, false);
+			}
+			for (int i = 0; i < Inventory.SlotCount; i++)
+			{
+				Inventory.SetAt(i, InventoryItem.Empty);
+			}
+			SetStatic(typeof(Inventory), "selectionIndex", 0);
+			SetStatic(typeof(Welremex.Application), "isQuitQueued", false);
+			InputManager.FlyingSpeedQuickLast = InputManager.FlyingSpeedSlowLast = -1f;
+			// What the menus queue for the connecting screen.
+			GameManager.QueuedServerIP = null;
+			GameManager.QueuedServerID = 0;
+			GameManager.QueuedNewOptions = null;
+			GameManager.QueuedLoadOptions = null;
+			GameManager.QueuedWorkshopOptions = null;
+			GameManager.QueuedHostOptions = null;
+			GameManager.QueuedPassword = null;
 			SavedVariables.Reload();
+		}
+
+		static void SetStatic(Type type, string field, object value)
+		{
+			type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 		}
 
 		public void Dispose()
 		{
 			Environment.CurrentDirectory = previousDirectory;
 			Directory.Delete(directory, true);
+		}
+
+		/// <summary>
+		/// The program back at its main menu, as a connection finds it: the mod callbacks made and
+		/// run, a GameManager whose messages the test calls, and no item types.
+		/// </summary>
+		protected static void StartGame(GameManager.ClientSettingsData settings = null)
+		{
+			ModLoader.Callbacks.Create();
+			ModLoader.Initialize();
+			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
+			GameManager manager = GameManager.Instance = new GameObject("GameManager").AddComponent<GameManager>();
+			manager.enabled = false;
+			manager.ClientSettings = settings ?? new GameManager.ClientSettingsData { AdvancedVideo = new GameManager.ClientSettingsData.AdvancedVideoSettings() };
+			ItemTypes.Reset();
+			ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>();
+		}
+
+		/// <summary>
+		/// Starts the chunk thread as the program's start does, once for the whole run.
+		/// </summary>
+		protected static void StartChunkManager()
+		{
+			if (typeof(ChunkManager).GetField("ProcessingThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+			{
+				ChunkManager.Initialize();
+			}
 		}
 
 		/// <summary>

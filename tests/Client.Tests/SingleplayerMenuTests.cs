@@ -17,22 +17,12 @@ namespace Client.Tests
 	/// The singleplayer and co-op world menus as the main menu scene holds them, driven through their
 	/// Unity messages and the handlers their controls call.
 	/// </summary>
-	public class SingleplayerMenuTests : TempDirectoryTest, IDisposable
+	public class SingleplayerMenuTests : TempDirectoryTest
 	{
 		public SingleplayerMenuTests()
 		{
 			GameManager.Instance = new GameObject("GameManager").AddComponent<GameManager>();
 			GameManager.Instance.enabled = false;
-		}
-
-		public new void Dispose()
-		{
-			// What the menu queues for the connecting screen.
-			GameManager.QueuedLoadOptions = null;
-			GameManager.QueuedNewOptions = null;
-			GameManager.QueuedHostOptions = null;
-			GameManager.QueuedPassword = null;
-			base.Dispose();
 		}
 
 		/// <summary>

@@ -21,7 +21,7 @@ using Vector3Int = Welremex.Vector3Int;
 
 namespace Client.Tests
 {
-	public class ToolJobsTests : TempDirectoryTest, IDisposable
+	public class ToolJobsTests : TempDirectoryTest
 	{
 		/// <summary>
 		/// The types by index. Stone is 1, the ground the world reports below y = 0.
@@ -37,12 +37,6 @@ namespace Client.Tests
 		World world;
 		PlayerBody body;
 
-		public new void Dispose()
-		{
-			ClientWrapper.Release();
-			base.Dispose();
-		}
-
 		static ushort Type(string name) => (ushort)Array.IndexOf(Names, name);
 
 		/// <summary>
@@ -51,24 +45,12 @@ namespace Client.Tests
 		/// </summary>
 		void StartWorld()
 		{
-			ThreadManager.SetMainThread();
-			GameManager.WorldContext.Clear();
-			ModLoader.Callbacks.Create();
-			ModLoader.Initialize();
-			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
-
-			GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
-			manager.enabled = false;
-			manager.ClientSettings = new GameManager.ClientSettingsData
+			StartGame(new GameManager.ClientSettingsData
 			{
 				AdvancedVideo = new GameManager.ClientSettingsData.AdvancedVideoSettings(),
 				WaterFog = new GameManager.ClientSettingsData.WaterFogSettings { StartDistance = 3f, UnderwaterSunMultiplier = 0.5f, UnderwaterAmbientMultiplier = 0.25f }
-			};
-			GameManager.Instance = manager;
+			});
 			GameManager.WorldContext.Files = new FileTable();
-
-			ItemTypes.Reset();
-			ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>();
 			for (ushort i = 0; i < Names.Length; i++)
 			{
 				ItemTypes.IndexLookup.Register(Names[i], i);

@@ -15,11 +15,9 @@ using Vector3Int = Welremex.Vector3Int;
 
 namespace Client.Tests
 {
-	public class WorldTests : TempDirectoryTest, IDisposable
+	public class WorldTests : TempDirectoryTest
 	{
 		const ushort Stone = 1, Water = 2, Torch = 3;
-
-		static bool chunkManagerStarted;
 
 		RecordingNetwork network;
 		World world;
@@ -32,21 +30,10 @@ namespace Client.Tests
 		/// </summary>
 		void StartWorld()
 		{
-			ThreadManager.SetMainThread();
-			GameManager.WorldContext.Clear();
-			ModLoader.Callbacks.Create();
-			ModLoader.Initialize();
-			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
-			GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.FirstPerson);
+			StartGame();
+			Assert.True(GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.FirstPerson));
 			Engine.Step();
 
-			GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
-			manager.enabled = false;
-			manager.ClientSettings = new GameManager.ClientSettingsData { AdvancedVideo = new GameManager.ClientSettingsData.AdvancedVideoSettings() };
-			GameManager.Instance = manager;
-
-			ItemTypes.Reset();
-			ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>();
 			AddType(0, "air", ItemTypes.ItemTypeFlags.None, 255, null);
 			AddType(Stone, "stone", ItemTypes.ItemTypeFlags.isSolid, 0, null);
 			AddType(Water, "water", ItemTypes.ItemTypeFlags.None, 255, null);
@@ -55,24 +42,10 @@ namespace Client.Tests
 
 			network = RecordingNetwork.Install();
 			answeredMessages = 0;
-			if (!chunkManagerStarted)
-			{
-				ChunkManager.Initialize();
-				chunkManagerStarted = true;
-			}
+			StartChunkManager();
 			FloatingOrigin.SetOriginTo(new Vector3(8f, 8f, 8f));
 			world = new World(new Vector3(8f, 8f, 8f), 32);
 			GameManager.WorldContext.World = world;
-		}
-
-		/// <summary>
-		/// Leaves no connection or world (and its lighting thread) to the next test.
-		/// </summary>
-		void IDisposable.Dispose()
-		{
-			ClientWrapper.Release();
-			GameManager.WorldContext.Clear();
-			Dispose();
 		}
 
 		static void AddType(ushort index, string name, ItemTypes.ItemTypeFlags flags, byte lightingTransparency, string customData)
@@ -227,6 +200,7 @@ namespace Client.Tests
 			origin.UnlockWrite();
 			// The swap to the main menu's scene completes.
 			Engine.Run(2);
+			Assert.True(GameSceneManager.IsMainMenuLoaded);
 			StartWorld();
 			RunUntil(() => world.IsChunkLoadedAndReady(Vector3Int.zero));
 

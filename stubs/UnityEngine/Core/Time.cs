@@ -30,7 +30,8 @@ namespace UnityEngine
             time = unscaledTime = fixedTime = 0f;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
-            frameCount = 0;
+            // frameCount runs on: as in Unity it never repeats within a process, so what the
+            // program keeps per frame (e.g. a time read once a frame) is not taken for this frame.
             inFixedStep = false;
         }
     }
