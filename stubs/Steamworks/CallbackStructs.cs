@@ -69,7 +69,6 @@ namespace Steamworks
     public struct CreateItemResult_t
     {
         public EResult m_eResult;
-        public PublishedFileId_t m_nPublishedFileId;
     }
 
     public struct SubmitItemUpdateResult_t

@@ -48,8 +48,7 @@ namespace Steamworks
 
     public enum EMatchMakingServerResponse
     {
-        eServerResponded,
-        eServerFailedToRespond,
+        eServerFailedToRespond = 1,
         eNoServersListedOnMasterServer
     }
 

@@ -28,7 +28,7 @@ namespace Steamworks
         {
             PublishedFileId_t item = new PublishedFileId_t(++SteamAPI.Local.LastHandle);
             SteamAPI.Local.Items.Add(new SteamUGCDetails_t { m_nPublishedFileId = item, m_rgchTitle = "", m_rgchTags = "" });
-            return CallResult<CreateItemResult_t>.Post(new CreateItemResult_t { m_eResult = EResult.k_EResultOK, m_nPublishedFileId = item });
+            return CallResult<CreateItemResult_t>.Post(new CreateItemResult_t { m_eResult = EResult.k_EResultOK });
         }
 
         public static UGCUpdateHandle_t StartItemUpdate(AppId_t nConsumerAppId, PublishedFileId_t nPublishedFileID)

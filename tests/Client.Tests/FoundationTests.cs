@@ -109,7 +109,7 @@ namespace Client.Tests
 		}
 
 		[Fact]
-		public void ModsAreFoundInModAndWorkshopFoldersNewestVersionKeptAndTheWorldStateUpdated()
+		public async System.Threading.Tasks.Task ModsAreFoundInModAndWorkshopFoldersNewestVersionKeptAndTheWorldStateUpdated()
 		{
 			Directory.CreateDirectory("gamedata/mods/a");
 			Directory.CreateDirectory("gamedata/mods/b/deep");
@@ -120,7 +120,7 @@ namespace Client.Tests
 			File.WriteAllText("workshop/modInfo.json", "[{\"name\": \"plain\", \"version\": \"0.9.0\"}, {\"name\": \"extra\", \"version\": \"2.0.0\"}]");
 			File.WriteAllText("gamedata/savegames/w/modstate.json", "{\"entries\": [{\"ModName\": \"fancy\", \"ModVersionLastKnown\": \"1.2.0\", \"Enabled\": true}, {\"ModName\": \"gone\", \"ModVersionLastKnown\": \"1.0.0\", \"Enabled\": true}]}");
 
-			ModLoader.ModLoadingState state = ModLoader.GetModSettings("gamedata/savegames/w/", new List<(ulong, string)> { (77, "workshop") }).Result;
+			ModLoader.ModLoadingState state = await ModLoader.GetModSettings("gamedata/savegames/w/", new List<(ulong, string)> { (77, "workshop") });
 			// 1.10 is newer than 1.2 by number; the workshop's older plain is dropped.
 			Assert.Equal(new[] { "plain 1.0.0", "fancy 1.10.0", "extra 2.0.0" }, state.ModDescriptions.Select(pair => pair.Item2.name + " " + pair.Item2.version));
 			Assert.True(state.TryGetModByName("extra", out var extra));
@@ -157,6 +157,18 @@ namespace Client.Tests
 			File.Delete("gamedata/savegames/clientversion.json");
 			CheckVersion();
 			Assert.False(File.Exists("gamedata/savegames/client.json"));
+
+			// The changelog menu opens on the entry an update queues, the first one here.
+			Directory.CreateDirectory("gamedata/changelogs");
+			File.WriteAllText("gamedata/changelogs/index.json", "[\"0.7.0.0\", \"0.7.3.3\"]");
+			File.WriteAllText("gamedata/changelogs/0.7.0.0.txt", "first");
+			File.WriteAllText("gamedata/changelogs/0.7.3.3.txt", "last");
+			UnityEngine.GameObject menu = new UnityEngine.GameObject("Changelog");
+			menu.SetActive(false);
+			UnityEngine.UI.Text text = Wire<UnityEngine.UI.Text>(menu.AddComponent<ChangelogMenuManager>(), "changelogText");
+			ChangelogMenuManager.QueuedLog = "0.7.0.0";
+			menu.SetActive(true);
+			Assert.Equal("first", text.text);
 		}
 
 		/// <summary>

@@ -74,8 +74,8 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 anchorMin { get => m_AnchorMin; set => Resize(() => m_AnchorMin = value); }
-        public Vector2 anchorMax { get => m_AnchorMax; set => Resize(() => m_AnchorMax = value); }
+        public Vector2 anchorMin => m_AnchorMin;
+        public Vector2 anchorMax => m_AnchorMax;
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
         public Vector2 sizeDelta { get => m_SizeDelta; set => Resize(() => m_SizeDelta = value); }
 
@@ -89,17 +89,6 @@ namespace UnityEngine
                     size = new Vector2(Screen.width, Screen.height);
                 }
                 return new Rect(-Vector2.Scale(m_Pivot, size), size);
-            }
-        }
-
-        public Vector2 offsetMin
-        {
-            get { return m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot); }
-            set
-            {
-                Vector2 offset = value - offsetMin;
-                Resize(() => m_SizeDelta -= offset);
-                m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
             }
         }
 

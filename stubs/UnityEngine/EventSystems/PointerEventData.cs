@@ -29,7 +29,7 @@ namespace UnityEngine.EventSystems
 
     public struct RaycastResult
     {
-        public GameObject gameObject { get; set; }
+        public GameObject gameObject { get; }
     }
 
     public class BaseEventData
@@ -62,6 +62,6 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
+        public RaycastResult pointerCurrentRaycast { get; }
     }
 }

@@ -16,7 +16,7 @@ namespace UnityEngine
         }
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+        public Vector3 extents => m_Extents;
         public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
         public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
         public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
@@ -71,9 +71,5 @@ namespace UnityEngine
         }
 
         public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-
-
-
-        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 }

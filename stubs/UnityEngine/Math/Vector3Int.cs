@@ -16,12 +16,5 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
-
-        public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
-        public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-
-        public override bool Equals(object other) => other is Vector3Int v && this == v;
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
     }
 }

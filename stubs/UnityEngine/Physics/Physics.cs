@@ -28,7 +28,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Collider collider { get; internal set; }
+        public Collider collider { get; }
     }
 
     public struct LayerMask
@@ -78,9 +78,9 @@ namespace UnityEngine
 
     public sealed class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        public Vector3 center { get; }
+        public float radius { get; } = 0.5f;
+        public float height { get; } = 2f;
     }
 
     public sealed class Rigidbody : Component

@@ -9,7 +9,7 @@ namespace UnityEngine
         readonly List<(CameraEvent, CommandBuffer)> buffers = new List<(CameraEvent, CommandBuffer)>();
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
+        public float nearClipPlane { get; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public RenderTexture targetTexture { get; set; }
         public float aspect => (float)Screen.width / Screen.height;

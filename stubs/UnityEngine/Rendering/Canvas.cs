@@ -17,9 +17,9 @@ namespace UnityEngine
 {
     public sealed class CanvasRenderer : Component
     {
-        float alpha = 1f;
-
-        public void SetAlpha(float alpha) => this.alpha = alpha;
+        public void SetAlpha(float alpha)
+        {
+        }
     }
 
     public enum TextAnchor

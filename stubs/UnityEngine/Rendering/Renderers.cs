@@ -41,12 +41,12 @@ namespace UnityEngine
 
     public sealed class LineRenderer : Renderer
     {
-        Vector3[] positions = new Vector3[0];
-
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
 
-        public void SetPositions(Vector3[] positions) => this.positions = (Vector3[])positions.Clone();
+        public void SetPositions(Vector3[] positions)
+        {
+        }
     }
 
     public sealed class MeshFilter : Component

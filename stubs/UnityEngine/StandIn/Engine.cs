@@ -89,6 +89,5 @@ namespace UnityEngine.StandIn
 
         public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
         public static void SetButton(string buttonName, bool down) => Input.SetButton(buttonName, down);
-        public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
     }
 }

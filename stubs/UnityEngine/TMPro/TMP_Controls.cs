@@ -11,8 +11,8 @@ namespace TMPro
     {
         [SerializeField] string m_Text = "";
 
-        public UnityEvent<string> onValueChanged { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onEndEdit { get; set; } = new UnityEvent<string>();
+        public UnityEvent<string> onValueChanged { get; } = new UnityEvent<string>();
+        public UnityEvent<string> onEndEdit { get; } = new UnityEvent<string>();
 
         public TMP_FontAsset fontAsset { get; set; }
 
@@ -64,7 +64,7 @@ namespace TMPro
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] int m_Value;
 
-        public UnityEvent<int> onValueChanged { get; set; } = new UnityEvent<int>();
+        public UnityEvent<int> onValueChanged { get; } = new UnityEvent<int>();
 
         public List<OptionData> options
         {

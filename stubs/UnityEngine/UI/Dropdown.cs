@@ -19,7 +19,7 @@ namespace UnityEngine.UI
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] int m_Value;
 
-        public UnityEvent<int> onValueChanged { get; set; } = new UnityEvent<int>();
+        public UnityEvent<int> onValueChanged { get; } = new UnityEvent<int>();
 
         public List<OptionData> options
         {

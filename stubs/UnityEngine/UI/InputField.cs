@@ -7,8 +7,8 @@ namespace UnityEngine.UI
     {
         [SerializeField] string m_Text = "";
 
-        public UnityEvent<string> onValueChanged { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onEndEdit { get; set; } = new UnityEvent<string>();
+        public UnityEvent<string> onValueChanged { get; } = new UnityEvent<string>();
+        public UnityEvent<string> onEndEdit { get; } = new UnityEvent<string>();
 
         public string text
         {

@@ -5,8 +5,8 @@ namespace UnityEngine
 {
     public class RectOffset
     {
-        public int left { get; set; }
-        public int right { get; set; }
+        public int left { get; }
+        public int right { get; }
         public int horizontal => left + right;
     }
 }
@@ -15,12 +15,12 @@ namespace UnityEngine.UI
 {
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
+        public bool ignoreLayout { get; }
     }
 
     public abstract class LayoutGroup : UIBehaviour
     {
-        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset padding { get; } = new RectOffset();
     }
 
     public class VerticalLayoutGroup : LayoutGroup

@@ -13,7 +13,7 @@ namespace UnityEngine.UI
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public UnityEvent<Vector2> onValueChanged { get; set; } = new UnityEvent<Vector2>();
+        public UnityEvent<Vector2> onValueChanged { get; } = new UnityEvent<Vector2>();
 
         public float verticalNormalizedPosition
         {

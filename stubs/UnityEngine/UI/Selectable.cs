@@ -8,11 +8,6 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
 
-        internal bool Clickable(PointerEventData eventData)
-        {
-            return eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled && interactable;
-        }
-
         public void Select()
         {
             if (EventSystem.current != null)
@@ -22,20 +17,12 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
-        public UnityEvent onClick { get; set; } = new UnityEvent();
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (Clickable(eventData))
-            {
-                onClick.Invoke();
-            }
-        }
+        public UnityEvent onClick { get; } = new UnityEvent();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
+    public class Toggle : Selectable
     {
         [SerializeField] bool m_IsOn;
 
@@ -53,14 +40,6 @@ namespace UnityEngine.UI
                 }
             }
         }
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (Clickable(eventData))
-            {
-                isOn = !isOn;
-            }
-        }
     }
 
     public class Slider : Selectable
@@ -68,9 +47,9 @@ namespace UnityEngine.UI
         [SerializeField] float m_MaxValue = 1f;
         [SerializeField] float m_Value;
 
-        public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
+        public UnityEvent<float> onValueChanged { get; } = new UnityEvent<float>();
 
-        public RectTransform fillRect { get; set; }
+        public RectTransform fillRect { get; }
 
         public float maxValue
         {
@@ -101,7 +80,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] float m_Value;
 
-        public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
+        public UnityEvent<float> onValueChanged { get; } = new UnityEvent<float>();
 
         public float value
         {
