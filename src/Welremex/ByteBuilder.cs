@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -24,13 +23,13 @@ namespace Welremex
     public class ByteBuilder : IDisposable
     {
         const int POOL_MAX = 64;
-        static readonly ConcurrentQueue<ByteBuilder> pool = new ConcurrentQueue<ByteBuilder>();
+        static readonly ThreadedObjectPool<ByteBuilder> pool = new ThreadedObjectPool<ByteBuilder>(() => new ByteBuilder(), POOL_MAX, builder => builder.Reset());
 
         public MemoryStream UsedMemoryStream = new MemoryStream(256);
 
         public static ByteBuilder Get()
         {
-            return pool.TryDequeue(out ByteBuilder builder) ? builder : new ByteBuilder();
+            return pool.Get();
         }
 
         /// <summary>
@@ -38,11 +37,7 @@ namespace Welremex
         /// </summary>
         public static void Return(ByteBuilder builder)
         {
-            if (builder == null)
-                return;
-            builder.Reset();
-            if (pool.Count < POOL_MAX)
-                pool.Enqueue(builder);
+            pool.Return(builder);
         }
 
         public void Dispose()

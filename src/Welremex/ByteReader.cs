@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -17,7 +16,7 @@ namespace Welremex
     public class ByteReader : IByteReaderInternal, IDisposable
     {
         const int POOL_MAX = 64;
-        static readonly ConcurrentQueue<ByteReader> pool = new ConcurrentQueue<ByteReader>();
+        static readonly ThreadedObjectPool<ByteReader> pool = new ThreadedObjectPool<ByteReader>(() => new ByteReader(), POOL_MAX, reader => reader.SetData(null, 0, 0));
 
         byte[] buffer;
         int start;
@@ -26,7 +25,7 @@ namespace Welremex
 
         public static ByteReader Get()
         {
-            return pool.TryDequeue(out ByteReader reader) ? reader : new ByteReader();
+            return pool.Get();
         }
 
         public static ByteReader Get(byte[] data)
@@ -43,9 +42,7 @@ namespace Welremex
 
         public void Dispose()
         {
-            SetData(null, 0, 0);
-            if (pool.Count < POOL_MAX)
-                pool.Enqueue(this);
+            pool.Return(this);
         }
 
         public void SetData(byte[] data, int offset, int length)
