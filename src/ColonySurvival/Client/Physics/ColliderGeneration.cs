@@ -32,7 +32,6 @@ namespace ColonySurvival.Client.Physics
 
         static readonly Dictionary<Vector3Int, SpawnedBlock> spawned = new Dictionary<Vector3Int, SpawnedBlock>();
         static readonly List<Vector3Int> expired = new List<Vector3Int>();
-        static Vector3Int lastOrigin;
 
         /// <summary>
         /// Makes sure every block in bounds (max included, real coordinates) has the colliders of
@@ -100,19 +99,15 @@ namespace ColonySurvival.Client.Physics
         }
 
         /// <summary>
-        /// Removes colliders nobody asked for lately and follows origin shifts.
+        /// Removes colliders nobody asked for lately.
         /// </summary>
         public static void Update()
         {
             double now = Welremex.Time.SecondsSinceStartDouble;
-            bool shifted = lastOrigin != FloatingOrigin.Origin;
-            lastOrigin = FloatingOrigin.Origin;
             foreach (KeyValuePair<Vector3Int, SpawnedBlock> pair in spawned)
             {
                 if (now - pair.Value.LastUsed > KEEP_SECONDS)
                     expired.Add(pair.Key);
-                else if (shifted)
-                    pair.Value.Object.transform.position = FloatingOrigin.RealToFake(pair.Key.Vector);
             }
             for (int i = 0; i < expired.Count; i++)
             {
@@ -120,6 +115,13 @@ namespace ColonySurvival.Client.Physics
                 spawned.Remove(expired[i]);
             }
             expired.Clear();
+        }
+
+        [ModCallback(EModCallbackType.OnOriginShift, "welremex.client.collidersshift")]
+        static void OnShift(Vector3Int shift)
+        {
+            foreach (KeyValuePair<Vector3Int, SpawnedBlock> pair in spawned)
+                pair.Value.Object.transform.position = FloatingOrigin.RealToFake(pair.Key.Vector);
         }
 
         [ModCallback(EModCallbackType.OnMainMenuLoaded, "welremex.client.clearcolliders")]
