@@ -89,6 +89,26 @@ public class Chunk
     }
 
     /// <summary>
+    /// Writes table[type] of every block into values, at x*256 + y*16 + z; values stay as they are
+    /// while the chunk holds no blocks.
+    /// </summary>
+    public void MapTypes(byte[] table, byte[] values)
+    {
+        LockRead();
+        try
+        {
+            if (ChunkType < ChunkType.Data)
+                return;
+            for (int i = 0; i < 4096; i++)
+                values[i] = table[TypeAt(i)];
+        }
+        finally
+        {
+            UnlockRead();
+        }
+    }
+
+    /// <summary>
     /// Sets the block without events or remeshing; the caller holds the write lock.
     /// </summary>
     public void SetTypeAtSilently(Vector3Byte position, ushort type, out ushort oldType, out bool changed)

@@ -56,12 +56,7 @@ namespace Lighting
         {
             Vector3Int chunkPosition = chunk.ChunkPosition;
             byte[] data = new byte[4096];
-            byte[] table = ItemTypesClient.LightingTransparency;
-            for (int i = 0; i < 4096; i++)
-            {
-                if (chunk.TryGetTypeAt(null, new Welremex.Vector3Byte((sbyte)(i >> 8), (sbyte)((i >> 4) & 15), (sbyte)(i & 15)), out ushort type))
-                    data[i] = table[type];
-            }
+            chunk.MapTypes(ItemTypesClient.LightingTransparency, data);
             Enqueue(delegate { transparencyByChunk[chunkPosition] = data; });
         }
 
