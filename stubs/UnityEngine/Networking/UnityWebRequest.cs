@@ -56,11 +56,7 @@ namespace UnityEngine.Networking
         {
             return StandIn.Loop.NextFrame(() =>
             {
-                if (!uri.IsFile)
-                {
-                    error = "Cannot connect to destination host";
-                }
-                else if (!File.Exists(uri.LocalPath))
+                if (!uri.IsFile || !File.Exists(uri.LocalPath))
                 {
                     error = "Cannot connect to destination host";
                 }

@@ -117,8 +117,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static bool Has(MonoBehaviour b, Msg msg) => Methods(b.GetType())[(int)msg] != null;
-
         internal static void Send(MonoBehaviour b, Msg msg, object arg = null)
         {
             MethodInfo m = Methods(b.GetType())[(int)msg];
@@ -299,7 +297,7 @@ namespace UnityEngine.StandIn
         {
             if (!owner.go.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be msgStarted because the game object '" + owner.name + "' is inactive!");
+                Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
                 return null;
             }
             Coroutine c = new Coroutine { owner = owner };
@@ -435,7 +433,7 @@ namespace UnityEngine.StandIn
         {
             foreach (MonoBehaviour b in behaviours.ToArray())
             {
-                if (!b.destroyed && b.msgOn && (b.msgStarted || msg == Msg.OnApplicationQuit) && Has(b, msg))
+                if (!b.destroyed && b.msgOn && (b.msgStarted || msg == Msg.OnApplicationQuit))
                 {
                     Send(b, msg, arg);
                 }
