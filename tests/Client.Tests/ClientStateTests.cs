@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using ColonySurvival.Client.UI.Ingame;
 using Shared;
 using UnityEngine;
@@ -18,13 +17,6 @@ namespace Client.Tests
 			int fired = 0;
 			InputManager.RegisterKeyDown(EInputKey.ToggleInterface, () => fired++);
 			SavedVariables.Get.SetKey(EInputKey.ToggleInterface, KeyCode.K);
-			void Press(KeyCode key)
-			{
-				Engine.SetKey(key, true);
-				InputManager.Update();
-				Engine.SetKey(key, false);
-				Engine.Step();
-			}
 
 			CursorWrapper.Lock();
 			Press(KeyCode.F3);
@@ -76,23 +68,16 @@ namespace Client.Tests
 			root.SetActive(false);
 			InGameMenu menu = root.AddComponent<InGameMenu>();
 			menu.enabled = false;
-			void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-			T Child<T>(string name) where T : Component
-			{
-				T child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
-				child.transform.SetParent(root.transform, false);
-				return child;
-			}
-			InventoryMenu inventory = Child<InventoryMenu>("Inventory");
+			InventoryMenu inventory = Child(root, "Inventory").AddComponent<InventoryMenu>();
 			Set(inventory, "tabParents", new List<RectTransform>());
 			Set(inventory, "activeColonyButtons", new List<Button>());
 			Wire<RectTransform>(inventory, "Tab0IfActiveColony");
 			Wire<RectTransform>(inventory, "Tab0IfNonActiveColony");
-			InventoryBar bar = Child<InventoryBar>("InventoryBar");
+			InventoryBar bar = Child(root, "InventoryBar").AddComponent<InventoryBar>();
 			bar.enabled = false;
 			GameObject spot = new GameObject("Selection", typeof(RectTransform));
 			Set(bar, "SelectionSpot", spot);
-			Child<InventoryHover>("Hover").gameObject.SetActive(false);
+			Child(root, "Hover").AddComponent<InventoryHover>().gameObject.SetActive(false);
 			Set(menu, "crosshair", new GameObject("Crosshair"));
 			Wire<SelectionSizeOverlay>(menu, "sizeOverlay");
 			InventoryBarDescription description = Wire<InventoryBarDescription>(menu, "inventoryBarDescription");
@@ -102,26 +87,20 @@ namespace Client.Tests
 			Wire<ChatBox>(menu, "chatBox").gameObject.SetActive(false);
 			root.SetActive(true);
 			menu.TryClosePopups(true);
-			void Press(EInputKey key)
-			{
-				Engine.SetKey(SavedVariables.Get.GetKey(key), true);
-				InputManager.Update();
-				Engine.SetKey(SavedVariables.Get.GetKey(key), false);
-				Engine.Step();
-			}
+			void PressFor(EInputKey key) => Press(SavedVariables.Get.GetKey(key));
 
-			Press(EInputKey.ToggleInventory);
+			PressFor(EInputKey.ToggleInventory);
 			Assert.True(inventory.gameObject.activeSelf);
-			Press(EInputKey.Escape);
+			PressFor(EInputKey.Escape);
 			Assert.False(inventory.gameObject.activeSelf);
-			Press(EInputKey.Inventory3);
+			PressFor(EInputKey.Inventory3);
 			Assert.Equal(2, Inventory.GetSelectionIndex());
 			Assert.Equal(-32, spot.transform.localPosition.x);
 
 			// With nothing open, Escape opens the escape menu, under which the game keys rest.
-			Press(EInputKey.Escape);
+			PressFor(EInputKey.Escape);
 			Assert.True(GameSceneManager.IsFirstPersonSceneEscapeMenu);
-			Press(EInputKey.ToggleInventory);
+			PressFor(EInputKey.ToggleInventory);
 			Assert.False(inventory.gameObject.activeSelf);
 		}
 	}

@@ -60,17 +60,25 @@ namespace Client.Tests
 		}
 
 		/// <summary>
-		/// Hands one server message to the client as the network loop does.
+		/// A server message's bytes: its type, then what the writer writes.
 		/// </summary>
-		public static void Receive(ClientMessageType type, Action<ByteBuilder> write)
+		public static byte[] Message(ClientMessageType type, Action<ByteBuilder> write)
 		{
 			using (ByteBuilder builder = ByteBuilder.Get())
 			{
 				builder.Write(type);
 				write(builder);
-				ByteReader reader = ByteReader.Get(builder.ToArray());
-				ClientWrapper.ProcessMessage(reader.ReadClientMessageType(), reader);
+				return builder.ToArray();
 			}
+		}
+
+		/// <summary>
+		/// Hands one server message to the client as the network loop does.
+		/// </summary>
+		public static void Receive(ClientMessageType type, Action<ByteBuilder> write)
+		{
+			ByteReader reader = ByteReader.Get(Message(type, write));
+			ClientWrapper.ProcessMessage(reader.ReadClientMessageType(), reader);
 		}
 	}
 

@@ -9,7 +9,6 @@ using System.Threading;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using Scenes.ConnectionScreen;
 using Shared.Options;
-using StandardAssets.Characters.Physics;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -27,7 +26,7 @@ namespace Client.Tests
 	/// scenes hold them; each frame runs GameManager's Update as the player does (its Start, which
 	/// makes the executable's folder the install root, is not run).
 	/// </summary>
-	public class ConnectionTests : TempDirectoryTest, IDisposable
+	public class ConnectionTests : TempDirectoryTest
 	{
 		const string ServerPassword = "secret";
 		readonly GameManager manager;
@@ -35,7 +34,7 @@ namespace Client.Tests
 		Process server;
 		ConnectionScreenManager screen;
 		bool inGame;
-		readonly System.Collections.Generic.List<string> errors = new System.Collections.Generic.List<string>();
+		readonly System.Collections.Generic.List<string> errors;
 
 		public ConnectionTests()
 		{
@@ -48,7 +47,7 @@ namespace Client.Tests
 			}
 			File.CreateSymbolicLink("colonyserver.x86_64", Path.Combine(build, "colonyserver.x86_64"));
 
-			UnityEngine.Application.logMessageReceived += OnLog;
+			errors = LoggedErrors();
 			GameObject root = new GameObject("GameManager");
 			manager = GameManager.Instance = root.AddComponent<GameManager>();
 			manager.enabled = false;
@@ -65,10 +64,9 @@ namespace Client.Tests
 			SceneManager.sceneLoaded += OnSceneLoaded;
 		}
 
-		public new void Dispose()
+		public override void Dispose()
 		{
 			SceneManager.sceneLoaded -= OnSceneLoaded;
-			UnityEngine.Application.logMessageReceived -= OnLog;
 			// Tells the server the client leaves; a server the client started stops on it. The scene
 			// changes this started complete.
 			try
@@ -84,24 +82,13 @@ namespace Client.Tests
 			}
 		}
 
-		void OnLog(string message, string stackTrace, LogType type)
-		{
-			if (type == LogType.Exception || type == LogType.Error)
-				errors.Add(message);
-		}
-
 		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, LoadSceneMode mode)
 		{
 			if (!GameSceneManager.IsFirstPersonSceneLoaded || inGame)
 				return;
 			inGame = true;
 			new GameObject("ManagementObject").AddComponent<ManagementObject>();
-			GameObject player = new GameObject("Player");
-			PlayerBody body = player.AddComponent<PlayerBody>();
-			body.CameraObject = new GameObject("Camera").transform;
-			body.CameraObject.SetParent(player.transform, false);
-			body.CharController = player.AddComponent<OpenCharacterController>();
-			body.CharCollider = player.AddComponent<CapsuleCollider>();
+			MakePlayer();
 		}
 
 		/// <summary>
@@ -111,8 +98,7 @@ namespace Client.Tests
 		/// </summary>
 		static Component Scene(Type type, GameObject parent, Component owner = null)
 		{
-			GameObject go = new GameObject(type.Name, typeof(RectTransform));
-			go.transform.SetParent(parent.transform, false);
+			GameObject go = Child(parent, type.Name);
 			Component behaviour = go.GetComponent(type) ?? go.AddComponent(type);
 			if (type.Assembly != typeof(GameManager).Assembly)
 				return behaviour;
@@ -122,8 +108,7 @@ namespace Client.Tests
 					field.SetValue(behaviour, owner);
 				else if (field.FieldType == typeof(GameObject))
 				{
-					GameObject holder = new GameObject(field.Name, typeof(RectTransform));
-					holder.transform.SetParent(go.transform, false);
+					GameObject holder = Child(go, field.Name);
 					Scene(typeof(InputField), holder);
 					field.SetValue(behaviour, holder);
 				}
@@ -273,15 +258,23 @@ namespace Client.Tests
 			Assert.True(ClientWrapper.TryGetManager(out NetworkLocal _));
 		}
 
-		[Fact]
-		public void ServerByAddressIsJoinedOverTCPWithItsPassword()
+		/// <summary>
+		/// A server started on a free port, joined by its address with the password given.
+		/// </summary>
+		void JoinByAddress(string password)
 		{
 			ushort port = FreePort();
 			StartServer(port);
 			SteamManager.Initialize();
 			GameManager.QueuedServerIP = new IPEndPoint(IPAddress.Loopback, port);
-			GameManager.QueuedPassword = ServerPassword;
+			GameManager.QueuedPassword = password;
 			StartNetworking(EConnectionType.Steam);
+		}
+
+		[Fact]
+		public void ServerByAddressIsJoinedOverTCPWithItsPassword()
+		{
+			JoinByAddress(ServerPassword);
 			EnterWorld();
 			Assert.True(ClientWrapper.TryGetManager(out NetworkSteam _));
 		}
@@ -289,12 +282,7 @@ namespace Client.Tests
 		[Fact]
 		public void WrongPasswordShowsTheRefusal()
 		{
-			ushort port = FreePort();
-			StartServer(port);
-			SteamManager.Initialize();
-			GameManager.QueuedServerIP = new IPEndPoint(IPAddress.Loopback, port);
-			GameManager.QueuedPassword = "wrong";
-			StartNetworking(EConnectionType.Steam);
+			JoinByAddress("wrong");
 			RunUntil(() => ConnectionScreenManager.connectionState == EConnectionState.WaitingOnReloadToMenu);
 			Assert.Equal(string.Format(Locale.GetTranslation("connectingscreen.refused_main"), Locale.GetTranslation("connectingscreen.refused.invalidpassword")), ScreenText);
 		}

@@ -53,13 +53,6 @@ namespace Client.Tests
 			GameManager.Instance = manager.AddComponent<GameManager>();
 		}
 
-		static GameObject Child(GameObject parent, string name)
-		{
-			GameObject child = new GameObject(name, typeof(RectTransform));
-			child.transform.SetParent(parent.transform, false);
-			return child;
-		}
-
 		/// <summary>
 		/// The list of text lines that the chat box and the console show.
 		/// </summary>
@@ -95,7 +88,7 @@ namespace Client.Tests
 			Child(root, "Hover").AddComponent<InventoryHover>().gameObject.SetActive(false);
 			Wire<SelectionSizeOverlay>(menu, "sizeOverlay");
 			Wire<Slider>(menu, "destructionProgress");
-			typeof(InGameMenu).GetField("crosshair", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(menu, Child(root, "Crosshair"));
+			Set(menu, "crosshair", Child(root, "Crosshair"));
 
 			GameObject chat = Child(root, "ChatBox");
 			ChatBox chatBox = chat.AddComponent<ChatBox>();
@@ -169,14 +162,6 @@ namespace Client.Tests
 			Submit(chatBox, "");
 			Assert.False(chatBox.inputField.enabled);
 			Assert.Empty(network.Sent);
-		}
-
-		static void Press(KeyCode key)
-		{
-			Engine.SetKey(key, true);
-			InputManager.Update();
-			Engine.SetKey(key, false);
-			Engine.Step();
 		}
 
 		static void WaitForLine(DevConsole console, string line)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using Scenes.ConnectionScreen;
 using Shared;
 using Shared.Networking;
@@ -14,14 +13,8 @@ using Xunit;
 
 namespace Client.Tests
 {
-	public class MaterialTests : TempDirectoryTest, IDisposable
+	public class MaterialTests : TempDirectoryTest
 	{
-		public new void Dispose()
-		{
-			ManagementObject.OnLoad = null;
-			base.Dispose();
-		}
-
 		static readonly Color32 Error = new Color32(255, 0, 255, 255), Grass = new Color32(0, 200, 0, 255), Dirt = new Color32(120, 80, 40, 255), Flat = new Color32(128, 128, 255, 255);
 
 		static void Compressed(ClientMessageType type, Action<ByteBuilder> write)

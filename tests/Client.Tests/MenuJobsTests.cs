@@ -19,22 +19,17 @@ using Xunit;
 
 namespace Client.Tests
 {
-	public class MenuJobsTests : TempDirectoryTest, IDisposable
+	public class MenuJobsTests : TempDirectoryTest
 	{
 		readonly string previousTemp = Environment.GetEnvironmentVariable("TMPDIR");
 		readonly GameManager manager;
-		readonly List<string> errors = new List<string>();
+		readonly List<string> errors;
 
 		public MenuJobsTests()
 		{
 			ModLoader.Callbacks.Create();
 			ModLoader.Initialize();
-			// Unity messages log what they throw.
-			UnityEngine.Application.logMessageReceived += (message, stackTrace, type) =>
-			{
-				if (type == LogType.Exception || type == LogType.Error)
-					errors.Add(message);
-			};
+			errors = LoggedErrors();
 			GameObject root = new GameObject("GameManager");
 			manager = GameManager.Instance = root.AddComponent<GameManager>();
 			manager.enabled = false;
@@ -42,7 +37,7 @@ namespace Client.Tests
 			manager.VersionText = New<TextMeshProUGUI>("VersionText", root);
 		}
 
-		public new void Dispose()
+		public override void Dispose()
 		{
 			Environment.SetEnvironmentVariable("TMPDIR", previousTemp);
 			base.Dispose();
@@ -55,8 +50,7 @@ namespace Client.Tests
 
 		static Component New(Type type, string name, GameObject parent)
 		{
-			GameObject go = new GameObject(name, typeof(RectTransform));
-			go.transform.SetParent(parent.transform, false);
+			GameObject go = Child(parent, name);
 			return go.GetComponent(type) ?? go.AddComponent(type);
 		}
 

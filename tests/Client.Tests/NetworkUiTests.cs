@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using ColonySurvival.Client.UI.Ingame;
 using NetworkUI;
 using NetworkUI.Items;
@@ -7,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using Shared.Networking;
 using UnityEngine;
 using Welremex;
-using Welremex.Helpers;
 using Welremex.JSON;
 using Welremex.UI.Localization;
 using Xunit;

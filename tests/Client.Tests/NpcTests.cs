@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Client.NPCs;
 using NPC;
 using Shared.Networking;
 using TMPro;
@@ -16,19 +15,25 @@ namespace Client.Tests
 		RecordingNetwork network;
 
 		/// <summary>
-		/// A world at the origin with the NPC type 1 received. The body prefab gets the mesh filter
-		/// and renderer its art holds.
+		/// A world at the origin with the NPC type 1 received.
 		/// </summary>
 		void StartWorld()
 		{
 			StartGame();
-			GameObject prefab = Resources.Load<GameObject>("GenericBodyCollider");
-			prefab.AddComponent<MeshFilter>();
-			prefab.AddComponent<MeshRenderer>();
-
 			network = RecordingNetwork.Install();
 			FloatingOrigin.SetOriginTo(Vector3.zero);
 			GameManager.WorldContext.World = new World(Vector3.zero, 32);
+			ReceiveColonist();
+		}
+
+		/// <summary>
+		/// The NPC type 1 received. The body prefab gets the mesh filter and renderer its art holds.
+		/// </summary>
+		internal static void ReceiveColonist()
+		{
+			GameObject prefab = Resources.Load<GameObject>("GenericBodyCollider");
+			prefab.AddComponent<MeshFilter>();
+			prefab.AddComponent<MeshRenderer>();
 			ReceiveTypes(1);
 		}
 
@@ -47,7 +52,7 @@ namespace Client.Tests
 			});
 		}
 
-		static void WriteNPC(ByteBuilder b, int id, ushort type, Vector3 position)
+		internal static void WriteNPC(ByteBuilder b, int id, ushort type, Vector3 position)
 		{
 			b.WriteVariable(id);
 			b.Write(type);

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using ColonySurvival.Client.UI.Ingame;
 using Shared.Networking;
-using StandardAssets.Characters.Physics;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -17,17 +15,9 @@ using Vector3Int = Welremex.Vector3Int;
 
 namespace Client.Tests
 {
-	public class PlayerTests : TempDirectoryTest, IDisposable
+	public class PlayerTests : TempDirectoryTest
 	{
 		RecordingNetwork network;
-
-		public new void Dispose()
-		{
-			PlayerController.AllowsFlight = false;
-			ServerProvidedSettings.Instance = new ServerProvidedSettings();
-			CursorWrapper.Unlock();
-			base.Dispose();
-		}
 
 		/// <summary>
 		/// The in-game menu with the death popup and its respawn button, and the popups and controls
@@ -41,8 +31,7 @@ namespace Client.Tests
 			menu.enabled = false;
 			T Child<T>(string name) where T : Behaviour
 			{
-				T child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
-				child.transform.SetParent(root.transform, false);
+				T child = TempDirectoryTest.Child(root, name).AddComponent<T>();
 				child.gameObject.SetActive(false);
 				return child;
 			}
@@ -53,7 +42,7 @@ namespace Client.Tests
 			Button respawn = new GameObject("Respawn").AddComponent<Button>();
 			respawn.transform.SetParent(death.transform, false);
 			respawn.onClick.AddListener(death.DoRespawn);
-			typeof(InGameMenu).GetField("crosshair", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(menu, new GameObject("Crosshair"));
+			Set(menu, "crosshair", new GameObject("Crosshair"));
 			Wire<SelectionSizeOverlay>(menu, "sizeOverlay");
 			root.SetActive(true);
 			return respawn;
@@ -95,14 +84,11 @@ namespace Client.Tests
 			StartChunkManager();
 
 			// The scene: the player with its camera, which the mouse turns; the health bar; the menu.
-			GameObject player = new GameObject("Player");
-			PlayerBody body = player.AddComponent<PlayerBody>();
-			body.CameraObject = new GameObject("Camera") { tag = "MainCamera" }.transform;
-			body.CameraObject.SetParent(player.transform, false);
-			body.CameraObject.gameObject.AddComponent<Camera>();
-			body.CameraObject.gameObject.AddComponent<SmoothMouseLook>();
-			body.CharController = player.AddComponent<OpenCharacterController>();
-			body.CharCollider = player.AddComponent<CapsuleCollider>();
+			PlayerBody body = MakePlayer();
+			GameObject camera = body.CameraObject.gameObject;
+			camera.tag = "MainCamera";
+			camera.AddComponent<Camera>();
+			camera.AddComponent<SmoothMouseLook>();
 			HealthBar healthBar = new GameObject("HealthBar").AddComponent<HealthBar>();
 			Text healthText = Wire<Text>(healthBar, "percentageText");
 			RectTransform healthFill = Wire<RectTransform>(healthBar, "existingHealth");
@@ -188,16 +174,6 @@ namespace Client.Tests
 
 		static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, actual.ToString());
 
-		static byte[] Message(ClientMessageType type, Action<ByteBuilder> write)
-		{
-			using (ByteBuilder builder = ByteBuilder.Get())
-			{
-				builder.Write(type);
-				write(builder);
-				return builder.ToArray();
-			}
-		}
-
 		static Action<ByteBuilder> Settings(float buildDistance) => b =>
 		{
 			b.Write(buildDistance);
@@ -210,16 +186,8 @@ namespace Client.Tests
 		[Fact]
 		public void MetaMessagesAreDispatchedInOrderAndTheRestIsHeldAfterAStop()
 		{
-			List<string> errors = new List<string>();
-			UnityEngine.Application.LogCallback onLog = (message, stackTrace, type) =>
-			{
-				if (type == LogType.Error || type == LogType.Exception)
-					errors.Add(message);
-			};
-			UnityEngine.Application.logMessageReceived += onLog;
+			List<string> errors = LoggedErrors();
 			network = RecordingNetwork.Install();
-			ServerProvidedSettings.Instance = new ServerProvidedSettings();
-			PlayerController.AllowsFlight = false;
 			Assert.True(GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.ConnectingScreen));
 			Engine.Step();
 
@@ -227,10 +195,10 @@ namespace Client.Tests
 			// waits for the next update.
 			byte[][] inner =
 			{
-				Message(ClientMessageType.SetFlight, b => b.Write(true)),
-				Message(ClientMessageType.ReceiveServerPerClientSettings, Settings(5f)),
-				Message(ClientMessageType.ConnectionRefused, b => b.Write((ushort)ConnectionRefusalReason.MaxPlayerCount)),
-				Message(ClientMessageType.ReceiveServerPerClientSettings, Settings(7f))
+				RecordingNetwork.Message(ClientMessageType.SetFlight, b => b.Write(true)),
+				RecordingNetwork.Message(ClientMessageType.ReceiveServerPerClientSettings, Settings(5f)),
+				RecordingNetwork.Message(ClientMessageType.ConnectionRefused, b => b.Write((ushort)ConnectionRefusalReason.MaxPlayerCount)),
+				RecordingNetwork.Message(ClientMessageType.ReceiveServerPerClientSettings, Settings(7f))
 			};
 			using (ByteBuilder meta = ByteBuilder.Get())
 			using (ByteBuilder batch = ByteBuilder.Get())
@@ -253,12 +221,11 @@ namespace Client.Tests
 			// In play, an unknown type is reported and the next message is read.
 			GameSceneManager.TryUnloadSceneHelper(GameSceneManager.EScene.ConnectingScreen);
 			Engine.Step();
-			Assert.True(ClientWrapper.ProcessMessage(new MessageIn { Reader = ByteReader.Get(Message((ClientMessageType)60000, b => b.Write(1))) }));
+			Assert.True(ClientWrapper.ProcessMessage(new MessageIn { Reader = ByteReader.Get(RecordingNetwork.Message((ClientMessageType)60000, b => b.Write(1))) }));
 			Engine.Step();
 			Assert.Contains("Unknown message type received. type = 60000", errors);
 			RecordingNetwork.Receive(ClientMessageType.SetFlight, b => b.Write(true));
 			Assert.True(PlayerController.AllowsFlight);
-			UnityEngine.Application.logMessageReceived -= onLog;
 		}
 	}
 }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Shared;
+using StandardAssets.Characters.Physics;
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Welremex.UI.SettingsMenu;
 using Xunit;
@@ -54,6 +56,11 @@ namespace Client.Tests
 			GameManager.QueuedWorkshopOptions = null;
 			GameManager.QueuedHostOptions = null;
 			GameManager.QueuedPassword = null;
+			// What the server's messages and the in-game scene set.
+			PlayerController.AllowsFlight = false;
+			ServerProvidedSettings.Instance = new ServerProvidedSettings();
+			ColonySurvival.Client.Scenes.Ingame.FirstPerson.ManagementObject.OnLoad = null;
+			CursorWrapper.Unlock();
 			SavedVariables.Reload();
 		}
 
@@ -62,7 +69,7 @@ namespace Client.Tests
 			type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			Environment.CurrentDirectory = previousDirectory;
 			Directory.Delete(directory, true);
@@ -96,12 +103,71 @@ namespace Client.Tests
 		}
 
 		/// <summary>
+		/// A UI object under the parent, as a scene holds one.
+		/// </summary>
+		protected static GameObject Child(GameObject parent, string name)
+		{
+			GameObject child = new GameObject(name, typeof(RectTransform));
+			child.transform.SetParent(parent.transform, false);
+			return child;
+		}
+
+		/// <summary>
+		/// The in-game scene's player: its body with the camera under it, the character controller
+		/// and the collider.
+		/// </summary>
+		protected static PlayerBody MakePlayer()
+		{
+			GameObject player = new GameObject("Player");
+			PlayerBody body = player.AddComponent<PlayerBody>();
+			body.CameraObject = new GameObject("Camera").transform;
+			body.CameraObject.SetParent(player.transform, false);
+			body.CharController = player.AddComponent<OpenCharacterController>();
+			body.CharCollider = player.AddComponent<CapsuleCollider>();
+			return body;
+		}
+
+		/// <summary>
+		/// A key pressed for one frame, with InputManager's part of the frame.
+		/// </summary>
+		protected static void Press(KeyCode key)
+		{
+			Engine.SetKey(key, true);
+			InputManager.Update();
+			Engine.SetKey(key, false);
+			Engine.Step();
+		}
+
+		/// <summary>
+		/// The errors and exceptions logged from now on (Unity messages log what they throw). The next
+		/// Engine.Reset drops the handler.
+		/// </summary>
+		protected static List<string> LoggedErrors()
+		{
+			List<string> errors = new List<string>();
+			UnityEngine.Application.logMessageReceived += (message, stackTrace, type) =>
+			{
+				if (type == LogType.Exception || type == LogType.Error)
+					errors.Add(message);
+			};
+			return errors;
+		}
+
+		/// <summary>
+		/// Sets the named field that the scene sets.
+		/// </summary>
+		protected static void Set(object target, string field, object value)
+		{
+			target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+		}
+
+		/// <summary>
 		/// Gives a page the control its scene wires into the named field.
 		/// </summary>
 		protected static T Wire<T>(MonoBehaviour page, string field) where T : Component
 		{
 			T control = new GameObject(field).AddComponent<T>();
-			page.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, control);
+			Set(page, field, control);
 			return control;
 		}
 	}
@@ -179,7 +245,7 @@ namespace Client.Tests
 			SettingsGameplayKey row = new GameObject("Row").AddComponent<SettingsGameplayKey>();
 			Wire<Text>(row, "uiKeyDescription");
 			Wire<Text>(row, "uiKeySetText");
-			typeof(SettingsGameplayKeyMapping).GetField("uiPrototypeKey", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, row);
+			Set(page, "uiPrototypeKey", row);
 
 			page.SetActive(true);
 			// What a row does once a key is pressed for its action.

@@ -31,8 +31,7 @@ namespace Client.Tests
 		/// </summary>
 		static Component New(Type type, GameObject parent, string name = null)
 		{
-			GameObject go = new GameObject(name ?? type.Name, typeof(RectTransform));
-			go.transform.SetParent(parent.transform, false);
+			GameObject go = Child(parent, name ?? type.Name);
 			Component behaviour = go.GetComponent(type) ?? go.AddComponent(type);
 			if (type.Assembly != typeof(GameManager).Assembly)
 				return behaviour;

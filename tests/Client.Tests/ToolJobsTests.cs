@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using ColonySurvival.Client.UI.Ingame;
 using NPC;
 using Shared;
 using Shared.Networking;
-using StandardAssets.Characters.Physics;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -79,12 +77,7 @@ namespace Client.Tests
 			new GameObject("Sky").AddComponent<TOD_Sky>();
 			Resources.Load<GameObject>("BulletTrailCurved").AddComponent<TrailRenderer>();
 			Resources.Load<GameObject>("BulletTrailStraight").AddComponent<LineRenderer>();
-			GameObject player = new GameObject("Player");
-			body = player.AddComponent<PlayerBody>();
-			body.CameraObject = new GameObject("Camera").transform;
-			body.CameraObject.SetParent(player.transform, false);
-			body.CharController = player.AddComponent<OpenCharacterController>();
-			body.CharCollider = player.AddComponent<CapsuleCollider>();
+			body = MakePlayer();
 			Engine.Step();
 			RecordingNetwork.Receive(ClientMessageType.ReceiveWorldData, b =>
 			{
@@ -105,22 +98,9 @@ namespace Client.Tests
 			Engine.Step();
 		}
 
-		static void SetBlock(int x, int y, int z, string type)
-		{
-			RecordingNetwork.Receive(ClientMessageType.BlockChange, b =>
-			{
-				b.WriteVariable(x);
-				b.WriteVariable(y);
-				b.WriteVariable(z);
-				b.WriteVariable(Type(type));
-			});
-		}
+		static void SetBlock(int x, int y, int z, string type) => WorldTests.ChangeBlock(new Vector3Int(x, y, z), Type(type));
 
-		ushort TypeAt(int x, int y, int z)
-		{
-			Assert.True(world.TryGetTypeAt(new Vector3Int(x, y, z), out ushort type));
-			return type;
-		}
+		ushort TypeAt(int x, int y, int z) => WorldTests.TypeAt(world, x, y, z);
 
 		/// <summary>
 		/// Frames of play, as GameManager's Update runs them, with the button held and the camera on
@@ -157,11 +137,6 @@ namespace Client.Tests
 			});
 		}
 
-		static void Set(object target, string field, object value)
-		{
-			target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-		}
-
 		/// <summary>
 		/// The in-game menu with the popups and controls the tools reach, in first-person play. Its
 		/// own Start and Update (settings, quick start, break progress) and the bar's redraw stay off.
@@ -172,21 +147,15 @@ namespace Client.Tests
 			root.SetActive(false);
 			InGameMenu menu = root.AddComponent<InGameMenu>();
 			menu.enabled = false;
-			T Child<T>(string name) where T : Component
-			{
-				T child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
-				child.transform.SetParent(root.transform, false);
-				return child;
-			}
 			List<RectTransform> tabs = Enumerable.Range(0, 4).Select(i => new GameObject("Tab" + i).AddComponent<RectTransform>()).ToList();
-			InventoryMenu inventory = Child<InventoryMenu>("Inventory");
+			InventoryMenu inventory = Child(root, "Inventory").AddComponent<InventoryMenu>();
 			Set(inventory, "tabParents", tabs);
 			Set(inventory, "activeColonyButtons", new List<Button>());
-			InventoryBar bar = Child<InventoryBar>("InventoryBar");
+			InventoryBar bar = Child(root, "InventoryBar").AddComponent<InventoryBar>();
 			bar.enabled = false;
 			Set(bar, "SelectionSpot", new GameObject("Selection", typeof(RectTransform)));
-			toolJob = Child<PopupToolJob>("ToolJob");
-			Child<InventoryHover>("Hover").gameObject.SetActive(false);
+			toolJob = Child(root, "ToolJob").AddComponent<PopupToolJob>();
+			Child(root, "Hover").AddComponent<InventoryHover>().gameObject.SetActive(false);
 			Set(menu, "crosshair", new GameObject("Crosshair"));
 			Wire<Text>(Wire<SelectionSizeOverlay>(menu, "sizeOverlay"), "text");
 			InventoryBarDescription description = Wire<InventoryBarDescription>(menu, "inventoryBarDescription");
@@ -285,28 +254,8 @@ namespace Client.Tests
 		public void ProjectilesHitAnNpcOrTheTerrainAndServerTrailsFade()
 		{
 			StartWorld();
-			GameObject bodyPrefab = Resources.Load<GameObject>("GenericBodyCollider");
-			bodyPrefab.AddComponent<MeshFilter>();
-			bodyPrefab.AddComponent<MeshRenderer>();
-			RecordingNetwork.Receive(ClientMessageType.ReceiveNPCTypes, b =>
-			{
-				b.Write("albedo.png");
-				b.Write("normal.png");
-				b.Write("special.png");
-				b.Write((ushort)1);
-				b.Write(false);
-				b.Write("Colonist");
-				b.Write(2f);
-				b.Write(new byte[6], 0, 6);
-			});
-			RecordingNetwork.Receive(ClientMessageType.NPCPosition, b =>
-			{
-				b.WriteVariable(7);
-				b.Write((ushort)1);
-				b.Write(new Vector3(8f, 1f, 5f));
-				b.WriteVariable(90u);
-				b.Write(false);
-			});
+			NpcTests.ReceiveColonist();
+			RecordingNetwork.Receive(ClientMessageType.NPCPosition, b => NpcTests.WriteNPC(b, 7, 1, new Vector3(8f, 1f, 5f)));
 			SetBlock(8, 1, 9, "stone");
 
 			// An arrow flying into the NPC reports the hit and sticks in its body.

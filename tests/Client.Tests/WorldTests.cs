@@ -134,7 +134,7 @@ namespace Client.Tests
 				builder.Write((i >> 4 & 15) == 0 && (i & 15) < depth ? Stone : (ushort)0);
 		}
 
-		static void ChangeBlock(Vector3Int position, ushort type)
+		internal static void ChangeBlock(Vector3Int position, ushort type)
 		{
 			RecordingNetwork.Receive(ClientMessageType.BlockChange, b =>
 			{
@@ -158,7 +158,7 @@ namespace Client.Tests
 			return 0;
 		}
 
-		static ushort TypeAt(World world, int x, int y, int z)
+		internal static ushort TypeAt(World world, int x, int y, int z)
 		{
 			Assert.True(world.TryGetTypeAt(new Vector3Int(x, y, z), out ushort type));
 			return type;
