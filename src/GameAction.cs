@@ -112,6 +112,7 @@ public static class GameAction
     if (chunk == null)
       return;
     bool changed = false;
+    ushort oldType = 0;
     chunk.LockWrite();
     try
     {
@@ -120,7 +121,6 @@ public static class GameAction
       // happens here.
       if (chunk.ChunkType >= ChunkType.ItemTypes)
       {
-        ushort oldType;
         chunk.SetTypeAtSilently(positionLocal, type, out oldType, out changed);
         ItemTypesClient.SpecialRemove(pos, oldType, true);
         ItemTypesClient.SpecialLoad(pos, type, true);
@@ -139,6 +139,7 @@ public static class GameAction
     }
     if (!changed)
       return;
+    world.TriggerOnBlockChange(pos, oldType, type, true);
     chunk?.RefreshMeshIfNeeded(world);
     // A block on a chunk face (local 0 or 15, chunks being 16 wide) can change the visible faces
     // of the neighbouring chunk, so that chunk's mesh is refreshed too.

@@ -215,6 +215,10 @@ namespace Client.Tests
 			int uploads = 1;
 			RunUntil(() => found[0].Render(layers, 0, ref copied, ref uploads));
 			Assert.True(copied);
+			// A stone from the server beside it shades the volume, which is computed anew.
+			copied = false;
+			ChangeBlock(new Vector3Int(6, 1, 5), Stone);
+			RunUntil(() => found[0].Render(layers, 0, ref copied, ref uploads) && copied);
 
 			ChangeBlock(new Vector3Int(5, 1, 5), 0);
 			RunUntil(() => SourcesAt(new Vector3(5f, 1f, 5f), found) == 0);
