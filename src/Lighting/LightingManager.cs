@@ -124,7 +124,7 @@ namespace Lighting
 
         void World.IWorldUpdateReceiver.OnChunkDataLoaded(Chunk chunk)
         {
-            processThread.QueueChunkLoad(chunk);
+            processThread?.QueueChunkLoad(chunk);
             perChunkTorchLock.Enter();
             try
             {

@@ -256,6 +256,15 @@ namespace Client.Tests
 			StartNetworking(EConnectionType.LocalHost);
 			EnterWorld();
 			Assert.True(ClientWrapper.TryGetManager(out NetworkLocal _));
+			// Left without an error, and joined again.
+			GameManager.ReloadToMainMenu();
+			RunUntil(() => GameSceneManager.IsMainMenuLoaded && !GameSceneManager.IsFirstPersonSceneLoaded);
+			inGame = false;
+			// The connecting screen's objects go with their scene; the main menu's tells the mods.
+			UnityEngine.Object.Destroy(screen.transform.parent.gameObject);
+			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
+			StartNetworking(EConnectionType.LocalHost);
+			EnterWorld();
 		}
 
 		/// <summary>
