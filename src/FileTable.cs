@@ -28,6 +28,7 @@ public class FileTable : IDisposable
         public byte[] Data;
         public int Received;
         public bool Done;
+        public bool Cached;
     }
 
     readonly List<Entry> entries = new List<Entry>();
@@ -56,6 +57,7 @@ public class FileTable : IDisposable
             string cachePath = CACHE_DIRECTORY + entry.Key;
             if (File.Exists(cachePath) && new FileInfo(cachePath).Length == entry.Data.Length)
             {
+                entry.Cached = true;
                 Action read = delegate
                 {
                     entry.Data = File.ReadAllBytes(cachePath);
@@ -77,7 +79,7 @@ public class FileTable : IDisposable
         Entry entry = entries[reader.ReadVariableInt()];
         int offset = reader.ReadVariableInt();
         int length = reader.ReadVariableInt();
-        if (entry.Done)
+        if (entry.Done || entry.Cached)
             return;
 
         reader.ReadBytes(entry.Data, offset, length);

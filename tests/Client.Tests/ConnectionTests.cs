@@ -256,7 +256,7 @@ namespace Client.Tests
 			StartNetworking(EConnectionType.LocalHost);
 			EnterWorld();
 			Assert.True(ClientWrapper.TryGetManager(out NetworkLocal _));
-			// Left without an error, and joined again.
+			// Left without an error, and joined again: each file read from the cache completes once.
 			GameManager.ReloadToMainMenu();
 			RunUntil(() => GameSceneManager.IsMainMenuLoaded && !GameSceneManager.IsFirstPersonSceneLoaded);
 			inGame = false;
@@ -265,6 +265,8 @@ namespace Client.Tests
 			ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
 			StartNetworking(EConnectionType.LocalHost);
 			EnterWorld();
+			int Jobs(string field) => (int)typeof(ConnectionScreenManager).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(screen);
+			Assert.Equal(Jobs("fileTableJobsTotal"), Jobs("fileTableJobsDone"));
 		}
 
 		/// <summary>
