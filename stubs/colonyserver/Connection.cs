@@ -32,6 +32,10 @@ namespace ServerStandIn
         readonly bool isHost;
         EState state;
         bool sentWorld;
+        /// <summary>
+        /// Sent in ConnectionRequest; the ticket has to carry it.
+        /// </summary>
+        ulong steamID;
 
         public Connection(Server server, TCPWrapper tcp, bool isHost)
         {
@@ -96,11 +100,11 @@ namespace ServerStandIn
             switch (type)
             {
                 case ServerMessageType.ConnectionRequest:
-                    // The version (three ints) and the Steam id are not checked.
+                    // The version (three ints) is not checked.
                     reader.ReadS32();
                     reader.ReadS32();
                     reader.ReadS32();
-                    reader.ReadU64();
+                    steamID = reader.ReadU64();
                     CheckPassword(reader.ReadString(), true);
                     break;
                 case ServerMessageType.Password:
@@ -108,9 +112,18 @@ namespace ServerStandIn
                         CheckPassword(reader.ReadString(), false);
                     break;
                 case ServerMessageType.AuthTicket:
-                    // Without Steam no ticket is asked for, or could be checked.
+                    // The ticket (length, then bytes; -1 for none) is the Steam stand-in's: the
+                    // user's Steam id first. The host is asked for none.
                     if (state == EState.WaitingOnTicket)
                     {
+                        int length = reader.ReadS32();
+                        if (!isHost && (length < 8 || BitConverter.ToUInt64(reader.ReadBytes(length), 0) != steamID))
+                        {
+                            Log.Write("Refused an invalid ticket");
+                            Send(ClientMessageType.ConnectionRefused, builder => builder.Write((ushort)ConnectionRefusalReason.InvalidTicket));
+                            Close();
+                            break;
+                        }
                         state = EState.Accepted;
                         Send(ClientMessageType.ConnectionAccepted, WriteAddress);
                     }
@@ -176,7 +189,8 @@ namespace ServerStandIn
                     builder.Write(version.Major);
                     builder.Write(version.Minor);
                     builder.Write(version.Build);
-                    builder.Write(false);
+                    // A ticket is asked of every client but the host.
+                    builder.Write(!isHost);
                     WriteAddress(builder);
                 });
             }

@@ -276,7 +276,9 @@ namespace Client.Tests
 		{
 			JoinByAddress(ServerPassword);
 			EnterWorld();
-			Assert.True(ClientWrapper.TryGetManager(out NetworkSteam _));
+			Assert.True(ClientWrapper.TryGetManager(out NetworkSteam network));
+			// The server asked for the ticket, which the client got from Steam.
+			Assert.NotEqual(0U, ((Steamworks.HAuthTicket)typeof(NetworkSteam).GetField("ticket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(network)).m_HAuthTicket);
 		}
 
 		[Fact]
