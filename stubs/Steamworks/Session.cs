@@ -1,4 +1,4 @@
-// Stand-in state of a local Steam client: one signed-in user with no friends, no listed servers and no subscribed workshop items; kept in memory.
+// Stand-in state of a local Steam client: one signed-in user with no friends and no listed servers; kept in memory (the workshop's installed items are folders, see SteamUGC).
 using System;
 using System.Collections.Generic;
 
@@ -33,6 +33,7 @@ namespace Steamworks
         {
             public PublishedFileId_t Item;
             public string Content;
+            public string Preview;
             public string Tags;
         }
     }

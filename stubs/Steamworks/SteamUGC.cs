@@ -1,6 +1,7 @@
-// Stand-in for Steamworks.NET's SteamUGC (workshop): nothing subscribed or installed; items the user creates and updates are kept in memory.
+// Stand-in for Steamworks.NET's SteamUGC (workshop): the folders under workshop/ in the working directory, named by item id, are the subscribed, installed items; a submitted update stores its files there; created items and their tags are kept in memory.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -8,24 +9,45 @@ namespace Steamworks
 {
     public static class SteamUGC
     {
-        public static uint GetNumSubscribedItems() => 0;
+        static string Folder(PublishedFileId_t item) => Path.Combine("workshop", item.ToString());
 
-        public static uint GetSubscribedItems(PublishedFileId_t[] pvecPublishedFileID, uint cMaxEntries) => 0;
+        static bool IsInstalled(PublishedFileId_t item) => item != PublishedFileId_t.Invalid && Directory.Exists(Folder(item));
 
-        public static uint GetItemState(PublishedFileId_t nPublishedFileID) => (uint)EItemState.k_EItemStateNone;
+        /// <summary>The items whose folders are under workshop/, by id.</summary>
+        static PublishedFileId_t[] Installed() => (Directory.Exists("workshop") ? Directory.GetDirectories("workshop") : new string[0])
+            .Select(folder => ulong.TryParse(Path.GetFileName(folder), NumberStyles.None, CultureInfo.InvariantCulture, out ulong id) ? new PublishedFileId_t(id) : PublishedFileId_t.Invalid)
+            .Where(IsInstalled).Distinct().OrderBy(item => item).ToArray();
 
-        public static bool GetItemInstallInfo(PublishedFileId_t nPublishedFileID, out ulong punSizeOnDisk, out string pchFolder, uint cchFolderSize, out uint punTimeStamp)
+        public static uint GetNumSubscribedItems() => (uint)Installed().Length;
+
+        public static uint GetSubscribedItems(PublishedFileId_t[] pvecPublishedFileID, uint cMaxEntries)
         {
-            punSizeOnDisk = 0;
-            pchFolder = null;
-            punTimeStamp = 0;
-            return false;
+            PublishedFileId_t[] items = Installed();
+            uint count = Math.Min(Math.Min(cMaxEntries, (uint)pvecPublishedFileID.Length), (uint)items.Length);
+            Array.Copy(items, pvecPublishedFileID, count);
+            return count;
         }
 
-        public static bool DownloadItem(PublishedFileId_t nPublishedFileID, bool bHighPriority) => false;
+        public static uint GetItemState(PublishedFileId_t nPublishedFileID) => (uint)(IsInstalled(nPublishedFileID) ? EItemState.k_EItemStateSubscribed | EItemState.k_EItemStateInstalled : EItemState.k_EItemStateNone);
 
+        /// <summary>The item's full folder path, the bytes of its files and its folder's last write time in Unix seconds.</summary>
+        public static bool GetItemInstallInfo(PublishedFileId_t nPublishedFileID, out ulong punSizeOnDisk, out string pchFolder, uint cchFolderSize, out uint punTimeStamp)
+        {
+            bool installed = IsInstalled(nPublishedFileID);
+            DirectoryInfo folder = new DirectoryInfo(Folder(nPublishedFileID));
+            punSizeOnDisk = installed ? (ulong)folder.EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length) : 0;
+            pchFolder = installed ? folder.FullName : null;
+            punTimeStamp = installed ? (uint)new DateTimeOffset(folder.LastWriteTimeUtc).ToUnixTimeSeconds() : 0;
+            return installed;
+        }
+
+        /// <summary>An installed item is up to date, so this answers true with nothing to fetch; an unknown item fails.</summary>
+        public static bool DownloadItem(PublishedFileId_t nPublishedFileID, bool bHighPriority) => IsInstalled(nPublishedFileID);
+
+        /// <summary>The new id is past every handle and every item folder already there.</summary>
         public static SteamAPICall_t CreateItem(AppId_t nConsumerAppId, EWorkshopFileType eFileType)
         {
+            SteamAPI.Local.LastHandle = Math.Max(SteamAPI.Local.LastHandle, Installed().LastOrDefault().m_PublishedFileId);
             PublishedFileId_t item = new PublishedFileId_t(++SteamAPI.Local.LastHandle);
             SteamAPI.Local.Items.Add(new SteamUGCDetails_t { m_nPublishedFileId = item, m_rgchTitle = "", m_rgchTags = "" });
             return CallResult<CreateItemResult_t>.Post(new CreateItemResult_t { m_eResult = EResult.k_EResultOK });
@@ -52,9 +74,18 @@ namespace Steamworks
             return update != null;
         }
 
-        public static bool SetItemPreview(UGCUpdateHandle_t handle, string pszPreviewFile) => SteamAPI.Local.Updates.ContainsKey(handle) && File.Exists(pszPreviewFile);
+        public static bool SetItemPreview(UGCUpdateHandle_t handle, string pszPreviewFile)
+        {
+            if (!SteamAPI.Local.Updates.TryGetValue(handle, out Session.ItemUpdate update) || !File.Exists(pszPreviewFile))
+                return false;
+            update.Preview = pszPreviewFile;
+            return true;
+        }
 
-        /// <summary>Applies the staged tags to an item the user created; an unknown item or a missing content folder fails.</summary>
+        /// <summary>
+        /// Applies the staged tags to an item the user created, and publishes its staged content folder's files (in place of
+        /// the old ones) and preview file into the item's folder under workshop/; an unknown item or a missing content folder fails.
+        /// </summary>
         public static SteamAPICall_t SubmitItemUpdate(UGCUpdateHandle_t handle, string pchChangeNote)
         {
             SteamAPI.Local.Updates.Remove(handle, out Session.ItemUpdate update);
@@ -64,9 +95,32 @@ namespace Steamworks
                 result = EResult.k_EResultFileNotFound;
             else if (update.Content != null && !Directory.Exists(update.Content))
                 result = EResult.k_EResultInvalidParam;
-            else if (update.Tags != null)
-                SteamAPI.Local.Items[index] = SteamAPI.Local.Items[index] with { m_rgchTags = update.Tags };
+            else
+            {
+                if (update.Tags != null)
+                    SteamAPI.Local.Items[index] = SteamAPI.Local.Items[index] with { m_rgchTags = update.Tags };
+                if (update.Content != null || update.Preview != null)
+                    Publish(update);
+            }
             return CallResult<SubmitItemUpdateResult_t>.Post(new SubmitItemUpdateResult_t { m_eResult = result });
+        }
+
+        static void Publish(Session.ItemUpdate update)
+        {
+            string folder = Folder(update.Item);
+            if (update.Content != null && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+            foreach (string file in update.Content == null ? new string[0] : Directory.GetFiles(update.Content, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(folder, Path.GetRelativePath(update.Content, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+            if (update.Preview != null)
+                File.Copy(update.Preview, Path.Combine(folder, Path.GetFileName(update.Preview)), true);
+            // The folder makes it an installed item, which Steam announces.
+            Callback<ItemInstalled_t>.Post(default);
         }
 
         /// <summary>Submits complete at the next RunCallbacks, so no progress is ever reported.</summary>

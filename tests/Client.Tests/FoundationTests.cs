@@ -113,14 +113,17 @@ namespace Client.Tests
 		{
 			Directory.CreateDirectory("gamedata/mods/a");
 			Directory.CreateDirectory("gamedata/mods/b/deep");
-			Directory.CreateDirectory("workshop");
+			Directory.CreateDirectory("workshop/77");
 			Directory.CreateDirectory("gamedata/savegames/w");
 			File.WriteAllText("gamedata/mods/a/modInfo.json", "[{\"name\": \"fancy\", \"version\": \"1.2.0\"}, {\"name\": \"plain\", \"version\": \"1.0.0\"}]");
 			File.WriteAllText("gamedata/mods/b/deep/modInfo.json", "[{\"name\": \"fancy\", \"version\": \"1.10.0\"}]");
-			File.WriteAllText("workshop/modInfo.json", "[{\"name\": \"plain\", \"version\": \"0.9.0\"}, {\"name\": \"extra\", \"version\": \"2.0.0\"}]");
+			File.WriteAllText("workshop/77/modInfo.json", "[{\"name\": \"plain\", \"version\": \"0.9.0\"}, {\"name\": \"extra\", \"version\": \"2.0.0\"}]");
 			File.WriteAllText("gamedata/savegames/w/modstate.json", "{\"entries\": [{\"ModName\": \"fancy\", \"ModVersionLastKnown\": \"1.2.0\", \"Enabled\": true}, {\"ModName\": \"gone\", \"ModVersionLastKnown\": \"1.0.0\", \"Enabled\": true}]}");
 
-			ModLoader.ModLoadingState state = await ModLoader.GetModSettings("gamedata/savegames/w/", new List<(ulong, string)> { (77, "workshop") });
+			// Steam's workshop item 77, subscribed and installed.
+			GameManager.Instance = new UnityEngine.GameObject("GameManager").AddComponent<GameManager>();
+			SteamManager.Initialize();
+			ModLoader.ModLoadingState state = await ModLoader.GetModSettings("gamedata/savegames/w/", SteamManager.GetWorkshopFolders());
 			// 1.10 is newer than 1.2 by number; the workshop's older plain is dropped.
 			Assert.Equal(new[] { "plain 1.0.0", "fancy 1.10.0", "extra 2.0.0" }, state.ModDescriptions.Select(pair => pair.Item2.name + " " + pair.Item2.version));
 			Assert.True(state.TryGetModByName("extra", out var extra));

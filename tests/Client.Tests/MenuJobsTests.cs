@@ -177,6 +177,8 @@ namespace Client.Tests
 			Frame();
 			Frame();
 			Assert.False(editor.gameObject.activeSelf);
+			// The item's folder in Steam's workshop holds the world's files.
+			Assert.Equal(new[] { "scenarioInfo.json", "settings_readonly.json", "settings_variable.json" }, Directory.GetFiles(Assert.Single(Directory.GetDirectories("workshop"))).Select(Path.GetFileName).Order());
 			list.ListParent.GetChild(0).GetComponent<Button>().onClick.Invoke();
 			// Reopened, the item's tag selects the world type again.
 			Assert.Equal(6, editor.ContentTypeDropdown.value);

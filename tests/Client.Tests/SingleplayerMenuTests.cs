@@ -70,6 +70,7 @@ namespace Client.Tests
 			menu.settingsGenerate = (GenerateWorldSettingsBehaviour)New(typeof(GenerateWorldSettingsBehaviour), menu.newWorldMenu);
 			menu.settingsGenerate._ParentMenu = menu;
 			menu.settingsWorkshop = (WorkshopSettingsBehaviour)New(typeof(WorkshopSettingsBehaviour), menu.newWorldMenu);
+			menu.settingsWorkshop._ParentMenu = menu;
 			menu.settingsWorkshop.gameObject.SetActive(false);
 			menu.hostSettingsMenu = (HostingSettingsBehaviour)New(typeof(HostingSettingsBehaviour), menu.hostSettingsParent);
 			// As the main menu opens it.
@@ -166,6 +167,17 @@ namespace Client.Tests
 			Assert.True(GameSceneManager.IsConnectingScreen);
 			Assert.Equal(EWorldType.Singleplayer, GameManager.QueuedNewOptions.WorldType);
 			Assert.Empty(JToken.Parse(File.ReadAllText("gamedata/savegames/delta/modstate.json"))["entries"]);
+
+			// Steam's workshop scenario is offered and copied into a new singleplayer save.
+			Directory.CreateDirectory("workshop/5");
+			File.WriteAllText("workshop/5/scenarioInfo.json", "{\"name\": \"isle\"}");
+			File.WriteAllText("workshop/5/settings_readonly.json", "{\"WorldType\": 0}");
+			SteamManager.Initialize();
+			menu.settingsWorkshop.gameObject.SetActive(true);
+			Assert.Equal("isle", Assert.Single(menu.settingsWorkshop._WorldOptionsDropdown.options).text);
+			menu.settingsWorkshop.SetWorldName("isle");
+			menu.CompleteWorldSettings();
+			Assert.Equal(1, (int)JToken.Parse(File.ReadAllText("gamedata/savegames/isle/settings_readonly.json"))["WorldType"]);
 		}
 
 		[Fact]
