@@ -109,7 +109,10 @@ namespace NetworkUI {
 					} else if (blockType == ENetworkBlockType.LocalStorage) {
 						root.LocalStorage = reader.ReadJSON();
 					} else {
-						root.Items.Add(DeserializeItem(blockType, reader));
+						IItem item = DeserializeItem(blockType, reader);
+						if (item != null) {
+							root.Items.Add(item);
+						}
 					}
 				} catch(Exception e) {
 					Log.WriteException("Exception deserializing networkmenu item type {0}", e, blockType);

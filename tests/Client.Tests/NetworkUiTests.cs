@@ -25,6 +25,15 @@ namespace Client.Tests
 			new GameObject("Label", typeof(RectTransform)).transform.SetParent(prefab.transform);
 		}
 
+		/// <summary>
+		/// An item of a type this client doesn't know: its type byte alone.
+		/// </summary>
+		class UnknownItem : IItem
+		{
+			public void Spawn(NetworkMenu rootMenu, RectTransform rectParent) { }
+			public void Serialize(ByteBuilder b) { b.Write((byte)200); }
+		}
+
 		[Fact]
 		public void ColonyMenuFromTheServerIsSpawnedWithEachItemAndItsButtonCallsBack()
 		{
@@ -65,6 +74,8 @@ namespace Client.Tests
 			menu.Items.Add(new DropDown("menu.title", "choice", new List<string> { "a", "b" }));
 			menu.Items.Add(new DropDownNoLabel("choice", new List<string> { "c", "d" }));
 			menu.Items.Add(new HorizontalRow(new List<(IItem, int)> { (new EmptySpace(5), 100), (new Label("menu.title"), 200) }));
+			// Skipped, with the items after it still shown.
+			menu.Items.Add(new UnknownItem());
 			menu.Items.Add(new HorizontalSplit(new ItemIcon(1, 40), new Label(new LabelData("plain", TextAnchor.MiddleLeft, 15)), 44, 44, HorizontalSplit.ESplitType.Absolute, 8));
 			menu.Items.Add(new ButtonCallback("colony.rename", new LabelData("menu.title", TextAnchor.MiddleCenter, 18, LabelData.ELocalizationType.FromDataBase), ButtonPayload: new JObject { ["id"] = 4 }));
 			RecordingNetwork.Receive(ClientMessageType.SetNetworkUI, b =>
@@ -73,7 +84,7 @@ namespace Client.Tests
 				menu.Serialize(b);
 			});
 
-			Assert.Equal(menu.Items.Count, content.childCount);
+			Assert.Equal(menu.Items.Count - 1, content.childCount);
 			UnityEngine.UI.Text[] labels = content.GetComponentsInChildren<UnityEngine.UI.Text>(true);
 			Assert.Equal("Colony", labels[0].text);
 			Assert.Equal(Color.green, labels[0].color);
