@@ -58,6 +58,8 @@ namespace Client.Tests
 				Assert.Equal(12345678901L, root.GetAs<long>("Z"));
 				string compact = "{\"Z\":12345678901,\"a\":{\"s\":\"x\\\"y\\n\",\"t\":true},\"b\":[1,-2,1.5]}";
 				Assert.Equal(compact, JSON.SerializeToString(root));
+				JSONNode clone = JSON.DeserializeString("{\"n\": null}").DeepClone()["n"];
+				Assert.True(clone.NodeType == NodeType.Value && clone.BareObject == null);
 
 				// The second save replaces the first through a side file and keeps a backup.
 				JSON.Serialize("gamedata/test.json", new JSONNode().SetAs("old", 1));

@@ -700,12 +700,11 @@ namespace Welremex.JSON
 
         public JSONNode DeepClone()
         {
-            // A collection with no children yet clones to an empty node of the same type; a Value
-            // node holding null reaches the Value constructor overload through the object cast
-            // only if type were Value, so here new JSONNode(Value) would throw.
+            // A collection with no children yet clones to an empty node of the same type, and a
+            // Value node holding null to a Value node holding null.
             if (data == null)
             {
-                return new JSONNode(type);
+                return type == NodeType.Value ? new JSONNode((object)null) : new JSONNode(type);
             }
             switch (type)
             {
