@@ -544,8 +544,8 @@ public static class MeshImporter
           string str = node.GetAs<string>();
           Welremex.Math.TryParseColor(str.Substring(0, 7), out Color32 color32_1);
           Welremex.Math.TryParseColor(str.Substring(9, 7), out Color32 color32_2);
-          // Only the target color is turned linear; the source is matched against PLY colors that
-          // were already made linear.
+          // Both are turned linear, as the PLY colors they are matched against and replace.
+          color32_1 = ((Color) color32_1).linear;
           color32_2 = ((Color) color32_2).linear;
           return (color32_1, color32_2);
         }).ToArray<(Color32, Color32)>();

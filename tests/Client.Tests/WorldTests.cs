@@ -246,6 +246,9 @@ namespace Client.Tests
 			Mesh quad = MeshImporter.ImportFile(new MeshImporter.MeshSettings("quad.ply", null, Vector2.zero), Data("quad.ply"));
 			Assert.Equal(6, quad.vertices.Length);
 			Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, quad.triangles);
+			// A colour is replaced by its linear value, pure or not.
+			quad = MeshImporter.ImportFile(new MeshImporter.MeshSettings("quad.ply", Welremex.JSON.JSON.DeserializeString("[\"#C08040->#FFFFFF\"]"), Vector2.zero), Data("quad.ply"));
+			Assert.Equal(new Color32(255, 255, 255, 255), ((Color32[])typeof(Mesh).GetField("m_Colors", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(quad))[5]);
 		}
 
 		[Fact]
