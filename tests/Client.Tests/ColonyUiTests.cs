@@ -164,6 +164,33 @@ namespace Client.Tests
 		}
 
 		[Fact]
+		public void StockpileFilterOnAmountFollowsTheCurrentAmount()
+		{
+			GameObject panel = new GameObject("Stockpile", typeof(RectTransform));
+			panel.SetActive(false);
+			InventoryStockpileMenu menu = panel.AddComponent<InventoryStockpileMenu>();
+			RectTransform content = Wire<RectTransform>(menu, "contentParent");
+			Wire<RectTransform>(menu, "draggingTransform");
+			Wire<TMP_InputField>(menu, "searchFilterField");
+			Wire<Scrollbar>(menu, "contentScrollbar");
+			GameObject prototype = new GameObject("Tile", typeof(RectTransform), typeof(StockpileItem), typeof(RawImage));
+			Child(prototype, "Amount").AddComponent<TextMeshProUGUI>();
+			prototype.SetActive(false);
+			Set(menu, "prototype", prototype);
+			panel.SetActive(true);
+			ReceiveState(new InventoryItem[0], (Stone, 3), (Planks, 50));
+			menu.SetFilter("<5");
+			Engine.Step();
+			StockpileItem planks = content.GetComponentsInChildren<StockpileItem>(true).Single(tile => tile.GetItemType() == Planks);
+			Assert.False(planks.gameObject.activeSelf);
+
+			ReceiveState(new InventoryItem[0], (Stone, 3), (Planks, 2));
+			Engine.Step();
+			Assert.True(planks.gameObject.activeSelf);
+			Assert.Equal("2", planks.GetComponentInChildren<TextMeshProUGUI>().text);
+		}
+
+		[Fact]
 		public void InventoryTopsUpStacksBeforeEmptySlotsAndConsumesAllOrNothing()
 		{
 			ReceiveState(new[] { InventoryItem.Empty, new InventoryItem(Stone, 90) });

@@ -243,10 +243,8 @@ namespace ColonySurvival.Client.UI.Ingame
             foreach (StockpileItem tile in MadeTiles.Values)
             {
                 ushort itemType = tile.GetItemType();
-                // Visibility is tested against the amount the tile last showed, and the amount is
-                // updated only afterwards. A filter on amount therefore uses the value from the
-                // previous refresh.
-                bool visible = SatisfiesFilter(itemType, tile.GetAmount());
+                int amount = stockpile.GetAmount(itemType);
+                bool visible = SatisfiesFilter(itemType, amount);
                 if (visible != tile.gameObject.activeSelf)
                 {
                     tile.gameObject.SetActive(visible);
@@ -255,7 +253,6 @@ namespace ColonySurvival.Client.UI.Ingame
                 {
                     continue;
                 }
-                int amount = stockpile.GetAmount(itemType);
                 // The label is only rewritten when the amount has changed, which saves setting
                 // text on every refresh.
                 if (amount == tile.GetAmount())
