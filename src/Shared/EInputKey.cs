@@ -53,6 +53,14 @@ namespace Shared
         ToggleAutoFocus,
         ToggleExtraSmoothMouse,
         ToggleFocusPoint,
-        ToggleDevConsole
+        ToggleDevConsole,
+        SelectTabular1,
+        SelectTabular2,
+        SelectTabular3,
+        SelectTabular4,
+        SelectTabular5,
+        SelectTabular6,
+        SelectTabular7,
+        SelectTabular8
     }
 }

@@ -241,13 +241,15 @@ namespace Client.Tests
 		public void KeyMappingPageSavesRebindsAndResets()
 		{
 			SettingsGameplayKeyMapping page = new GameObject("Keys").AddComponent<SettingsGameplayKeyMapping>();
-			Wire<RectTransform>(page, "uiListParent");
+			RectTransform list = Wire<RectTransform>(page, "uiListParent");
 			SettingsGameplayKey row = new GameObject("Row").AddComponent<SettingsGameplayKey>();
 			Wire<Text>(row, "uiKeyDescription");
 			Wire<Text>(row, "uiKeySetText");
 			Set(page, "uiPrototypeKey", row);
 
 			page.SetActive(true);
+			// Without the advanced function keys each bound key has its row, hotbar keys 1-8 too.
+			Assert.Equal(SavedVariables.Variables.DefaultKeyBindings.Count, list.childCount);
 			// What a row does once a key is pressed for its action.
 			SavedVariables.Get.SetKey(EInputKey.Jump, KeyCode.J);
 			page.SetActive(false);

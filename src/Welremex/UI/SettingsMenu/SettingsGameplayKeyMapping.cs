@@ -72,14 +72,14 @@ namespace Welremex.UI.SettingsMenu
                 switch (x.Key)
                 {
                     // Check for the advanced function keys
-                    case EInputKey.Inventory1:
-                    case EInputKey.Inventory2:
-                    case EInputKey.Inventory3:
-                    case EInputKey.Inventory4:
-                    case EInputKey.Inventory5:
-                    case EInputKey.Inventory6:
-                    case EInputKey.Inventory7:
-                    case EInputKey.Inventory8:
+                    case EInputKey.SelectTabular1:
+                    case EInputKey.SelectTabular2:
+                    case EInputKey.SelectTabular3:
+                    case EInputKey.SelectTabular4:
+                    case EInputKey.SelectTabular5:
+                    case EInputKey.SelectTabular6:
+                    case EInputKey.SelectTabular7:
+                    case EInputKey.SelectTabular8:
                         // Tab selection bindings are only listed when the advanced function keys
                         // are enabled.
                         if (!SavedVariables.Get.AreAdvancedFunctionKeysEnabled())
