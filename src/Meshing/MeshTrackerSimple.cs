@@ -35,7 +35,9 @@ namespace Meshing
       public void Clean()
       {
         TerrainRenderer.Release();
+        TerrainRenderer = default;
         WaterRenderer.Release();
+        WaterRenderer = default;
       }
 
       public void OnNewOrigin(Welremex.Vector3Int chunkPosition)

@@ -30,7 +30,9 @@ namespace Client.Tests
 		/// </summary>
 		void StartWorld()
 		{
-			StartGame();
+			// The shipped settings, whose texture qualities water's material reads, without merged meshes.
+			StartGame(JSONHelper.Deserialize<GameManager.ClientSettingsData>(Path.Combine(AppContext.BaseDirectory, "gamedata/settings/client.json")));
+			GameManager.Instance.ClientSettings.AdvancedVideo.UseMeshMerging = false;
 			Assert.True(GameSceneManager.TryLoadSceneHelper(GameSceneManager.EScene.FirstPerson));
 			Engine.Step();
 
@@ -146,16 +148,26 @@ namespace Client.Tests
 		}
 
 		/// <summary>
+		/// The meshes shown for the chunk: its terrain, and its water if it has any.
+		/// </summary>
+		static List<MeshFilter> MeshesAt(Vector3Int chunk)
+		{
+			List<MeshFilter> shown = new List<MeshFilter>();
+			foreach (MeshFilter filter in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
+			{
+				if (filter.gameObject.activeInHierarchy && filter.gameObject.layer == 8 && filter.sharedMesh != null && filter.transform.position == FloatingOrigin.RealToFake(chunk.Vector))
+					shown.Add(filter);
+			}
+			return shown;
+		}
+
+		/// <summary>
 		/// The vertex count of the terrain mesh shown for the chunk at the origin, 0 if none.
 		/// </summary>
 		static int OriginMeshVertices()
 		{
-			foreach (MeshFilter filter in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
-			{
-				if (filter.gameObject.activeInHierarchy && filter.gameObject.layer == 8 && filter.sharedMesh != null && filter.transform.position == FloatingOrigin.RealToFake(Vector3.zero))
-					return filter.sharedMesh.vertices.Length;
-			}
-			return 0;
+			List<MeshFilter> shown = MeshesAt(Vector3Int.zero);
+			return shown.Count == 0 ? 0 : shown[0].sharedMesh.vertices.Length;
 		}
 
 		internal static ushort TypeAt(World world, int x, int y, int z)
@@ -181,10 +193,25 @@ namespace Client.Tests
 			// vertices per quad; the sides against stone neighbours are hidden.
 			Assert.Equal(12, OriginMeshVertices());
 
+			// Water comes and goes (with the material paths the server sends).
+			using (ByteBuilder paths = ByteBuilder.Get())
+			{
+				foreach (string path in new[] { "water.png", "water_normal.png", "water_height.png" })
+					paths.Write(path);
+				WaterMaterial.Initialize(ByteReader.Get(paths.ToArray()));
+			}
+			ChangeBlock(new Vector3Int(5, 1, 5), Water);
+			RunUntil(() => MeshesAt(Vector3Int.zero).Count == 2);
+			ChangeBlock(new Vector3Int(5, 1, 5), 0);
+			RunUntil(() => MeshesAt(Vector3Int.zero).Count == 1);
 			ChangeBlock(new Vector3Int(3, 0, 3), 0);
 			Assert.Equal(0, TypeAt(world, 3, 0, 3));
 			// The hole splits the top and shows four inner walls.
 			RunUntil(() => OriginMeshVertices() > 12);
+			// Another chunk's first mesh takes a pooled renderer, not the one shown here.
+			ChangeBlock(new Vector3Int(-12, 1, -12), Stone);
+			RunUntil(() => MeshesAt(new Vector3Int(-16, 0, -16)).Count == 1);
+			Assert.True(OriginMeshVertices() > 12);
 		}
 
 		[Fact]
