@@ -21,6 +21,10 @@ namespace ServerStandIn
             WaitingOnPassword,
             WaitingOnTicket,
             Accepted,
+            /// <summary>
+            /// Refused; the client shows why and leaves on its own, so its messages are ignored.
+            /// </summary>
+            Refused,
             Closed
         }
 
@@ -97,6 +101,8 @@ namespace ServerStandIn
         void Process(ByteReader reader)
         {
             ServerMessageType type = (ServerMessageType)reader.ReadU16();
+            if (state == EState.Refused && type != ServerMessageType.ClientTerminated)
+                return;
             switch (type)
             {
                 case ServerMessageType.ConnectionRequest:
@@ -121,7 +127,7 @@ namespace ServerStandIn
                         {
                             Log.Write("Refused an invalid ticket");
                             Send(ClientMessageType.ConnectionRefused, builder => builder.Write((ushort)ConnectionRefusalReason.InvalidTicket));
-                            Close();
+                            state = EState.Refused;
                             break;
                         }
                         state = EState.Accepted;
@@ -203,7 +209,7 @@ namespace ServerStandIn
             {
                 Log.Write("Refused a wrong password");
                 Send(ClientMessageType.ConnectionRefused, builder => builder.Write((ushort)ConnectionRefusalReason.InvalidPassword));
-                Close();
+                state = EState.Refused;
             }
         }
 

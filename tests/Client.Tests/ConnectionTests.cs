@@ -298,6 +298,11 @@ namespace Client.Tests
 			JoinByAddress("wrong");
 			RunUntil(() => ConnectionScreenManager.connectionState == EConnectionState.WaitingOnReloadToMenu);
 			Assert.Equal(string.Format(Locale.GetTranslation("connectingscreen.refused_main"), Locale.GetTranslation("connectingscreen.refused.invalidpassword")), ScreenText);
+			// The refusal stays up for its 5 seconds, past the heartbeats that find a closed socket.
+			Stopwatch watch = Stopwatch.StartNew();
+			while (watch.Elapsed.TotalSeconds < 2)
+				Frame();
+			Assert.True(GameSceneManager.IsConnectingScreen && !GameSceneManager.IsMainMenuLoaded);
 		}
 
 		[Fact]
