@@ -194,7 +194,7 @@ public static class ChunkManager
                 if (c != null && c.ChunkType == ChunkType.MakingMesh)
                 {
                     madeChunk = true;
-                    MeshChunk(c);
+                    MeshChunk(c, world);
                     maximumChunkLoops--;
                 }
                 continue;
@@ -221,7 +221,7 @@ public static class ChunkManager
         return true;
     }
 
-    private static void MeshChunk(Chunk c)
+    private static void MeshChunk(Chunk c, World world)
     {
         //it's okay to read from chunk 'position' without a lock as long as it's type is only 
         //changed from the mainthread
@@ -255,17 +255,17 @@ public static class ChunkManager
         Vector3Int cp = c.ChunkPosition;
         // Bit per failed neighbour. Any single missing or non-Full neighbour aborts the mesh.
         int fail = 0;
-        fail |= FetchNeighbour(cp.Add(16, 0, 0), 0, makeBufferData.bitsXP) ? 0 : 1;
-        fail |= FetchNeighbour(cp.Add(-16, 0, 0), 1, makeBufferData.bitsXN) ? 0 : 1;
-        fail |= FetchNeighbour(cp.Add(0, 16, 0), 2, makeBufferData.bitsYP) ? 0 : 1;
-        fail |= FetchNeighbour(cp.Add(0, -16, 0), 3, makeBufferData.bitsYN) ? 0 : 1;
-        fail |= FetchNeighbour(cp.Add(0, 0, 16), 4, makeBufferData.bitsZP) ? 0 : 1;
-        fail |= FetchNeighbour(cp.Add(0, 0, -16), 5, makeBufferData.bitsZN) ? 0 : 1;
+        fail |= FetchNeighbour(world, cp.Add(16, 0, 0), 0, makeBufferData.bitsXP) ? 0 : 1;
+        fail |= FetchNeighbour(world, cp.Add(-16, 0, 0), 1, makeBufferData.bitsXN) ? 0 : 1;
+        fail |= FetchNeighbour(world, cp.Add(0, 16, 0), 2, makeBufferData.bitsYP) ? 0 : 1;
+        fail |= FetchNeighbour(world, cp.Add(0, -16, 0), 3, makeBufferData.bitsYN) ? 0 : 1;
+        fail |= FetchNeighbour(world, cp.Add(0, 0, 16), 4, makeBufferData.bitsZP) ? 0 : 1;
+        fail |= FetchNeighbour(world, cp.Add(0, 0, -16), 5, makeBufferData.bitsZN) ? 0 : 1;
 
         if(fail != 0)
         {
             //buffer the chunk, if it has any neighbours
-            if (c.HasNeighbours(GameManager.WorldContext.World))
+            if (c.HasNeighbours(world))
             {
                 // The chunk stays in MakingMesh and is retried by FlushMakingBuffer. Isolated
                 // chunks are dropped, because they could never succeed.
@@ -302,7 +302,7 @@ public static class ChunkManager
         ThreadManager.InvokeOnMainThread(() => c.CompleteMakeBlocks(meshesTerrain, meshesWater));
     }
     
-    private static bool FetchNeighbour(Vector3Int neighbourPosition, int index, Collections.BitArray buffer)
+    private static bool FetchNeighbour(World world, Vector3Int neighbourPosition, int index, Collections.BitArray buffer)
     {
         // Below world bottom there is no chunk; the side is filled with a fixed bit pattern and
         // treated as available.
@@ -312,7 +312,7 @@ public static class ChunkManager
             return true;
         }
 
-        var c = GameManager.WorldContext.World.GetChunk(neighbourPosition);
+        var c = world.GetChunk(neighbourPosition);
         if(c == null)
         {
             return false;
