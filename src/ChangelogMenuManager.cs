@@ -11,7 +11,7 @@ public class ChangelogMenuManager : MonoBehaviour
 
 	[SerializeField] private Text changelogText;
 
-	private int index = -1;
+	private int index;
 
 	private JSONNode versionIndex;
 
@@ -42,6 +42,7 @@ public class ChangelogMenuManager : MonoBehaviour
 			}
 		}
 
+		index = -1;
 		SetIndex(initialIndex);
 	}
 
