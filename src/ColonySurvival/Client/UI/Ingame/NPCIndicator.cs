@@ -292,7 +292,10 @@ namespace ColonySurvival.Client.UI.Ingame
                                 NPCIndicator indicatorObject = GetIndicatorObject(npcID);
                                 IndicatorState state = new IndicatorState(indicatorType, data);
                                 indicatorObject.Set(npcID, npc, state.TimeToShowIndicator);
-                                indicatorObject.SetIconShared(state, indicatorType);
+                                if (indicatorObject.indicatorNPC.IsValid)
+                                {
+                                    indicatorObject.SetIconShared(state, indicatorType);
+                                }
                             }
                             break;
                         }
@@ -305,7 +308,10 @@ namespace ColonySurvival.Client.UI.Ingame
                                 // Health payload order: the display duration first, then the bar
                                 // value.
                                 indicatorObject.Set(npcID, npc, data.ReadF32());
-                                indicatorObject.SetHealthShared(data.ReadF32());
+                                if (indicatorObject.indicatorNPC.IsValid)
+                                {
+                                    indicatorObject.SetHealthShared(data.ReadF32());
+                                }
                             }
                             break;
                         }
@@ -408,10 +414,10 @@ namespace ColonySurvival.Client.UI.Ingame
                 {
                     allIndicatorsList.RemoveAt(i);
                 }
-                else if (indicator.isActiveIndicator)
+                else if (indicator.isActiveIndicator && indicator.indicatorNPC.ID == 0)
                 {
-                    // NPC-parented markers also move with their parent. Only the marker's own
-                    // world position is corrected here.
+                    // NPC-parented markers move with their parent, so only location markers are
+                    // moved here.
                     indicator.transform.position -= vector;
                 }
             }
