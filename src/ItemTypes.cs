@@ -72,9 +72,9 @@ public static class ItemTypes {
         }
 
         public static object Parse(object original, JSONNode node) {
-            // A missing "chance" defaults to 0 here, while the JSONNode constructor defaults it to
-            // 1; both paths build the same item from the node.
-            return new ItemTypeDrops() { item = new InventoryItem(node), chance = node.GetAsOrDefault("chance", 0f) };
+            // A missing "chance" defaults to 1 here, as in the JSONNode constructor; both paths
+            // build the same item from the node.
+            return new ItemTypeDrops() { item = new InventoryItem(node), chance = node.GetAsOrDefault("chance", 1f) };
         }
 
         public static JSONNode Serialize(object obj) {
