@@ -555,10 +555,13 @@ namespace Lighting
 
                 LightList.closepass_max = SavedVariables.Get.TorchClosePassOptimizationCount;
                 // The scratch arrays and the close-pass texture array are static and shared by all
-                // lists, so they are built once. closepass_max sets both the layer count and the
-                // batch size of the close pass.
-                if (LightList.closepass_textures == null)
+                // lists, so they are built once per close-pass size. closepass_max sets both the
+                // layer count and the batch size of the close pass.
+                if (LightList.closepass_textures == null || LightList.closepass_textures.depth != LightList.closepass_max)
                 {
+                    if (LightList.closepass_textures != null)
+                        UnityEngine.Object.Destroy(LightList.closepass_textures);
+
                     LightList.farpass_propblock = new MaterialPropertyBlock();
 
                     LightList.farpass_matrices = new Matrix4x4[PER_LIST_MAX];

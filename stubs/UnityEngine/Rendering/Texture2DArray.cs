@@ -8,6 +8,8 @@ namespace UnityEngine
             Allocate(width, height, depth, textureFormat, mipChain);
         }
 
+        public new int depth => base.depth;
+
         public void SetPixels32(Color32[] colors, int arrayElement) => WriteImage(colors, arrayElement, 0);
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
