@@ -24,6 +24,11 @@ namespace Meshing
 
       public void Dispose()
       {
+        for (int i = 0; i < Renderers.Length; i++)
+        {
+          Renderers[i].Release();
+          Renderers[i] = default;
+        }
         for (int i = 0; i < Buffers.Length; i++)
         {
           if (Buffers[i] != null)

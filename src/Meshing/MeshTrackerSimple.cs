@@ -49,7 +49,11 @@ namespace Meshing
 
     Dictionary<Welremex.Vector3Int, ChunkRenderer> Meshes { get; } = new Dictionary<Welremex.Vector3Int, ChunkRenderer>();
 
-    public void Dispose() { }
+    public void Dispose()
+    {
+      foreach (var renderer in Meshes.Values)
+        renderer.Clean();
+    }
 
     public void RemoveMesh(Welremex.Vector3Int position)
     {
