@@ -572,7 +572,7 @@ public class MultiplayerMenu : MonoBehaviour
 			ItemPrototype.gameObject.SetActive(false);
 			menu.SetData(item);
 		}
-		bool FilterResult = PassesFilter(item);
+		bool FilterResult = PassesFilter(menu.ServerItem);
 		menu.gameObject.SetActive(FilterResult);
 		// Counters change only when an existing item flips visibility, so ActiveShown plus
 		// ActiveHidden always equals the number of items.
