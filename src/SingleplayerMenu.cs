@@ -522,7 +522,7 @@ public class SingleplayerMenu : MonoBehaviour{
                 for (int i = 0; i < Mod.dependencies.Length; i++)
                 {
                     //Null check: A dependency was missing
-                    if (Dependencies[i] == null)
+                    if (i >= Dependencies.Count || Dependencies[i] == null)
                     {
                         return false;
                     }
@@ -648,7 +648,7 @@ public class SingleplayerMenu : MonoBehaviour{
                     {
                         var dependency = Mod.dependencies[i];
                         //Null check: A dependency was missing
-                        if (Dependencies[i] == null)
+                        if (i >= Dependencies.Count || Dependencies[i] == null)
                         {
                             builder.AppendLine()
                                 .Append("<color=red>").Append(Locale.GetTranslation("singleplayermenu.modslist.missingdependency")).Append("</color> >").Append(dependency.minversion).Append(" ").Append(dependency.name);
