@@ -96,10 +96,10 @@ public class SmoothMouseLook : MonoBehaviour
             switch (focusState)
             {
                 case FocusState.FixedPoint:
-                    if(InputManager.GetKeyState(Shared.EInputKey.MoveForward))
+                    if(InputManager.GetKeyState(Shared.EInputKey.MoveForward) && focusDistance > Time.deltaTime * 5f)
                     {
-                        // W and S move closer or further at 5 units per second; nothing stops the
-                        // distance going to zero or below.
+                        // W and S move closer or further at 5 units per second; the distance is
+                        // kept above zero.
                         focusDistance -= Time.deltaTime * 5f;
                     }
                     if(InputManager.GetKeyState(Shared.EInputKey.MoveBack))
