@@ -41,6 +41,9 @@ public class TimeCycle : MonoBehaviour
     private static LightShadowResolution NewShadowResolution;
     private static LightShadows NewShadowsState;
     private static float NewShadowBias;
+    private static bool HasNewShadowResolution;
+    private static bool HasNewShadowsState;
+    private static bool HasNewShadowBias;
 
     /// <summary>
     /// If the sky does not exist yet, the value is stored and applied on the next Update.
@@ -51,6 +54,7 @@ public class TimeCycle : MonoBehaviour
         {
             ShouldUpdateSettings = true;
             NewShadowResolution = shadowRes;
+            HasNewShadowResolution = true;
         }
         else
         {
@@ -64,6 +68,7 @@ public class TimeCycle : MonoBehaviour
         {
             ShouldUpdateSettings = true;
             NewShadowsState = state;
+            HasNewShadowsState = true;
         }
         else
         {
@@ -77,6 +82,7 @@ public class TimeCycle : MonoBehaviour
         {
             ShouldUpdateSettings = true;
             NewShadowBias = bias;
+            HasNewShadowBias = true;
         }
         else
         {
@@ -124,11 +130,17 @@ public class TimeCycle : MonoBehaviour
     {
         if(ShouldUpdateSettings)
         {
-            // Writes all three values, including defaults for any that were never set.
-            TOD_Sky.Instance.Components.LightSource.shadowResolution = NewShadowResolution;
-            TOD_Sky.Instance.Components.LightSource.shadows = NewShadowsState;
-            TOD_Sky.Instance.Components.LightSource.shadowBias = NewShadowBias;
+            // Writes only the values that were set while there was no sky.
+            if (HasNewShadowResolution)
+                TOD_Sky.Instance.Components.LightSource.shadowResolution = NewShadowResolution;
+            if (HasNewShadowsState)
+                TOD_Sky.Instance.Components.LightSource.shadows = NewShadowsState;
+            if (HasNewShadowBias)
+                TOD_Sky.Instance.Components.LightSource.shadowBias = NewShadowBias;
 
+            HasNewShadowResolution = false;
+            HasNewShadowsState = false;
+            HasNewShadowBias = false;
             ShouldUpdateSettings = false;
         }
 
