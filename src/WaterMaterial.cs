@@ -196,10 +196,13 @@ public static class WaterMaterial
                         Graphics.CopyTexture(source, 0, mipLevel, goal, 0, 0);
                         break;
                     }
-                    if (sourceWidthToConsider == 1)
+                    if (sourceWidthToConsider == 1 || mipLevel >= source.mipmapCount - 1)
                     {
                         Log.WriteError(string.Format("Couldn't find mip level to scale {0} from {1} width to {2}", source.name, source.width, goalWidth));
-                        break;
+                        GameObject.Destroy(goal);
+                        source.filterMode = filter;
+                        source.wrapMode = TextureWrapMode.Repeat;
+                        return source;
                     }
 
                     sourceWidthToConsider = sourceWidthToConsider / 2;
