@@ -54,6 +54,7 @@ namespace Client.Tests
 				Assert.Equal(-2, root["b"][1].GetAs<int>());
 				Assert.Equal(1.5, root["b"][2].GetAs<double>());
 				Assert.Equal("x\"y\n", root["a"].GetAs<string>("s"));
+				Assert.Equal("\u00e9!", JSON.DeserializeString("{\"s\": \"\\u00e9!\"}").GetAs<string>("s"));
 				Assert.True(root["a"].GetAs<bool>("t"));
 				Assert.Equal(12345678901L, root.GetAs<long>("Z"));
 				string compact = "{\"Z\":12345678901,\"a\":{\"s\":\"x\\\"y\\n\",\"t\":true},\"b\":[1,-2,1.5]}";

@@ -387,6 +387,10 @@ namespace Welremex.JSON
             case '/':
               builder.Append('/');
               break;
+            case 'u':
+              builder.Append((char)int.Parse(new string(new[] { reader.PeekAt(dest + 2), reader.PeekAt(dest + 3), reader.PeekAt(dest + 4), reader.PeekAt(dest + 5) }), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+              dest += 4;
+              break;
             default:
               Log.WriteError("Unsupported escape sequence:\\{0}", c2);
               break;
