@@ -98,6 +98,10 @@ namespace Welremex.Networking
                         Log.Write(string.Format("Closing socket due to error; {0}", e.SocketError));
                         wrapper.QueueClose = true;
                     }
+                    ByteBuilder.Return(BufferBeingFlushed);
+                    BufferBeingFlushed = null;
+                    if (Interlocked.CompareExchange(ref wrapper.tcpSocketArgsState, 0, 1) != 1)
+                        Log.WriteError("Unexpected tcpSocketArgsState");
                 }
             }
             else
@@ -446,7 +450,8 @@ namespace Welremex.Networking
                             //done sending.
                             if (thisWrapper.QueueClose)
                             {
-                                AllWrappers.RemoveAt(i);
+                                lock (AllWrappers)
+                                    AllWrappers.RemoveAt(i);
                                 thisWrapper.clientReader.Close();
                                 thisWrapper.clientReader = null;
                                 Buffers.Return(thisWrapper.writeBuffer);
