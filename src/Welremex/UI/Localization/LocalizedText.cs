@@ -110,6 +110,11 @@ namespace Welremex.UI.Localization
 				if (Fonts[i].TryAddCharacters(s, out _, false))
 				{
 					Log.WriteWarning($"Missing char [{c}] from font {font.name}; found in {Fonts[i].name}");
+					font.fallbackFontAssetTable ??= new List<TMP_FontAsset>();
+					if (!font.fallbackFontAssetTable.Contains(Fonts[i]))
+					{
+						font.fallbackFontAssetTable.Add(Fonts[i]);
+					}
 					foundCount++;
 				}
 			}
