@@ -65,13 +65,20 @@ namespace Welremex.UI
 
         public void SetCapacity(int capacity)
         {
+            if (capacity <= 0)
+            {
+                capacity = int.MaxValue;
+            }
             if (_capacity == capacity)
             {
                 return;
             }
             // Shrinking evicts from the front, so the oldest entries are dropped first, as in
             // AppendEntry.
-            _items.EnsureCapacity(capacity);
+            if (capacity != int.MaxValue)
+            {
+                _items.EnsureCapacity(capacity);
+            }
 
             if (capacity < _capacity)
             {
@@ -452,7 +459,8 @@ namespace Welremex.UI
             };
 
             Rect objectShape = new Rect();
-            objectShape.Set(_contentCorners[0].x, _contentCorners[2].y - heightOffset - height, _contentCorners[2].x - _contentCorners[0].x, height);
+            float scale = _scrollRect.content.lossyScale.y;
+            objectShape.Set(_contentCorners[0].x, _contentCorners[2].y - (heightOffset + height) * scale, _contentCorners[2].x - _contentCorners[0].x, height * scale);
 
             return viewPortShape.Overlaps(objectShape);
         }
@@ -641,7 +649,7 @@ namespace Welremex.UI
 
             public float GetHeight(string data, float width)
             {
-                return sizer.cachedTextGeneratorForLayout.GetPreferredHeight(data, sizer.GetGenerationSettings(new Vector2(width, 25)));
+                return sizer.cachedTextGeneratorForLayout.GetPreferredHeight(data, sizer.GetGenerationSettings(new Vector2(width, 25))) / sizer.pixelsPerUnit;
             }
 
             public void Reset(GameObject instance, int dataIndex, string data)

@@ -20,6 +20,9 @@ namespace UnityEngine.UI
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
 
+        // The stand-in's canvases are never scaled, so one unit is one pixel.
+        public float pixelsPerUnit => 1f;
+
         public TextGenerator cachedTextGeneratorForLayout => layoutGenerator ??= new TextGenerator();
 
         public float preferredHeight => cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(rectTransform.rect.width, 0f)));
