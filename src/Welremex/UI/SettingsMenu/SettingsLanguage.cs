@@ -118,9 +118,9 @@ namespace Welremex.UI.SettingsMenu
 					Locale.RefreshLocaleFromDisk();
 				}
 				variables.Serialize();
-				// Instance is dereferenced without a check, so this runs only after a language
-				// page has been shown.
-				Instance.UpdateUI();
+				// The page is refreshed only when one has been shown and not destroyed.
+				if (Instance != null)
+					Instance.UpdateUI();
 			}
         }
     }
