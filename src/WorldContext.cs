@@ -56,6 +56,7 @@ public struct WorldContext {
 		if (!Colonies.IsAllocated)
 			Colonies = new StructList<Colony>(colonyLength);
 
+		var receivedColonies = new StructList<Colony>(colonyLength);
 		for (int i = 0; i < colonyLength; i++)
 		{
 			int colonyID = packet.ReadVariableInt();
@@ -67,7 +68,13 @@ public struct WorldContext {
 			}
 
 			colony.ReceiveAllColonyUpdatePacket(packet);
+			receivedColonies.Add(colony);
 		}
+
+		// Only colonies present in the full list are kept.
+		Colonies = receivedColonies;
+		if (ActiveColony != null && !TryFindColony(ActiveColony.ColonyID, out _))
+			ActiveColony = null;
 
 		// Banner zones are rebuilt from scratch on every full update.
 		BannerRenderer.ClearList();
@@ -112,6 +119,7 @@ public struct WorldContext {
 		Files = null;
 
 		Colonies.Clear();
+		ActiveColony = null;
 	}
 
 	public void Reinitialize()
