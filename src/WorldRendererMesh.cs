@@ -35,14 +35,22 @@ public static partial class WorldRenderer
     /// </summary>
     public static void Release()
     {
-        foreach (var renderer in BlockRenderers)
-            renderer.Dispose();
+        MeshesBlocksLock.EnterWriteLock();
+        try
+        {
+            foreach (var renderer in BlockRenderers)
+                renderer.Dispose();
 
-        UnusedRenderers.Clear();
-        ParentObject = null;
-        BlocksRenderersByType.Clear();
-        BlocksRenderersByMesh.Clear();
-        BlockRenderers.Clear();
+            UnusedRenderers.Clear();
+            ParentObject = null;
+            BlocksRenderersByType.Clear();
+            BlocksRenderersByMesh.Clear();
+            BlockRenderers.Clear();
+        }
+        finally
+        {
+            MeshesBlocksLock.ExitWriteLock();
+        }
     }
 
     public static void ForceShowMeshedBlocks(ushort type, TimeSpan span)
