@@ -34,7 +34,7 @@ public class NetworkSteam : INetwork
 
   public NetworkSteam(TCPWrapper serverSocket)
   {
-    Welremex.Log.Write(string.Format("Set steam server by IP to {0}", (object) (serverSocket.Client.RemoteEndPoint as IPEndPoint)));
+    Welremex.Log.Write(string.Format("Set steam server by IP to {0}", serverSocket.Client.RemoteEndPoint as IPEndPoint));
     this.serverSocket = serverSocket;
     // The TCP path reads into packetReader and never allocates packet; Close still passes packet
     // to ByteBuilder.Return, which gets null here.
@@ -115,13 +115,13 @@ public class NetworkSteam : INetwork
   {
     // Returns true only on the first authorization after SendInitialPacket; a repeated call
     // returns false.
-    bool flag = this.gameServerConnection == NetworkSteam.ConnectionState.Authorizing;
+    bool firstAuthorization = this.gameServerConnection == NetworkSteam.ConnectionState.Authorizing;
     this.gameServerConnection = NetworkSteam.ConnectionState.Authorized;
     // Both rich presence keys get the same "_ID_x_IP_y_P_z" string so friends can join and show up
     // grouped.
-    string str = string.Format("_ID_{0}_IP_{1}_P_{2}", (object) serverID, (object) serverIP, (object) serverPort);
-    SteamFriends.SetRichPresence("connect", str);
-    SteamFriends.SetRichPresence("steam_player_group", str);
+    string connectString = string.Format("_ID_{0}_IP_{1}_P_{2}", serverID, serverIP, serverPort);
+    SteamFriends.SetRichPresence("connect", connectString);
+    SteamFriends.SetRichPresence("steam_player_group", connectString);
     SteamUser.AdvertiseGame(new CSteamID(serverID), serverIP, serverPort);
     // Zero serverIP means no IP is known (the P2P path), so no favorite is recorded.
     if (serverIP != 0U)
@@ -130,7 +130,7 @@ public class NetworkSteam : INetwork
       uint unixTimestamp = (uint) DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
       SteamMatchmaking.AddFavoriteGame(new AppId_t(0U), serverIP, serverPort, serverPort, 2U, unixTimestamp);
     }
-    return flag;
+    return firstAuthorization;
   }
 
   public bool OnConnectionMade(Welremex.ByteReader r)
