@@ -181,10 +181,10 @@ namespace Scenes.ConnectionScreen
 					// The state changes first so the loading-data request is sent only once.
 					connectionState = EConnectionState.RequestedLoadingData;
 					ToolJobs.Reset();
-					using (ByteBuilder byteBuilder3 = ByteBuilder.Get())
+					using (ByteBuilder builder = ByteBuilder.Get())
 					{
-						byteBuilder3.Write(ServerMessageType.RequestLoadingData);
-						ClientWrapper.Send(byteBuilder3, NetworkMessageReliability.Reliable);
+						builder.Write(ServerMessageType.RequestLoadingData);
+						ClientWrapper.Send(builder, NetworkMessageReliability.Reliable);
 					}
 					// For example, Singleplayer shows stage 5 of 7.
 					SetText(string.Format(Locale.GetTranslation("connectingscreen.general_2"), PrefixStages + 2, TotalStages));
@@ -212,8 +212,8 @@ namespace Scenes.ConnectionScreen
 					}
 					// Work left is outstanding jobs plus pending post actions. For example, 10
 					// total, 7 done and 2 post actions gives 5.
-					int num = fileTableJobsTotal - fileTableJobsDone + PostFileTableActions.Count;
-					if (num <= 0)
+					int workLeft = fileTableJobsTotal - fileTableJobsDone + PostFileTableActions.Count;
+					if (workLeft <= 0)
 					{
 						SetText(string.Format(Locale.GetTranslation("connectingscreen.general_4"), PrefixStages + 4, TotalStages));
 						OnConnectionComplete();
@@ -221,7 +221,7 @@ namespace Scenes.ConnectionScreen
 					else
 					{
 						stringBuilder.Length = 0;
-						stringBuilder.AppendFormat(Locale.GetTranslation("connectingscreen.general_3"), PrefixStages + 3, TotalStages, num);
+						stringBuilder.AppendFormat(Locale.GetTranslation("connectingscreen.general_3"), PrefixStages + 3, TotalStages, workLeft);
 						if (TotalPackets > 0)
 						{
 							stringBuilder.AppendFormat(Locale.GetTranslation("connectingscreen.general_3_downloading"), TotalPackets - ReceivedPackets);
