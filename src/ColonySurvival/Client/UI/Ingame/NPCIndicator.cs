@@ -320,7 +320,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 }
                 case 1:
                 {
-                    Vector3 vector = data.ReadVector3Single();
+                    Vector3 location = data.ReadVector3Single();
                     switch (indicatorType)
                     {
                         case NPCIndicatorType.None:
@@ -329,16 +329,16 @@ namespace ColonySurvival.Client.UI.Ingame
                         case NPCIndicatorType.Icon:
                         case NPCIndicatorType.Science:
                         {
-                            NPCIndicator indicatorObject = GetIndicatorObject(vector);
+                            NPCIndicator indicatorObject = GetIndicatorObject(location);
                             IndicatorState state = new IndicatorState(indicatorType, data);
-                            indicatorObject.Set(vector, state.TimeToShowIndicator);
+                            indicatorObject.Set(location, state.TimeToShowIndicator);
                             indicatorObject.SetIconShared(state, indicatorType);
                             break;
                         }
                         case NPCIndicatorType.Health:
                         {
-                            NPCIndicator indicatorObject = GetIndicatorObject(vector);
-                            indicatorObject.Set(vector, data.ReadF32());
+                            NPCIndicator indicatorObject = GetIndicatorObject(location);
+                            indicatorObject.Set(location, data.ReadF32());
                             indicatorObject.SetHealthShared(data.ReadF32());
                             break;
                         }
@@ -406,7 +406,7 @@ namespace ColonySurvival.Client.UI.Ingame
         [ModCallback(EModCallbackType.OnOriginShift, "welremex.client.shiftindicators")]
         private static void OnWorldShift(Welremex.Vector3Int shift)
         {
-            Vector3 vector = shift.Vector;
+            Vector3 offset = shift.Vector;
             for (int i = allIndicatorsList.Count - 1; i >= 0; i--)
             {
                 NPCIndicator indicator = allIndicatorsList[i];
@@ -418,7 +418,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 {
                     // NPC-parented markers move with their parent, so only location markers are
                     // moved here.
-                    indicator.transform.position -= vector;
+                    indicator.transform.position -= offset;
                 }
             }
         }
