@@ -26,38 +26,38 @@ namespace Welremex.Meshing
                 Vector3 max = box.max;
                 // The ±0.5 moves from block centres to block faces. For min.x = 0, max.x = 3 and
                 // margin 0.1, the outer edges are at -0.4 and 3.4.
-                float num = min.x - 0.5f + margin;
-                float num2 = max.x + 0.5f - margin;
-                float num3 = max.y - 0.5f;
+                float lowX = min.x - 0.5f + margin;
+                float highX = max.x + 0.5f - margin;
+                float bottom = max.y - 0.5f;
                 float y = max.y - 0.5f + width;
-                float num4 = min.z - 0.5f + margin;
-                float num5 = max.z + 0.5f - margin;
+                float lowZ = min.z - 0.5f + margin;
+                float highZ = max.z + 0.5f - margin;
                 // The outer top is lowered by 0.001 and the inner top raised by the same amount,
                 // so the two rings never share a height exactly.
                 y -= 0.001f;
-                ver[0] = new Vector3(num, num3, num4);
-                ver[1] = new Vector3(num, num3, num5);
-                ver[2] = new Vector3(num, y, num4);
-                ver[3] = new Vector3(num, y, num5);
-                ver[4] = new Vector3(num2, num3, num4);
-                ver[5] = new Vector3(num2, num3, num5);
-                ver[6] = new Vector3(num2, y, num4);
-                ver[7] = new Vector3(num2, y, num5);
+                ver[0] = new Vector3(lowX, bottom, lowZ);
+                ver[1] = new Vector3(lowX, bottom, highZ);
+                ver[2] = new Vector3(lowX, y, lowZ);
+                ver[3] = new Vector3(lowX, y, highZ);
+                ver[4] = new Vector3(highX, bottom, lowZ);
+                ver[5] = new Vector3(highX, bottom, highZ);
+                ver[6] = new Vector3(highX, y, lowZ);
+                ver[7] = new Vector3(highX, y, highZ);
                 // The inner ring is the outer ring shrunk by width on each side. If width is more
                 // than half the inset span, the inner edges cross over.
-                num += width;
-                num2 -= width;
-                num4 += width;
-                num5 -= width;
+                lowX += width;
+                highX -= width;
+                lowZ += width;
+                highZ -= width;
                 y += 0.001f;
-                ver[8] = new Vector3(num, num3, num4);
-                ver[9] = new Vector3(num, num3, num5);
-                ver[10] = new Vector3(num, y, num4);
-                ver[11] = new Vector3(num, y, num5);
-                ver[12] = new Vector3(num2, num3, num4);
-                ver[13] = new Vector3(num2, num3, num5);
-                ver[14] = new Vector3(num2, y, num4);
-                ver[15] = new Vector3(num2, y, num5);
+                ver[8] = new Vector3(lowX, bottom, lowZ);
+                ver[9] = new Vector3(lowX, bottom, highZ);
+                ver[10] = new Vector3(lowX, y, lowZ);
+                ver[11] = new Vector3(lowX, y, highZ);
+                ver[12] = new Vector3(highX, bottom, lowZ);
+                ver[13] = new Vector3(highX, bottom, highZ);
+                ver[14] = new Vector3(highX, y, lowZ);
+                ver[15] = new Vector3(highX, y, highZ);
                 // Unity copies the vertex array when it is assigned, which lets the static buffer
                 // be reused on the next call.
                 Mesh mesh = new Mesh
