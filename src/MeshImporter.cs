@@ -83,10 +83,10 @@ public static class MeshImporter
       mesh.SetNormals(normals);
       mesh.SetTangents(tangents);
       // Every vertex gets the same UV2, so the whole mesh carries one value in channel 1.
-      List<Vector2> vector2List = new List<Vector2>(MeshImporter.ImportResultsCache.verts.Count);
+      List<Vector2> uv2s = new List<Vector2>(MeshImporter.ImportResultsCache.verts.Count);
       for (int index = 0; index < MeshImporter.ImportResultsCache.verts.Count; ++index)
-        vector2List.Add(settings.UV2);
-      mesh.SetUVs(1, vector2List);
+        uv2s.Add(settings.UV2);
+      mesh.SetUVs(1, uv2s);
       // Passing true frees the CPU copy, so the returned mesh cannot be read back.
       mesh.UploadMeshData(true);
       return mesh;
@@ -116,61 +116,60 @@ public static class MeshImporter
           }
           else
           {
-            int num1 = 0;
-            int num2 = 0;
+            int faceCount = 0;
+            int vertexCount = 0;
             bool hasUV = false;
             bool hasColor = false;
-            string str;
+            string line;
             // The header is read up to end_header; a missing end_header ends in a null ReadLine
             // and throws, which ImportFile catches.
             while (true)
             {
-              str = streamReader.ReadLine();
-              if (str.StartsWith("element vertex "))
-                num2 = int.Parse(str.Remove(0, "element vertex ".Length));
-              else if (str.StartsWith("element face "))
-                num1 = int.Parse(str.Remove(0, "element face ".Length));
-              else if (str == "end_header")
+              line = streamReader.ReadLine();
+              if (line.StartsWith("element vertex "))
+                vertexCount = int.Parse(line.Remove(0, "element vertex ".Length));
+              else if (line.StartsWith("element face "))
+                faceCount = int.Parse(line.Remove(0, "element face ".Length));
+              else if (line == "end_header")
                 break;
-              else if (str.Contains("float s"))
+              else if (line.Contains("float s"))
                 hasUV = true;
-              else if (str.Contains("uchar red"))
+              else if (line.Contains("uchar red"))
                 hasColor = true;
             }
-            if (num2 == 0 || num1 == 0)
+            if (vertexCount == 0 || faceCount == 0)
             {
               Log.WriteError("Unsupported ply format (no verts or tris)");
               return;
             }
-            for (int index1 = 0; index1 < num2; ++index1)
+            for (int vertexIndex = 0; vertexIndex < vertexCount; ++vertexIndex)
             {
-              string[] strArray = streamReader.ReadLine().Split(MeshImporter.SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
-              int index2 = 0;
-              result.verts.Add(new Vector3(MeshImporter.ParseFloat(strArray[index2++]), MeshImporter.ParseFloat(strArray[index2++]), MeshImporter.ParseFloat(strArray[index2++])));
+              string[] parts = streamReader.ReadLine().Split(MeshImporter.SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
+              int column = 0;
+              result.verts.Add(new Vector3(MeshImporter.ParseFloat(parts[column++]), MeshImporter.ParseFloat(parts[column++]), MeshImporter.ParseFloat(parts[column++])));
               if (hasUV)
-                result.uv.Add(new Vector2(MeshImporter.ParseFloat(strArray[index2++]), MeshImporter.ParseFloat(strArray[index2++])));
+                result.uv.Add(new Vector2(MeshImporter.ParseFloat(parts[column++]), MeshImporter.ParseFloat(parts[column++])));
               if (hasColor)
-                result.colors.Add(new Color32(MeshImporter.ParseByte(strArray[index2++]), MeshImporter.ParseByte(strArray[index2++]), MeshImporter.ParseByte(strArray[index2++]), byte.MaxValue).Linear());
+                result.colors.Add(new Color32(MeshImporter.ParseByte(parts[column++]), MeshImporter.ParseByte(parts[column++]), MeshImporter.ParseByte(parts[column++]), byte.MaxValue).Linear());
             }
             // Mappings are applied one after another, so a later source color can match an earlier
             // mapping's output.
             if (hasColor && colorMappings != null)
             {
-              foreach ((Color32 color1, Color32 color2) in colorMappings)
+              foreach ((Color32 sourceColor, Color32 targetColor) in colorMappings)
               {
-                Color32 color32 = color1;
                 for (int index = 0; index < result.colors.Count; ++index)
                 {
-                  if (result.colors[index].r == color32.r && result.colors[index].g == color32.g && result.colors[index].b == color32.b)
-                    result.colors[index] = color2;
+                  if (result.colors[index].r == sourceColor.r && result.colors[index].g == sourceColor.g && result.colors[index].b == sourceColor.b)
+                    result.colors[index] = targetColor;
                 }
               }
             }
             // Counts taken before expansion; the originals are removed at the end so only
             // per-corner copies remain.
-            int count1 = result.verts.Count;
-            int count2 = result.uv.Count;
-            int count3 = result.colors.Count;
+            int originalVertCount = result.verts.Count;
+            int originalUVCount = result.uv.Count;
+            int originalColorCount = result.colors.Count;
             Action<int> addVert = index =>
             {
               // The triangle index is simply the running position, because every corner is a new
@@ -182,55 +181,55 @@ public static class MeshImporter
               if (hasColor)
                 result.colors.Add(result.colors[index]);
             };
-            bool flag = false;
-            for (int index = 0; index < num1; ++index)
+            bool loggedUnsupportedSize = false;
+            for (int index = 0; index < faceCount; ++index)
             {
-              string[] strArray = streamReader.ReadLine().Split(MeshImporter.SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
-              int num3 = MeshImporter.ParseInt(strArray[0]);
-              int num4 = strArray.Length <= 1 ? 0 : MeshImporter.ParseInt(strArray[1]);
-              int num5 = strArray.Length <= 2 ? 0 : MeshImporter.ParseInt(strArray[2]);
-              int num6 = strArray.Length <= 3 ? 0 : MeshImporter.ParseInt(strArray[3]);
-              int num7 = strArray.Length <= 4 ? 0 : MeshImporter.ParseInt(strArray[4]);
-              switch (num3)
+              string[] parts = streamReader.ReadLine().Split(MeshImporter.SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
+              int cornerCount = MeshImporter.ParseInt(parts[0]);
+              int corner0 = parts.Length <= 1 ? 0 : MeshImporter.ParseInt(parts[1]);
+              int corner1 = parts.Length <= 2 ? 0 : MeshImporter.ParseInt(parts[2]);
+              int corner2 = parts.Length <= 3 ? 0 : MeshImporter.ParseInt(parts[3]);
+              int corner3 = parts.Length <= 4 ? 0 : MeshImporter.ParseInt(parts[4]);
+              switch (cornerCount)
               {
                 case 3:
-                  addVert(num4);
-                  addVert(num5);
-                  addVert(num6);
+                  addVert(corner0);
+                  addVert(corner1);
+                  addVert(corner2);
                   continue;
                 case 4:
-                  addVert(num4);
-                  addVert(num5);
+                  addVert(corner0);
+                  addVert(corner1);
                   // A quad is split along its shorter diagonal: 0-2 longer gives triangles (0,1,3)
                   // and (1,2,3), otherwise (0,1,2) and (2,0,3).
-                  float sqrMagnitude1 = Vector3.SqrMagnitude(result.verts[num4] - result.verts[num6]);
-                  float sqrMagnitude2 = Vector3.SqrMagnitude(result.verts[num5] - result.verts[num7]);
-                  if (sqrMagnitude1 > sqrMagnitude2)
+                  float diagonal02SqrLength = Vector3.SqrMagnitude(result.verts[corner0] - result.verts[corner2]);
+                  float diagonal13SqrLength = Vector3.SqrMagnitude(result.verts[corner1] - result.verts[corner3]);
+                  if (diagonal02SqrLength > diagonal13SqrLength)
                   {
-                    addVert(num7);
-                    addVert(num5);
+                    addVert(corner3);
+                    addVert(corner1);
                   }
                   else
                   {
-                    addVert(num6);
-                    addVert(num4);
+                    addVert(corner2);
+                    addVert(corner0);
                   }
-                  addVert(num6);
-                  addVert(num7);
+                  addVert(corner2);
+                  addVert(corner3);
                   continue;
                 default:
                   // Other polygon sizes are skipped; the error is logged only once per file.
-                  if (!flag)
+                  if (!loggedUnsupportedSize)
                   {
-                    flag = true;
-                    Log.WriteError(string.Format("Unsupported polygon size, {0} vertices in 1 face (must be triangles or quads)", (object) num3));
+                    loggedUnsupportedSize = true;
+                    Log.WriteError(string.Format("Unsupported polygon size, {0} vertices in 1 face (must be triangles or quads)", cornerCount));
                   }
                   continue;
               }
             }
-            result.verts.RemoveRange(0, count1);
-            result.uv.RemoveRange(0, count2);
-            result.colors.RemoveRange(0, count3);
+            result.verts.RemoveRange(0, originalVertCount);
+            result.uv.RemoveRange(0, originalUVCount);
+            result.colors.RemoveRange(0, originalColorCount);
           }
         }
       }
@@ -243,60 +242,60 @@ public static class MeshImporter
     {
       using (StreamReader streamReader = new StreamReader(input))
       {
-        string s = streamReader.ReadLine();
-        char[] chArray = new char[1]{ ' ' };
-        while (s != null)
+        string line = streamReader.ReadLine();
+        char[] separators = new char[1]{ ' ' };
+        while (line != null)
         {
           // Only v, vt and f lines are read, so normals, groups and materials are ignored.
-          if (s.StartsWith("f ") || s.StartsWith("v ") || s.StartsWith("vt "))
+          if (line.StartsWith("f ") || line.StartsWith("v ") || line.StartsWith("vt "))
           {
-            // The limit of 4 keeps a fourth face corner and anything after it inside strArray[3],
+            // The limit of 4 keeps a fourth face corner and anything after it inside parts[3],
             // so faces must be triangles written as v/vt.
-            string[] strArray = s.Trim().Split(chArray, 4);
-            switch (strArray[0])
+            string[] parts = line.Trim().Split(separators, 4);
+            switch (parts[0])
             {
               case "f":
-                string[] collection1 = strArray[1].Split('/');
-                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(collection1[0]), MeshImporter.ParseInt(collection1[1])));
-                string[] collection2 = strArray[2].Split('/');
-                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(collection2[0]), MeshImporter.ParseInt(collection2[1])));
-                string[] collection3 = strArray[3].Split('/');
-                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(collection3[0]), MeshImporter.ParseInt(collection3[1])));
+                string[] corner0 = parts[1].Split('/');
+                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(corner0[0]), MeshImporter.ParseInt(corner0[1])));
+                string[] corner1 = parts[2].Split('/');
+                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(corner1[0]), MeshImporter.ParseInt(corner1[1])));
+                string[] corner2 = parts[3].Split('/');
+                results.vertUVTriIndex.Add(new Welremex.Vector2Int(MeshImporter.ParseInt(corner2[0]), MeshImporter.ParseInt(corner2[1])));
                 break;
               case "v":
-                results.verts.Add(new Vector3(MeshImporter.ParseFloat(strArray[1]), MeshImporter.ParseFloat(strArray[2]), MeshImporter.ParseFloat(strArray[3])));
+                results.verts.Add(new Vector3(MeshImporter.ParseFloat(parts[1]), MeshImporter.ParseFloat(parts[2]), MeshImporter.ParseFloat(parts[3])));
                 break;
               case "vt":
-                results.uv.Add(new Vector2(MeshImporter.ParseFloat(strArray[1]), MeshImporter.ParseFloat(strArray[2])));
+                results.uv.Add(new Vector2(MeshImporter.ParseFloat(parts[1]), MeshImporter.ParseFloat(parts[2])));
                 break;
             }
           }
-          s = streamReader.ReadLine();
+          line = streamReader.ReadLine();
         }
       }
     }
-    int count1 = results.verts.Count;
-    int count2 = results.uv.Count;
-    int num = 0;
-    foreach (Welremex.Vector2Int vector2Int in results.vertUVTriIndex)
+    int originalVertCount = results.verts.Count;
+    int originalUVCount = results.uv.Count;
+    int cornerIndex = 0;
+    foreach (Welremex.Vector2Int vertUVIndex in results.vertUVTriIndex)
     {
       // OBJ indices start at 1; negative relative indices are not handled and throw.
-      results.verts.Add(results.verts[vector2Int.x - 1]);
-      results.uv.Add(results.uv[vector2Int.y - 1]);
-      results.triangles.Add(num++);
+      results.verts.Add(results.verts[vertUVIndex.x - 1]);
+      results.uv.Add(results.uv[vertUVIndex.y - 1]);
+      results.triangles.Add(cornerIndex++);
     }
-    results.verts.RemoveRange(0, count1);
-    results.uv.RemoveRange(0, count2);
+    results.verts.RemoveRange(0, originalVertCount);
+    results.uv.RemoveRange(0, originalUVCount);
   }
 
   /// <summary>
   /// Invariant culture so "1.5" parses the same whatever the system locale is.
   /// </summary>
-  private static byte ParseByte(string str) => byte.Parse(str, CultureInfo.InvariantCulture);
+  private static byte ParseByte(string text) => byte.Parse(text, CultureInfo.InvariantCulture);
 
-  private static int ParseInt(string str) => int.Parse(str, CultureInfo.InvariantCulture);
+  private static int ParseInt(string text) => int.Parse(text, CultureInfo.InvariantCulture);
 
-  private static float ParseFloat(string str) => float.Parse(str, CultureInfo.InvariantCulture);
+  private static float ParseFloat(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
   /// <summary>
   /// Normals are area-weighted by the unnormalized cross product per triangle; tangents are
