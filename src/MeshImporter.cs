@@ -313,53 +313,53 @@ public static class MeshImporter
     int index = 0;
     for (int count = triangles.Count; index < count; index += 3)
     {
-      int num1 = triangles[index];
-      int num2 = triangles[index + 1];
-      int num3 = triangles[index + 2];
-      Vector3 vert1 = verts[num1];
-      Vector3 vert2 = verts[num2];
-      Vector3 vert3 = verts[num3];
+      int corner1 = triangles[index];
+      int corner2 = triangles[index + 1];
+      int corner3 = triangles[index + 2];
+      Vector3 vert1 = verts[corner1];
+      Vector3 vert2 = verts[corner2];
+      Vector3 vert3 = verts[corner3];
       // The cross product (v2-v1)x(v3-v1) written out; its length is twice the triangle area, so
       // bigger faces weigh more.
-      Vector3 vector3_1 = new Vector3()
+      Vector3 faceNormal = new Vector3()
       {
         x = vert1.y * (vert2.z - vert3.z) - vert2.y * (vert1.z - vert3.z) + vert3.y * (vert1.z - vert2.z),
         y = vert1.x * (vert3.z - vert2.z) + vert2.x * (vert1.z - vert3.z) + vert3.x * (vert2.z - vert1.z),
         z = vert1.x * (vert2.y - vert3.y) - vert2.x * (vert1.y - vert3.y) + vert3.x * (vert1.y - vert2.y)
       };
-      Vector3 vector3_2 = normals[num1];
-      normals[num1] = new Vector3()
+      Vector3 normal1 = normals[corner1];
+      normals[corner1] = new Vector3()
       {
-        x = vector3_2.x + vector3_1.x,
-        y = vector3_2.y + vector3_1.y,
-        z = vector3_2.z + vector3_1.z
+        x = normal1.x + faceNormal.x,
+        y = normal1.y + faceNormal.y,
+        z = normal1.z + faceNormal.z
       };
-      Vector3 vector3_3 = normals[num2];
-      normals[num2] = new Vector3()
+      Vector3 normal2 = normals[corner2];
+      normals[corner2] = new Vector3()
       {
-        x = vector3_3.x + vector3_1.x,
-        y = vector3_3.y + vector3_1.y,
-        z = vector3_3.z + vector3_1.z
+        x = normal2.x + faceNormal.x,
+        y = normal2.y + faceNormal.y,
+        z = normal2.z + faceNormal.z
       };
-      Vector3 vector3_4 = normals[num3];
-      normals[num3] = new Vector3()
+      Vector3 normal3 = normals[corner3];
+      normals[corner3] = new Vector3()
       {
-        x = vector3_4.x + vector3_1.x,
-        y = vector3_4.y + vector3_1.y,
-        z = vector3_4.z + vector3_1.z
+        x = normal3.x + faceNormal.x,
+        y = normal3.y + faceNormal.y,
+        z = normal3.z + faceNormal.z
       };
     }
-    int index1 = 0;
-    for (int count = normals.Count; index1 < count; ++index1)
+    int vertIndex = 0;
+    for (int count = normals.Count; vertIndex < count; ++vertIndex)
     {
-      Vector3 normal = normals[index1];
-      Vector3 vector = Vector3.zero;
+      Vector3 normal = normals[vertIndex];
+      Vector3 tangent = Vector3.zero;
       // OrthoNormalize normalizes the normal and builds some perpendicular unit tangent when the
-      // given vector is zero.
-      Vector3.OrthoNormalize(ref normal, ref vector);
-      normals[index1] = normal;
+      // given tangent is zero.
+      Vector3.OrthoNormalize(ref normal, ref tangent);
+      normals[vertIndex] = normal;
       // The Vector3 becomes a Vector4 with w of 0, so no handedness is set.
-      tangents.Add(vector);
+      tangents.Add(tangent);
     }
   }
 
@@ -377,136 +377,136 @@ public static class MeshImporter
     normals = new List<Vector3>(verts.Count);
     Extensions.FillWithDefault<Vector3>(normals, verts.Count);
     tangents = new List<Vector4>(verts.Count);
-    Vector3[] vector3Array1 = new Vector3[verts.Count];
-    Vector3[] vector3Array2 = new Vector3[verts.Count];
-    int index1 = 0;
-    for (int count = triangles.Count; index1 < count; index1 += 3)
+    Vector3[] sdirSums = new Vector3[verts.Count];
+    Vector3[] tdirSums = new Vector3[verts.Count];
+    int index = 0;
+    for (int count = triangles.Count; index < count; index += 3)
     {
-      int index2 = triangles[index1];
-      int index3 = triangles[index1 + 1];
-      int index4 = triangles[index1 + 2];
-      Vector3 vert1 = verts[index2];
-      Vector3 vert2 = verts[index3];
-      Vector3 vert3 = verts[index4];
-      Vector2 vector2_1 = uv[index2];
-      Vector2 vector2_2 = uv[index3];
-      Vector2 vector2_3 = uv[index4];
-      Vector3 vector3_1 = new Vector3()
+      int corner1 = triangles[index];
+      int corner2 = triangles[index + 1];
+      int corner3 = triangles[index + 2];
+      Vector3 vert1 = verts[corner1];
+      Vector3 vert2 = verts[corner2];
+      Vector3 vert3 = verts[corner3];
+      Vector2 uv1 = uv[corner1];
+      Vector2 uv2 = uv[corner2];
+      Vector2 uv3 = uv[corner3];
+      Vector3 faceNormal = new Vector3()
       {
         x = vert1.y * (vert2.z - vert3.z) - vert2.y * (vert1.z - vert3.z) + vert3.y * (vert1.z - vert2.z),
         y = vert1.x * (vert3.z - vert2.z) + vert2.x * (vert1.z - vert3.z) + vert3.x * (vert2.z - vert1.z),
         z = vert1.x * (vert2.y - vert3.y) - vert2.x * (vert1.y - vert3.y) + vert3.x * (vert1.y - vert2.y)
       };
-      Vector3 vector3_2 = normals[index2];
-      normals[index2] = new Vector3()
+      Vector3 normal1 = normals[corner1];
+      normals[corner1] = new Vector3()
       {
-        x = vector3_2.x + vector3_1.x,
-        y = vector3_2.y + vector3_1.y,
-        z = vector3_2.z + vector3_1.z
+        x = normal1.x + faceNormal.x,
+        y = normal1.y + faceNormal.y,
+        z = normal1.z + faceNormal.z
       };
-      Vector3 vector3_3 = normals[index3];
-      normals[index3] = new Vector3()
+      Vector3 normal2 = normals[corner2];
+      normals[corner2] = new Vector3()
       {
-        x = vector3_3.x + vector3_1.x,
-        y = vector3_3.y + vector3_1.y,
-        z = vector3_3.z + vector3_1.z
+        x = normal2.x + faceNormal.x,
+        y = normal2.y + faceNormal.y,
+        z = normal2.z + faceNormal.z
       };
-      Vector3 vector3_4 = normals[index4];
-      normals[index4] = new Vector3()
+      Vector3 normal3 = normals[corner3];
+      normals[corner3] = new Vector3()
       {
-        x = vector3_4.x + vector3_1.x,
-        y = vector3_4.y + vector3_1.y,
-        z = vector3_4.z + vector3_1.z
+        x = normal3.x + faceNormal.x,
+        y = normal3.y + faceNormal.y,
+        z = normal3.z + faceNormal.z
       };
-      float num1 = vert2.x - vert1.x;
-      float num2 = vert2.y - vert1.y;
-      float num3 = vert2.z - vert1.z;
-      float num4 = vert3.x - vert1.x;
-      float num5 = vert3.y - vert1.y;
-      float num6 = vert3.z - vert1.z;
-      float num7 = vector2_2.x - vector2_1.x;
-      float num8 = vector2_2.y - vector2_1.y;
-      float num9 = vector2_3.x - vector2_1.x;
-      float num10 = vector2_3.y - vector2_1.y;
-      float num11 = num7 * num10 - num9 * num8;
+      float edge1X = vert2.x - vert1.x;
+      float edge1Y = vert2.y - vert1.y;
+      float edge1Z = vert2.z - vert1.z;
+      float edge2X = vert3.x - vert1.x;
+      float edge2Y = vert3.y - vert1.y;
+      float edge2Z = vert3.z - vert1.z;
+      float deltaU1 = uv2.x - uv1.x;
+      float deltaV1 = uv2.y - uv1.y;
+      float deltaU2 = uv3.x - uv1.x;
+      float deltaV2 = uv3.y - uv1.y;
+      float uvDeterminant = deltaU1 * deltaV2 - deltaU2 * deltaV1;
       // A zero UV determinant means degenerate UVs; using 1e10 instead of dividing avoids
       // infinity, and the result is normalized later.
-      float num12 = num11 == 0f ? 1E+10f : 1f / num11;
-      Vector3 vector3_5 = new Vector3()
+      float inverseDeterminant = uvDeterminant == 0f ? 1E+10f : 1f / uvDeterminant;
+      Vector3 direction = new Vector3()
       {
-        x = (num10 * num1 - num8 * num4) * num12,
-        y = (num10 * num2 - num8 * num5) * num12,
-        z = (num10 * num3 - num8 * num6) * num12
+        x = (deltaV2 * edge1X - deltaV1 * edge2X) * inverseDeterminant,
+        y = (deltaV2 * edge1Y - deltaV1 * edge2Y) * inverseDeterminant,
+        z = (deltaV2 * edge1Z - deltaV1 * edge2Z) * inverseDeterminant
       };
-      Vector3 vector3_6 = vector3Array1[index2];
-      vector3Array1[index2] = new Vector3()
+      Vector3 sdirSum1 = sdirSums[corner1];
+      sdirSums[corner1] = new Vector3()
       {
-        x = vector3_6.x + vector3_5.x,
-        y = vector3_6.y + vector3_5.y,
-        z = vector3_6.z + vector3_5.z
+        x = sdirSum1.x + direction.x,
+        y = sdirSum1.y + direction.y,
+        z = sdirSum1.z + direction.z
       };
-      Vector3 vector3_7 = vector3Array1[index3];
-      vector3Array1[index3] = new Vector3()
+      Vector3 sdirSum2 = sdirSums[corner2];
+      sdirSums[corner2] = new Vector3()
       {
-        x = vector3_7.x + vector3_5.x,
-        y = vector3_7.y + vector3_5.y,
-        z = vector3_7.z + vector3_5.z
+        x = sdirSum2.x + direction.x,
+        y = sdirSum2.y + direction.y,
+        z = sdirSum2.z + direction.z
       };
-      Vector3 vector3_8 = vector3Array1[index4];
-      vector3Array1[index4] = new Vector3()
+      Vector3 sdirSum3 = sdirSums[corner3];
+      sdirSums[corner3] = new Vector3()
       {
-        x = vector3_8.x + vector3_5.x,
-        y = vector3_8.y + vector3_5.y,
-        z = vector3_8.z + vector3_5.z
+        x = sdirSum3.x + direction.x,
+        y = sdirSum3.y + direction.y,
+        z = sdirSum3.z + direction.z
       };
-      vector3_5 = new Vector3()
+      direction = new Vector3()
       {
-        x = (num7 * num4 - num9 * num1) * num12,
-        y = (num7 * num5 - num9 * num2) * num12,
-        z = (num7 * num6 - num9 * num3) * num12
+        x = (deltaU1 * edge2X - deltaU2 * edge1X) * inverseDeterminant,
+        y = (deltaU1 * edge2Y - deltaU2 * edge1Y) * inverseDeterminant,
+        z = (deltaU1 * edge2Z - deltaU2 * edge1Z) * inverseDeterminant
       };
-      Vector3 vector3_9 = vector3Array2[index2];
-      vector3Array2[index2] = new Vector3()
+      Vector3 tdirSum1 = tdirSums[corner1];
+      tdirSums[corner1] = new Vector3()
       {
-        x = vector3_9.x + vector3_5.x,
-        y = vector3_9.y + vector3_5.y,
-        z = vector3_9.z + vector3_5.z
+        x = tdirSum1.x + direction.x,
+        y = tdirSum1.y + direction.y,
+        z = tdirSum1.z + direction.z
       };
-      Vector3 vector3_10 = vector3Array2[index3];
-      vector3Array2[index3] = new Vector3()
+      Vector3 tdirSum2 = tdirSums[corner2];
+      tdirSums[corner2] = new Vector3()
       {
-        x = vector3_10.x + vector3_5.x,
-        y = vector3_10.y + vector3_5.y,
-        z = vector3_10.z + vector3_5.z
+        x = tdirSum2.x + direction.x,
+        y = tdirSum2.y + direction.y,
+        z = tdirSum2.z + direction.z
       };
-      Vector3 vector3_11 = vector3Array2[index4];
-      vector3Array2[index4] = new Vector3()
+      Vector3 tdirSum3 = tdirSums[corner3];
+      tdirSums[corner3] = new Vector3()
       {
-        x = vector3_11.x + vector3_5.x,
-        y = vector3_11.y + vector3_5.y,
-        z = vector3_11.z + vector3_5.z
+        x = tdirSum3.x + direction.x,
+        y = tdirSum3.y + direction.y,
+        z = tdirSum3.z + direction.z
       };
     }
-    int index5 = 0;
-    for (int count = normals.Count; index5 < count; ++index5)
+    int vertIndex = 0;
+    for (int count = normals.Count; vertIndex < count; ++vertIndex)
     {
-      Vector3 normal = normals[index5];
-      Vector3 vector = vector3Array1[index5];
-      Vector3 vector3 = vector3Array2[index5];
-      Vector3.OrthoNormalize(ref normal, ref vector);
-      normals[index5] = normal;
-      Vector3 vector3_1 = new Vector3()
+      Vector3 normal = normals[vertIndex];
+      Vector3 tangent = sdirSums[vertIndex];
+      Vector3 tdir = tdirSums[vertIndex];
+      Vector3.OrthoNormalize(ref normal, ref tangent);
+      normals[vertIndex] = normal;
+      Vector3 bitangent = new Vector3()
       {
-        x = normal.y * vector.z - normal.z * vector.y,
-        y = normal.z * vector.x - normal.x * vector.z,
-        z = normal.x * vector.y - normal.y * vector.x
+        x = normal.y * tangent.z - normal.z * tangent.y,
+        y = normal.z * tangent.x - normal.x * tangent.z,
+        z = normal.x * tangent.y - normal.y * tangent.x
       };
       tangents.Add(new Vector4()
       {
-        x = vector.x,
-        y = vector.y,
-        z = vector.z,
-        w = vector3_1.x * vector3.x + vector3_1.y * vector3.y + vector3_1.z * vector3.z < 0f ? -1f : 1f
+        x = tangent.x,
+        y = tangent.y,
+        z = tangent.z,
+        w = bitangent.x * tdir.x + bitangent.y * tdir.y + bitangent.z * tdir.z < 0f ? -1f : 1f
       });
     }
   }
@@ -525,7 +525,7 @@ public static class MeshImporter
     {
     }
 
-    public MeshSettings(ItemTypes.ItemType type) : this(type, type.CustomDataNode?.GetAsOrDefault<JSONNode>("colors", (JSONNode) null))
+    public MeshSettings(ItemTypes.ItemType type) : this(type, type.CustomDataNode?.GetAsOrDefault<JSONNode>("colors", null))
     {
     }
 
@@ -540,13 +540,13 @@ public static class MeshImporter
       if (colorReplacementsNode != null)
         this.ColorReplacements = colorReplacementsNode.LoopArray().Select<JSONNode, (Color32, Color32)>(node =>
         {
-          string str = node.GetAs<string>();
-          Welremex.Math.TryParseColor(str.Substring(0, 7), out Color32 color32_1);
-          Welremex.Math.TryParseColor(str.Substring(9, 7), out Color32 color32_2);
+          string entry = node.GetAs<string>();
+          Welremex.Math.TryParseColor(entry.Substring(0, 7), out Color32 sourceColor);
+          Welremex.Math.TryParseColor(entry.Substring(9, 7), out Color32 targetColor);
           // Both are turned linear, as the PLY colors they are matched against and replace.
-          color32_1 = ((Color) color32_1).linear;
-          color32_2 = ((Color) color32_2).linear;
-          return (color32_1, color32_2);
+          sourceColor = ((Color) sourceColor).linear;
+          targetColor = ((Color) targetColor).linear;
+          return (sourceColor, targetColor);
         }).ToArray<(Color32, Color32)>();
       else
         this.ColorReplacements = null;
@@ -562,9 +562,9 @@ public static class MeshImporter
         return false;
       for (int index = 0; index < this.ColorReplacements.Length; ++index)
       {
-        ValueTuple<Color32, Color32> colorReplacement1 = this.ColorReplacements[index];
-        ValueTuple<Color32, Color32> colorReplacement2 = other.ColorReplacements[index];
-        if (colorReplacement1.Item1.a != colorReplacement2.Item1.a || colorReplacement1.Item1.r != colorReplacement2.Item1.r || colorReplacement1.Item1.g != colorReplacement2.Item1.g || colorReplacement1.Item1.b != colorReplacement2.Item1.b || colorReplacement1.Item2.a != colorReplacement2.Item2.a || colorReplacement1.Item2.r != colorReplacement2.Item2.r || colorReplacement1.Item2.g != colorReplacement2.Item2.g || colorReplacement1.Item2.b != colorReplacement2.Item2.b)
+        ValueTuple<Color32, Color32> ownReplacement = this.ColorReplacements[index];
+        ValueTuple<Color32, Color32> otherReplacement = other.ColorReplacements[index];
+        if (ownReplacement.Item1.a != otherReplacement.Item1.a || ownReplacement.Item1.r != otherReplacement.Item1.r || ownReplacement.Item1.g != otherReplacement.Item1.g || ownReplacement.Item1.b != otherReplacement.Item1.b || ownReplacement.Item2.a != otherReplacement.Item2.a || ownReplacement.Item2.r != otherReplacement.Item2.r || ownReplacement.Item2.g != otherReplacement.Item2.g || ownReplacement.Item2.b != otherReplacement.Item2.b)
           return false;
       }
       return true;
@@ -572,12 +572,12 @@ public static class MeshImporter
 
     public override int GetHashCode()
     {
-      int num1 = 27;
+      int hashWithPath = 27;
       if (this.MeshPath != null)
-        num1 += this.MeshPath.GetHashCode();
-      int num2 = num1 * 13 + this.UV2.x.GetHashCode();
-      int num3 = num2 * 13 + this.UV2.y.GetHashCode();
-      int num4 = 27;
+        hashWithPath += this.MeshPath.GetHashCode();
+      int hashWithUVX = hashWithPath * 13 + this.UV2.x.GetHashCode();
+      int hashWithUV = hashWithUVX * 13 + this.UV2.y.GetHashCode();
+      int colorHash = 27;
       if (this.ColorReplacements != null)
       {
         for (int index = 0; index < this.ColorReplacements.Length; ++index)
@@ -585,12 +585,11 @@ public static class MeshImporter
           ValueTuple<Color32, Color32> colorReplacement = this.ColorReplacements[index];
           // The four channels are packed into one int, so 0xRRGGBBAA-style colors hash the same no
           // matter how Color32 fields are laid out.
-          num4 = num4 * 13 + (colorReplacement.Item1.a | colorReplacement.Item1.r << 8 | colorReplacement.Item1.g << 16 | colorReplacement.Item1.b << 24);
-          num4 = num4 * 13 + (colorReplacement.Item2.a | colorReplacement.Item2.r << 8 | colorReplacement.Item2.g << 16 | colorReplacement.Item2.b << 24);
+          colorHash = colorHash * 13 + (colorReplacement.Item1.a | colorReplacement.Item1.r << 8 | colorReplacement.Item1.g << 16 | colorReplacement.Item1.b << 24);
+          colorHash = colorHash * 13 + (colorReplacement.Item2.a | colorReplacement.Item2.r << 8 | colorReplacement.Item2.g << 16 | colorReplacement.Item2.b << 24);
         }
       }
-      int num7 = num3 * 13 + num4;
-      return num7;
+      return hashWithUV * 13 + colorHash;
     }
   }
 
