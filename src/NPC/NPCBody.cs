@@ -166,14 +166,14 @@ namespace NPC
 
         private void NetworkUpdateWithOffset(Vector3 pos, Quaternion rot)
         {
-            float num = 0;
+            float heightOffset = 0;
             if (GameManager.WorldContext.World.TryGetTypeAt(new Vector3Int(pos), out ushort typeInWorld))
             {
-                num = ItemTypesClient.GetNPCHeightOffset(typeInWorld);
+                heightOffset = ItemTypesClient.GetNPCHeightOffset(typeInWorld);
             }
 
             networkGoalPosition = pos;
-            networkGoalPosition.y += 0.4f + num;
+            networkGoalPosition.y += 0.4f + heightOffset;
 
             // Per-axis speed is 0.95 times the larger of half the base speed and speed times the
             // gap, so large gaps close faster; for speed 2 and a gap of 3 that is 0.95 * max(1, 6)
@@ -187,7 +187,7 @@ namespace NPC
             if (Welremex.Helpers.MathHelper.MaxMagnitudeAbs(networkGoalPosition - selfPosition) >= 4)
             {
                 //too far, snap to position
-                pos.y += num;
+                pos.y += heightOffset;
                 SetPosition(pos, rot);
             }
             else
@@ -306,24 +306,24 @@ namespace NPC
 
             if (selfPosition.x != networkGoalPosition.x || selfPosition.y != networkGoalPosition.y || selfPosition.z != networkGoalPosition.z)
             {
-                float num3 = networkGoalPosition.x - selfPosition.x;
-                float num4 = networkGoalPosition.y - selfPosition.y;
-                float num5 = networkGoalPosition.z - selfPosition.z;
+                float deltaX = networkGoalPosition.x - selfPosition.x;
+                float deltaY = networkGoalPosition.y - selfPosition.y;
+                float deltaZ = networkGoalPosition.z - selfPosition.z;
                 // Each axis moves by the smaller of the remaining gap and speed times delta, so it
                 // reaches the goal exactly and never overshoots; equal floats then switch the body
                 // to Idle.
-                float num6 = num3 >= 0f ? 1f : -1f;
-                float num7 = num3 * num6;
-                float num8 = networkSpeed.x * data.timeDelta;
-                selfPosition.x = selfPosition.x + num6 * (num7 < num8 ? num7 : num8);
-                num6 = num4 >= 0f ? 1f : -1f;
-                num7 = num4 * num6;
-                num8 = networkSpeed.y * data.timeDelta;
-                selfPosition.y = selfPosition.y + num6 * (num7 < num8 ? num7 : num8);
-                num6 = num5 >= 0f ? 1f : -1f;
-                num7 = num5 * num6;
-                num8 = networkSpeed.z * data.timeDelta;
-                selfPosition.z = selfPosition.z + num6 * (num7 < num8 ? num7 : num8);
+                float direction = deltaX >= 0f ? 1f : -1f;
+                float distance = deltaX * direction;
+                float maxStep = networkSpeed.x * data.timeDelta;
+                selfPosition.x = selfPosition.x + direction * (distance < maxStep ? distance : maxStep);
+                direction = deltaY >= 0f ? 1f : -1f;
+                distance = deltaY * direction;
+                maxStep = networkSpeed.y * data.timeDelta;
+                selfPosition.y = selfPosition.y + direction * (distance < maxStep ? distance : maxStep);
+                direction = deltaZ >= 0f ? 1f : -1f;
+                distance = deltaZ * direction;
+                maxStep = networkSpeed.z * data.timeDelta;
+                selfPosition.z = selfPosition.z + direction * (distance < maxStep ? distance : maxStep);
                 // Position is written relative to the current origin; Statics.Shift moves every
                 // body when the origin itself changes.
                 bodyTransform.localPosition = new Vector3(selfPosition.x - data.origin.x, selfPosition.y - data.origin.y, selfPosition.z - data.origin.z);
@@ -364,21 +364,21 @@ namespace NPC
 
             if (selfPosition.x != networkGoalPosition.x || selfPosition.y != networkGoalPosition.y || selfPosition.z != networkGoalPosition.z)
             {
-                float num3 = networkGoalPosition.x - selfPosition.x;
-                float num4 = networkGoalPosition.y - selfPosition.y;
-                float num5 = networkGoalPosition.z - selfPosition.z;
-                float num6 = num3 >= 0f ? 1f : -1f;
-                float num7 = num3 * num6;
-                float num8 = networkSpeed.x * data.timeDelta;
-                selfPosition.x = selfPosition.x + num6 * (num7 < num8 ? num7 : num8);
-                num6 = num4 >= 0f ? 1f : -1f;
-                num7 = num4 * num6;
-                num8 = networkSpeed.y * data.timeDelta;
-                selfPosition.y = selfPosition.y + num6 * (num7 < num8 ? num7 : num8);
-                num6 = num5 >= 0f ? 1f : -1f;
-                num7 = num5 * num6;
-                num8 = networkSpeed.z * data.timeDelta;
-                selfPosition.z = selfPosition.z + num6 * (num7 < num8 ? num7 : num8);
+                float deltaX = networkGoalPosition.x - selfPosition.x;
+                float deltaY = networkGoalPosition.y - selfPosition.y;
+                float deltaZ = networkGoalPosition.z - selfPosition.z;
+                float direction = deltaX >= 0f ? 1f : -1f;
+                float distance = deltaX * direction;
+                float maxStep = networkSpeed.x * data.timeDelta;
+                selfPosition.x = selfPosition.x + direction * (distance < maxStep ? distance : maxStep);
+                direction = deltaY >= 0f ? 1f : -1f;
+                distance = deltaY * direction;
+                maxStep = networkSpeed.y * data.timeDelta;
+                selfPosition.y = selfPosition.y + direction * (distance < maxStep ? distance : maxStep);
+                direction = deltaZ >= 0f ? 1f : -1f;
+                distance = deltaZ * direction;
+                maxStep = networkSpeed.z * data.timeDelta;
+                selfPosition.z = selfPosition.z + direction * (distance < maxStep ? distance : maxStep);
                 animator.DesiredState = AnimationManager.Animator.AnimationState.Walking;
             }
             else
