@@ -362,13 +362,13 @@ namespace ColonySurvival.Client.UI.Ingame
 			if (itemType.FoodValue > 0.0f)
 			{
 				// FoodValue is scaled by 2000 and rounded, so 0.5 shows as 1000 calories.
-				string text2 = string.Format(Locale.GetTranslation("popup.inventory.calorievalue"), Math.RoundToInt(itemType.FoodValue * 2000.0f));
-				items.Add(GetLabelItem(text2));
+				string calorieText = string.Format(Locale.GetTranslation("popup.inventory.calorievalue"), Math.RoundToInt(itemType.FoodValue * 2000.0f));
+				items.Add(GetLabelItem(calorieText));
 			}
 			if (itemType.Happiness > 0.0f)
 			{
-				string text3 = string.Format("{0} {1}", Locale.GetTranslation("popup.inventory.happinessvalue"), itemType.Happiness);
-				items.Add(GetLabelItem(text3));
+				string happinessText = string.Format("{0} {1}", Locale.GetTranslation("popup.inventory.happinessvalue"), itemType.Happiness);
+				items.Add(GetLabelItem(happinessText));
 			}
 		}
 
@@ -419,11 +419,11 @@ namespace ColonySurvival.Client.UI.Ingame
 				menu.Items.Add(new NetworkUI.Items.Line(Color.white, 2));
 				float itemWeight = happinessItem.Weight;
 				float itemReached = happinessItem.Reached;
-				string text5 = Locale.GetTranslation("popup.inventory.distributionpercolonist");
-				string text6 = Locale.GetTranslation("popup.inventory.distributiontotal");
-				string text7 = Locale.GetTranslation("popup.inventory.distributionplanned");
-				string text8 = Locale.GetTranslation("popup.inventory.distributionhappyperitem");
-				string text9 = Locale.GetTranslation("popup.inventory.distributionreached");
+				string perColonistLabel = Locale.GetTranslation("popup.inventory.distributionpercolonist");
+				string totalLabel = Locale.GetTranslation("popup.inventory.distributiontotal");
+				string plannedLabel = Locale.GetTranslation("popup.inventory.distributionplanned");
+				string happyPerItemLabel = Locale.GetTranslation("popup.inventory.distributionhappyperitem");
+				string reachedLabel = Locale.GetTranslation("popup.inventory.distributionreached");
 
 				if (itemWeight > 0.0f)
 				{
@@ -438,34 +438,34 @@ namespace ColonySurvival.Client.UI.Ingame
 					{
 						// Luxury items are consumed every LuxuryHours hours. With LuxuryHours 6
 						// and weight 1, this gives 4 per colonist per day.
-						perColonist = (24f/*hours per day*/ / (float)itemType.LuxuryHours) * (float)itemWeight;
+						perColonist = (24f/*hours per day*/ / itemType.LuxuryHours) * itemWeight;
 					}
-					float text12 = itemWeight * itemType.Happiness;
-					text5 = string.Format(text5, System.Math.Round(perColonist, 2, MidpointRounding.AwayFromZero));
-					text6 = string.Format(text6, System.Math.Round(perColonist * (float)activeColony.NPCCount, 2, MidpointRounding.AwayFromZero));
-					text7 = string.Format(text7, System.Math.Round(text12, 2, MidpointRounding.AwayFromZero));
+					float plannedHappiness = itemWeight * itemType.Happiness;
+					perColonistLabel = string.Format(perColonistLabel, System.Math.Round(perColonist, 2, MidpointRounding.AwayFromZero));
+					totalLabel = string.Format(totalLabel, System.Math.Round(perColonist * (float)activeColony.NPCCount, 2, MidpointRounding.AwayFromZero));
+					plannedLabel = string.Format(plannedLabel, System.Math.Round(plannedHappiness, 2, MidpointRounding.AwayFromZero));
 					// Happiness per item shared over every colonist's use. With zero colonists the
 					// divisor is 0.
-					text8 = string.Format(text8, System.Math.Round(text12 / (perColonist * (float)activeColony.NPCCount), 3, MidpointRounding.AwayFromZero));
+					happyPerItemLabel = string.Format(happyPerItemLabel, System.Math.Round(plannedHappiness / (perColonist * (float)activeColony.NPCCount), 3, MidpointRounding.AwayFromZero));
 					// Shows the reached amount as a percentage of weight. Reached 3 with weight 4
 					// shows 75.
-					text9 = string.Format(text9, Mathf.Round(100f * itemReached / itemWeight));
+					reachedLabel = string.Format(reachedLabel, Mathf.Round(100f * itemReached / itemWeight));
 				}
 				else
 				{
 					// A zero or negative weight fills every placeholder with a dash instead of
 					// numbers.
-					text5 = string.Format(text5, '-');
-					text6 = string.Format(text6, '-');
-					text7 = string.Format(text7, '-');
-					text8 = string.Format(text8, '-');
-					text9 = string.Format(text9, '-');
+					perColonistLabel = string.Format(perColonistLabel, '-');
+					totalLabel = string.Format(totalLabel, '-');
+					plannedLabel = string.Format(plannedLabel, '-');
+					happyPerItemLabel = string.Format(happyPerItemLabel, '-');
+					reachedLabel = string.Format(reachedLabel, '-');
 				}
-				menu.Items.Add(GetLabelItem(text5));
-				menu.Items.Add(GetLabelItem(text6));
-				menu.Items.Add(GetLabelItem(text7));
-				menu.Items.Add(GetLabelItem(text8));
-				menu.Items.Add(GetLabelItem(text9));
+				menu.Items.Add(GetLabelItem(perColonistLabel));
+				menu.Items.Add(GetLabelItem(totalLabel));
+				menu.Items.Add(GetLabelItem(plannedLabel));
+				menu.Items.Add(GetLabelItem(happyPerItemLabel));
+				menu.Items.Add(GetLabelItem(reachedLabel));
 			}
 			menu.Items.Add(new NetworkUI.Items.EmptySpace(5));
 			ApplyMenu(menu, true);
@@ -487,12 +487,12 @@ namespace ColonySurvival.Client.UI.Ingame
 
 		public static void ApplyMenu(NetworkUI.NetworkMenu menu, bool sendToServer)
 		{
-			RectTransform component = Instance.GetComponent<RectTransform>();
+			RectTransform rectTransform = Instance.GetComponent<RectTransform>();
 			Instance.ClearChildren();
 			Instance.activeMenu = menu;
-			menu.Spawn(component, out float num, interactive: true);
+			menu.Spawn(rectTransform, out float menuHeight, interactive: true);
 			// The height is kept so Update can clamp the tooltip inside the screen.
-			Instance.tooltipHeight = num + 6f + MARGIN_Y;
+			Instance.tooltipHeight = menuHeight + 6f + MARGIN_Y;
 
 			if (sendToServer)
 			{
@@ -572,15 +572,15 @@ namespace ColonySurvival.Client.UI.Ingame
 
 		void ClearChildren()
 		{
-			RectTransform component = Instance.GetComponent<RectTransform>();
+			RectTransform rectTransform = Instance.GetComponent<RectTransform>();
 			// Walks backwards because DestroyImmediate removes the child at once and shifts later
 			// indices. The Background child is kept.
-			for (int i = component.transform.childCount; i > 0; i--)
+			for (int i = rectTransform.transform.childCount; i > 0; i--)
 			{
-				GameObject gameObject = component.GetChild(i - 1).gameObject;
-				if (gameObject.name != "Background")
+				GameObject child = rectTransform.GetChild(i - 1).gameObject;
+				if (child.name != "Background")
 				{
-					UnityEngine.Object.DestroyImmediate(gameObject);
+					UnityEngine.Object.DestroyImmediate(child);
 				}
 			}
 		}
