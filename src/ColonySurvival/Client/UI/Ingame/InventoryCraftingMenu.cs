@@ -32,10 +32,10 @@ namespace ColonySurvival.Client.UI.Ingame
 			// The prototype is switched on while copies are made, because Instantiate copies its
 			// active state. It is switched off again at the end.
 			this.prototype.SetActive(true);
-			int count = this.activeChildren.Count;
-			int num = 0;
-			int count2 = this.inactiveChildren.Count;
-			int num2 = 0;
+			int activeCount = this.activeChildren.Count;
+			int activeIndex = 0;
+			int inactiveCount = this.inactiveChildren.Count;
+			int inactiveIndex = 0;
 			for (int i = 0; i < Crafting.PlayerRecipes.Count; i++)
 			{
 				RecipeKey key = Crafting.PlayerRecipes[i];
@@ -46,60 +46,60 @@ namespace ColonySurvival.Client.UI.Ingame
 				if (recipe.RequiredResearchCount != 0 && !Crafting.Unlocked.Contains(key))
 				{
 					CraftingObject craftingObject;
-					if (num2 < count2)
+					if (inactiveIndex < inactiveCount)
 					{
-						craftingObject = this.inactiveChildren[num2];
+						craftingObject = this.inactiveChildren[inactiveIndex];
 					}
 					else
 					{
-						craftingObject = new CraftingObject(this.inactiveCraftParent, num2);
+						craftingObject = new CraftingObject(this.inactiveCraftParent, inactiveIndex);
 						this.inactiveChildren.Add(craftingObject);
 					}
 					craftingObject.Clear();
-					num2++;
+					inactiveIndex++;
 				}
 				else if (recipe.HasRequirements)
 				{
-					CraftingObject craftingObject2;
-					if (num < count)
+					CraftingObject craftingObject;
+					if (activeIndex < activeCount)
 					{
-						craftingObject2 = this.activeChildren[num];
+						craftingObject = this.activeChildren[activeIndex];
 					}
 					else
 					{
-						craftingObject2 = new CraftingObject(this.activeCraftParent, num);
-						this.activeChildren.Add(craftingObject2);
+						craftingObject = new CraftingObject(this.activeCraftParent, activeIndex);
+						this.activeChildren.Add(craftingObject);
 					}
-					craftingObject2.SetRecipe(recipe, GameManager.Instance.UIDefault, true);
-					num++;
+					craftingObject.SetRecipe(recipe, GameManager.Instance.UIDefault, true);
+					activeIndex++;
 				}
 				else
 				{
-					CraftingObject craftingObject3;
-					if (num2 < count2)
+					CraftingObject craftingObject;
+					if (inactiveIndex < inactiveCount)
 					{
-						craftingObject3 = this.inactiveChildren[num2];
+						craftingObject = this.inactiveChildren[inactiveIndex];
 					}
 					else
 					{
-						craftingObject3 = new CraftingObject(this.inactiveCraftParent, num2);
-						this.inactiveChildren.Add(craftingObject3);
+						craftingObject = new CraftingObject(this.inactiveCraftParent, inactiveIndex);
+						this.inactiveChildren.Add(craftingObject);
 					}
-					craftingObject3.SetRecipe(recipe, GameManager.Instance.UIGrayScale, false);
-					num2++;
+					craftingObject.SetRecipe(recipe, GameManager.Instance.UIGrayScale, false);
+					inactiveIndex++;
 				}
 			}
 			// Slots left over from a longer earlier list are cleared rather than destroyed, so
 			// they can be reused next time.
-			while (num < count)
+			while (activeIndex < activeCount)
 			{
-				this.activeChildren[num].Clear();
-				num++;
+				this.activeChildren[activeIndex].Clear();
+				activeIndex++;
 			}
-			while (num2 < count2)
+			while (inactiveIndex < inactiveCount)
 			{
-				this.inactiveChildren[num2].Clear();
-				num2++;
+				this.inactiveChildren[inactiveIndex].Clear();
+				inactiveIndex++;
 			}
 			this.prototype.SetActive(false);
 		}
@@ -135,15 +135,15 @@ namespace ColonySurvival.Client.UI.Ingame
 			}
 		}
 
-		private static void OnPointerEnter(InventoryCraftingMenu.CraftingObject obj)
+		private static void OnPointerEnter(InventoryCraftingMenu.CraftingObject craftingObject)
 		{
-			obj.IsPointerHovering = true;
-			InventoryHover.SetPlayerRecipe(obj.GetRecipe());
+			craftingObject.IsPointerHovering = true;
+			InventoryHover.SetPlayerRecipe(craftingObject.GetRecipe());
 		}
 
-		private static void OnPointerExit(InventoryCraftingMenu.CraftingObject obj)
+		private static void OnPointerExit(InventoryCraftingMenu.CraftingObject craftingObject)
 		{
-			obj.IsPointerHovering = false;
+			craftingObject.IsPointerHovering = false;
 			InventoryHover.ResetHover();
 		}
 
