@@ -17,12 +17,12 @@ namespace ColonySurvival.Client.UI.Ingame
 				}
 				// Below 0.5 per colonist is treated as 0.5, but a zero or negative ration level is
 				// passed through unchanged. For example, 0.3 rations with 10 colonists gives 5.
-				float num = activeColony.Happiness.TotalRationsReached;
-				if (num > 0f)
+				float foodUse = activeColony.Happiness.TotalRationsReached;
+				if (foodUse > 0f)
 				{
-					num = Mathf.Max(0.5f, num) * activeColony.NPCCount;
+					foodUse = Mathf.Max(0.5f, foodUse) * activeColony.NPCCount;
 				}
-				return num;
+				return foodUse;
 			}
 		}
 
@@ -37,12 +37,12 @@ namespace ColonySurvival.Client.UI.Ingame
 				}
 				// This uses the same 0.5 floor as FoodUse without multiplying by colonists, so
 				// UpdateFoodTexts can compare it to 0.5 and 1.
-				float num = activeColony.Happiness.TotalRationsReached;
-				if (num > 0f)
+				float foodUsePerColonist = activeColony.Happiness.TotalRationsReached;
+				if (foodUsePerColonist > 0f)
 				{
-					num = Mathf.Max(0.5f, num);
+					foodUsePerColonist = Mathf.Max(0.5f, foodUsePerColonist);
 				}
-				return num;
+				return foodUsePerColonist;
 			}
 		}
 
@@ -138,31 +138,31 @@ namespace ColonySurvival.Client.UI.Ingame
 		{
 			// Siege mode adds 9.6 per colonist on top of normal use. For example, 10 colonists at
 			// 1.0 ration give 10 + 96 = 106.
-			float num = FirstPersonData.FoodUse;
+			float foodUse = FirstPersonData.FoodUse;
 			if (this.isInSiegeMode)
 			{
-				num += 9.6f * (float)FirstPersonData.ColonistCount;
+				foodUse += 9.6f * (float)FirstPersonData.ColonistCount;
 			}
 			// Stock and use are both scaled by 2000 before display, so the two numbers stay on the
 			// same scale. For example, a use of 106 is shown as 212,000, which becomes "212K".
-			float num2 = num * 2000f;
-			float num3 = this.lastFoodStored * 2000f;
-			string text = FirstPersonData.AmmoShortener((long)num3);
+			float shownFoodUse = foodUse * 2000f;
+			float shownFoodStored = this.lastFoodStored * 2000f;
+			string foodStoredText = FirstPersonData.AmmoShortener((long)shownFoodStored);
 			// The stock colour is plain above twice the use plus a 10000 margin, orange between
 			// twice the use and that, and red otherwise.
-			if (num3 > 2f * num2 + 10000f)
+			if (shownFoodStored > 2f * shownFoodUse + 10000f)
 			{
-				this.foodCountDynamic.text = text;
+				this.foodCountDynamic.text = foodStoredText;
 			}
-			else if (num3 > 2f * num2)
+			else if (shownFoodStored > 2f * shownFoodUse)
 			{
-				this.foodCountDynamic.text = "<color=orange>" + text + "</color>";
+				this.foodCountDynamic.text = "<color=orange>" + foodStoredText + "</color>";
 			}
 			else
 			{
-				this.foodCountDynamic.text = "<color=red>" + text + "</color>";
+				this.foodCountDynamic.text = "<color=red>" + foodStoredText + "</color>";
 			}
-			string text2 = FirstPersonData.AmmoShortener((long)num2);
+			string foodUseText = FirstPersonData.AmmoShortener((long)shownFoodUse);
 			if (this.isInSiegeMode || FirstPersonData.FoodUsePerColonist <= 0.5f)
 			{
 				// The siege sound plays only on the update where siege mode switches on, because
@@ -171,15 +171,15 @@ namespace ColonySurvival.Client.UI.Ingame
 				{
 					AudioManager.Play("siegeModeActive");
 				}
-				this.foodUsageDynamic.text = "<color=red>" + text2 + "</color>";
+				this.foodUsageDynamic.text = "<color=red>" + foodUseText + "</color>";
 			}
 			else if (FirstPersonData.FoodUsePerColonist < 1f)
 			{
-				this.foodUsageDynamic.text = "<color=orange>" + text2 + "</color>";
+				this.foodUsageDynamic.text = "<color=orange>" + foodUseText + "</color>";
 			}
 			else
 			{
-				this.foodUsageDynamic.text = text2;
+				this.foodUsageDynamic.text = foodUseText;
 			}
 			this.wasSiegeMode = this.isInSiegeMode;
 		}
