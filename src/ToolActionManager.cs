@@ -160,8 +160,8 @@ public static class ToolActionManager
 	{
 		// The payload is a variable-length count followed by that many pairs of strings: the block
 		// type, then the limits type.
-		int num = (int)reader.ReadVariableUInt();
-		for (int i = 0; i < num; i++)
+		int mappingCount = (int)reader.ReadVariableUInt();
+		for (int i = 0; i < mappingCount; i++)
 		{
 			ToolActionManager.RegisterCraftingLimitsInterface(reader.ReadString(), reader.ReadString());
 		}
@@ -256,14 +256,14 @@ public static class ToolActionManager
 					ChatBox.AddText("<color=red>Can't use sling, no sling bullets in inventory!</color>");
 					return;
 				}
-				Vector3 vector = PlayerBody.Forward;
+				Vector3 direction = PlayerBody.Forward;
 				// The projectile starts 0.3 units ahead of the camera and 0.2 below it, along the
 				// look direction.
-				Vector3 origin = PlayerBody.PositionFakeCamera + vector * 0.3f + new Vector3(0f, -0.2f, 0f);
+				Vector3 origin = PlayerBody.PositionFakeCamera + direction * 0.3f + new Vector3(0f, -0.2f, 0f);
 				AudioManager.Play(FloatingOrigin.FakeToReal(origin), "sling", 1f);
 				// The speed is the forward direction scaled by SlingerForce, so 20 units per
 				// second if Forward is a unit vector.
-				Projectile.New(ProjectileType.Sling, origin, vector * ToolActionManager.Implementations.OnHit.SlingerForce);
+				Projectile.New(ProjectileType.Sling, origin, direction * ToolActionManager.Implementations.OnHit.SlingerForce);
 			}
 
 			public static void OnUseBow(PlayerClickedData data)
@@ -285,10 +285,10 @@ public static class ToolActionManager
 					ChatBox.AddText("<color=red>Can't use bow, no arrows in inventory!</color>");
 					return;
 				}
-				Vector3 vector = PlayerBody.Forward;
-				Vector3 origin = PlayerBody.PositionFakeCamera + vector * 0.3f + new Vector3(0f, -0.2f, 0f);
+				Vector3 direction = PlayerBody.Forward;
+				Vector3 origin = PlayerBody.PositionFakeCamera + direction * 0.3f + new Vector3(0f, -0.2f, 0f);
 				AudioManager.Play(FloatingOrigin.FakeToReal(origin), "bowShoot", 1f);
-				Projectile.New(ProjectileType.Arrow, origin, vector * ToolActionManager.Implementations.OnHit.BowForce);
+				Projectile.New(ProjectileType.Arrow, origin, direction * ToolActionManager.Implementations.OnHit.BowForce);
 			}
 
 			public static void OnUseCrossBow(PlayerClickedData data)
@@ -309,10 +309,10 @@ public static class ToolActionManager
 					ChatBox.AddText("<color=red>Can't use crossbow, no bolts in inventory!</color>");
 					return;
 				}
-				Vector3 vector = PlayerBody.Forward;
-				Vector3 origin = PlayerBody.PositionFakeCamera + vector * 0.3f + new Vector3(0f, -0.2f, 0f);
+				Vector3 direction = PlayerBody.Forward;
+				Vector3 origin = PlayerBody.PositionFakeCamera + direction * 0.3f + new Vector3(0f, -0.2f, 0f);
 				AudioManager.Play(FloatingOrigin.FakeToReal(origin), "bowShoot", 1f);
-				Projectile.New(ProjectileType.Crossbow, origin, vector * ToolActionManager.Implementations.OnHit.CrossbowForce);
+				Projectile.New(ProjectileType.Crossbow, origin, direction * ToolActionManager.Implementations.OnHit.CrossbowForce);
 			}
 
 			public static void OnUseMatchlock(PlayerClickedData data)
@@ -343,10 +343,10 @@ public static class ToolActionManager
 					ChatBox.AddText("<color=red>Can't use matchlock gun, missing gunpowder pouches or lead bullets in inventory!</color>");
 					return;
 				}
-				Vector3 vector = PlayerBody.Forward;
-				Vector3 origin = PlayerBody.PositionFakeCamera + vector * 0.3f + new Vector3(0f, -0.2f, 0f);
+				Vector3 direction = PlayerBody.Forward;
+				Vector3 origin = PlayerBody.PositionFakeCamera + direction * 0.3f + new Vector3(0f, -0.2f, 0f);
 				AudioManager.Play(FloatingOrigin.FakeToReal(origin), "matchlock", 1f);
-				Projectile.New(ProjectileType.Matchlock, origin, vector * ToolActionManager.Implementations.OnHit.MatchlockForce);
+				Projectile.New(ProjectileType.Matchlock, origin, direction * ToolActionManager.Implementations.OnHit.MatchlockForce);
 			}
 
 			/// <summary>
@@ -576,10 +576,10 @@ public static class ToolActionManager
 				}
 				// Healing is the smaller of the missing health and ten times the food value. For
 				// example, food value 2 with 15 health missing heals 15, not 20.
-				float num = Welremex.Math.Min(PlayerBody.HealthMax - PlayerBody.Health, foodValue * 10f);
+				float healAmount = Welremex.Math.Min(PlayerBody.HealthMax - PlayerBody.Health, foodValue * 10f);
 				Inventory.TryConsumeIndex(Inventory.GetSelectionIndex(), typeSelected, 1, true);
 				// Negative damage heals the player.
-				PlayerBody.TakeDamage(-num);
+				PlayerBody.TakeDamage(-healAmount);
 				data.ConsumedType = PlayerClickedData.EConsumedType.UsedAsTool;
 			}
 
@@ -596,10 +596,10 @@ public static class ToolActionManager
 				PlayerClickedData.VoxelHit voxelHit = data.GetVoxelHit();
 				Welremex.Vector3Int blockHit = voxelHit.BlockHit;
 				Welremex.Vector3Int positionBuild = voxelHit.PositionBuild;
-				bool flag;
+				bool isSolid;
 				// Against a solid block, the torch variant follows the face clicked, which is
 				// where PositionBuild sits relative to BlockHit.
-				if (GameManager.WorldContext.World.TryIsSolid(blockHit, out flag) && flag)
+				if (GameManager.WorldContext.World.TryIsSolid(blockHit, out isSolid) && isSolid)
 				{
 					if (positionBuild.x > blockHit.x)
 					{
@@ -684,9 +684,9 @@ public static class ToolActionManager
 					}
 				}
 				PlayerClickedData.VoxelHit voxelHit = data.GetVoxelHit();
-				ushort num;
+				ushort existingType;
 				// Placement needs the target cell to be readable and empty, or water.
-				if (!GameManager.WorldContext.World.TryGetTypeAt(voxelHit.PositionBuild, out num) || (num != 0 && num != BlockTypes.BuiltinBlocks.Indices.water))
+				if (!GameManager.WorldContext.World.TryGetTypeAt(voxelHit.PositionBuild, out existingType) || (existingType != 0 && existingType != BlockTypes.BuiltinBlocks.Indices.water))
 				{
 					return;
 				}
@@ -748,10 +748,10 @@ public static class ToolActionManager
 					return;
 				}
 				PlayerClickedData.VoxelHit voxelHit = data.GetVoxelHit();
-				ushort num;
+				ushort secondCellType;
 				// Neither check returns early, so the second cell must be readable air and also
 				// sit on a solid block.
-				if (!GameManager.WorldContext.World.TryGetTypeAt(voxelHit.PositionBuild + offset, out num) || num != 0)
+				if (!GameManager.WorldContext.World.TryGetTypeAt(voxelHit.PositionBuild + offset, out secondCellType) || secondCellType != 0)
 				{
 					data.ConsumedType = PlayerClickedData.EConsumedType.InvalidBuild;
 				}
@@ -786,9 +786,9 @@ public static class ToolActionManager
 				{
 					return;
 				}
-				bool flag;
+				bool baseIsSolid;
 				PlayerClickedData.VoxelHit voxelHit = data.GetVoxelHit();
-				if (!GameManager.WorldContext.World.TryIsSolid(voxelHit.PositionBuild.Add(0, -1, 0), out flag) || !flag)
+				if (!GameManager.WorldContext.World.TryIsSolid(voxelHit.PositionBuild.Add(0, -1, 0), out baseIsSolid) || !baseIsSolid)
 				{
 					data.ConsumedType = PlayerClickedData.EConsumedType.InvalidBuild;
 				}
@@ -809,9 +809,9 @@ public static class ToolActionManager
 				data.ConsumedType = PlayerClickedData.EConsumedType.Reserved;
 				if (data.TypeSelected == BlockTypes.BuiltinBlocks.Indices.bannertool || data.TypeSelected == BlockTypes.BuiltinBlocks.Indices.banner)
 				{
-					bool flag;
+					bool baseIsSolid;
 					Welremex.Vector3Int positionBuild = data.GetVoxelHit().PositionBuild;
-					if (!GameManager.WorldContext.World.TryIsSolid(positionBuild.Add(0, -1, 0), out flag) || !flag)
+					if (!GameManager.WorldContext.World.TryIsSolid(positionBuild.Add(0, -1, 0), out baseIsSolid) || !baseIsSolid)
 					{
 						data.ConsumedType = PlayerClickedData.EConsumedType.InvalidBuild;
 					}
@@ -841,9 +841,9 @@ public static class ToolActionManager
 				{
 					// With no block hit, a point BuildDistance ahead of the real camera is used as
 					// both the build cell and the hit cell.
-					Welremex.Vector3Int vector3Int = new Welremex.Vector3Int(PlayerBody.Forward * ServerProvidedSettings.Instance.BuildDistance + PlayerBody.PositionRealCamera);
-					positionBuild = vector3Int;
-					blockHit = vector3Int;
+					Welremex.Vector3Int aheadPosition = new Welremex.Vector3Int(PlayerBody.Forward * ServerProvidedSettings.Instance.BuildDistance + PlayerBody.PositionRealCamera);
+					positionBuild = aheadPosition;
+					blockHit = aheadPosition;
 				}
 				ToolJobs.OnRightClick(positionBuild, blockHit, data);
 			}
