@@ -49,10 +49,10 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void EnterReader()
 		{
-			var num = state;
+			var current = state;
 			// The fast path takes a single CAS; any writer bit or contention goes to the spinning
 			// path.
-			if (num >= WriterCountMask || Interlocked.CompareExchange(ref state, num + 1, num) != num)
+			if (current >= WriterCountMask || Interlocked.CompareExchange(ref state, current + 1, current) != current)
 			{
 				EnterReaderSpinning();
 			}
@@ -61,10 +61,10 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void EnterWriter()
 		{
-			var num = state;
+			var current = state;
 			// Setting the writer flag blocks new readers; readers already inside keep their count
 			// until they exit.
-			if (num >= WriterCountMask || Interlocked.CompareExchange(ref state, num | WriterCountMask, num) != num)
+			if (current >= WriterCountMask || Interlocked.CompareExchange(ref state, current | WriterCountMask, current) != current)
 			{
 				EnterWriterLoop();
 			}
@@ -84,7 +84,7 @@ namespace Welremex.Threading
 		{
 			// Retries the decrement until no other thread changed state between the read and the
 			// CAS.
-			for (var i = state; Interlocked.CompareExchange(ref state, i - 1, i) != i; i = state)
+			for (var current = state; Interlocked.CompareExchange(ref state, current - 1, current) != current; current = state)
 			{
 			}
 		}
@@ -94,7 +94,7 @@ namespace Welremex.Threading
 		{
 			// Sets state to zero, which also clears any reader count, so this must only follow
 			// EnterWriter.
-			for (var i = state; Interlocked.CompareExchange(ref state, 0, i) != i; i = state)
+			for (var current = state; Interlocked.CompareExchange(ref state, 0, current) != current; current = state)
 			{
 			}
 		}
@@ -103,8 +103,8 @@ namespace Welremex.Threading
 		{
 			var spinWait = new SpinWait();
 			var startTime = (uint)Environment.TickCount;
-			var num = state;
-			while (num >= WriterCountMask || Interlocked.CompareExchange(ref state, num + 1, num) != num)
+			var current = state;
+			while (current >= WriterCountMask || Interlocked.CompareExchange(ref state, current + 1, current) != current)
 			{
 				// The timeout is checked only when the spin would yield, so tight spins skip
 				// reading the clock; the unsigned subtraction stays correct when TickCount wraps.
@@ -114,24 +114,24 @@ namespace Welremex.Threading
 				}
 
 				spinWait.SpinOnce();
-				num = state;
+				current = state;
 			}
 		}
 
 		void EnterWriterLoop()
 		{
 			var spinWait = new SpinWait();
-			var timeOut = (uint)Environment.TickCount;
-			var num = state;
-			while (num >= WriterCountMask || Interlocked.CompareExchange(ref state, num | WriterCountMask, num) != num)
+			var startTime = (uint)Environment.TickCount;
+			var current = state;
+			while (current >= WriterCountMask || Interlocked.CompareExchange(ref state, current | WriterCountMask, current) != current)
 			{
-				if (spinWait.NextSpinWillYield && (uint)(Environment.TickCount - timeOut) > TIMEOUT_MS)
+				if (spinWait.NextSpinWillYield && (uint)(Environment.TickCount - startTime) > TIMEOUT_MS)
 				{
 					throw new TimeoutException("Locking took too long; probably deadlocking!");
 				}
 
 				spinWait.SpinOnce();
-				num = state;
+				current = state;
 			}
 		}
 	}
