@@ -18,16 +18,16 @@ public static class ItemTypesClient
     {
         using (Welremex.ByteReader byteReader = comp.ReadCompressed())
         {
-            int num = (int)byteReader.ReadVariableUInt();
-            var types = new List<ItemTypes.ItemType>(num);
-            ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>(num);
-            for (int j = 0; j < num; j++)
+            int typeCount = (int)byteReader.ReadVariableUInt();
+            var types = new List<ItemTypes.ItemType>(typeCount);
+            ItemTypes._TypeByUShort = new Dictionary<ushort, ItemTypes.ItemType>(typeCount);
+            for (int j = 0; j < typeCount; j++)
             {
                 types.Add(new ItemTypes.ItemType(byteReader));
             }
             // Registration is split into batches of 25 types per queued action; with 60 types this
             // loop queues two actions for indices 0..24 and 25..49.
-            for (int i = 0; i < num / 25; i++)
+            for (int i = 0; i < typeCount / 25; i++)
             {
                 // min and max are fresh locals per iteration, so each delegate captures its own
                 // range rather than the shared loop counter.
@@ -41,12 +41,12 @@ public static class ItemTypesClient
                     }
                 });
             }
-            // Registers the remainder the batches skipped; with 60 types, now is 50 and this
-            // covers 50..59. When num is a multiple of 25 the loop is empty.
+            // Registers the remainder the batches skipped; with 60 types, remainderStart is 50 and this
+            // covers 50..59. When typeCount is a multiple of 25 the loop is empty.
             Scenes.ConnectionScreen.ConnectionScreenManager.AddPostFileTableAction(delegate
             {
-                int now = (num / 25) * 25;
-                for(int c = now; c < num; c++)
+                int remainderStart = (typeCount / 25) * 25;
+                for(int c = remainderStart; c < typeCount; c++)
                 {
                     ItemTypes.RegisterType(types[c]);
                 }
@@ -99,26 +99,26 @@ public static class ItemTypesClient
         {
             Rotatable[(int)rawType.ItemIndex] = true;
             // Directions left unset stay at their default of 0.
-            RotatableSubTypes value = default(RotatableSubTypes);
+            RotatableSubTypes subTypes = default(RotatableSubTypes);
             if (rawType.RotatedXPlus != null)
             {
                 // Rotated variants are resolved by name here, so they must already be known to
                 // IndexLookup when this type is processed.
-                value.typeXPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXPlus);
+                subTypes.typeXPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXPlus);
             }
             if (rawType.RotatedXMinus != null)
             {
-                value.typeXMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXMinus);
+                subTypes.typeXMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXMinus);
             }
             if (rawType.RotatedZPlus != null)
             {
-                value.typeZPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZPlus);
+                subTypes.typeZPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZPlus);
             }
             if (rawType.RotatedZMinus != null)
             {
-                value.typeZMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZMinus);
+                subTypes.typeZMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZMinus);
             }
-            RotatableData.Add(rawType.ItemIndex, value);
+            RotatableData.Add(rawType.ItemIndex, subTypes);
         }
         Welremex.JSON.JSONNode customDataNode = rawType.CustomDataNode;
         if(rawType.Mesh != null)
@@ -132,12 +132,12 @@ public static class ItemTypesClient
             // Custom meshes take their UVs from the XPlus face texture, with the same fallbacks as
             // the face mappings.
             var uvs = Rendering.CompressUV(TerrainMaterial.GetUVs(rawType.SideXPlus ?? rawType.SideAll ?? "error"));
-            MeshImporter.MeshSettings quadS = new MeshImporter.MeshSettings(
+            MeshImporter.MeshSettings meshSettings = new MeshImporter.MeshSettings(
                 rawType.Mesh.MeshPath,
                 colors,
                 uvs);
             
-            Rendering.LoadMesh(rawType.ItemIndex, quadS);
+            Rendering.LoadMesh(rawType.ItemIndex, meshSettings);
         }
         if(rawType.CollidePlayer && rawType.BoxColliders != null)
         {
@@ -239,10 +239,10 @@ public static class ItemTypesClient
     /// </summary>
     public static float GetNPCHeightOffset(ushort type)
     {
-        float value;
-        if(NPCHeightOffsets.TryGetValue(type, out value))
+        float heightOffset;
+        if(NPCHeightOffsets.TryGetValue(type, out heightOffset))
         {
-            return value;
+            return heightOffset;
         }
         return 0.0f;
     }
