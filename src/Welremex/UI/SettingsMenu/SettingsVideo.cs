@@ -307,7 +307,7 @@ namespace Welremex.UI.SettingsMenu
 			ActiveSettings.Export(variables);
 			variables.Serialize();
 
-			float num;
+			float fogDensity;
 			// Fog density for the light scattering pass gets thinner as draw distance grows;
 			// unknown distances log a warning and use the 256 value.
 			switch (variables.DrawDistance)
@@ -315,23 +315,23 @@ namespace Welremex.UI.SettingsMenu
 				case 32:
 				case 64:
 				case 128:
-					num = 0.005f;
+					fogDensity = 0.005f;
 					break;
 				case 256:
-					num = 0.0035f;
+					fogDensity = 0.0035f;
 					break;
 				case 512:
-					num = 0.0025f;
+					fogDensity = 0.0025f;
 					break;
 				case 1024:
 				case 2048:
 				case 4096:
 				case 8192:
-					num = 0.002f;
+					fogDensity = 0.002f;
 					break;
 				default:
 					Log.WriteWarning("Unexpected draw distance: {0}", variables.DrawDistance);
-					num = 0.0035f;
+					fogDensity = 0.0035f;
 					break;
 			}
 			// Far plane is sqrt(3.3 * d²), about 1.82 × the draw distance: 256 gives roughly 465.
@@ -343,30 +343,30 @@ namespace Welremex.UI.SettingsMenu
 			// In the main menu at least one vsync interval is forced.
 			QualitySettings.vSyncCount = GameSceneManager.IsMainMenuLoaded ? Math.Max(1, VSync) : VSync;
 			camera.fieldOfView = FieldOfView;
-			TOD_Scattering component = camera.GetComponent<TOD_Scattering>();
-			if (component != null)
+			TOD_Scattering scattering = camera.GetComponent<TOD_Scattering>();
+			if (scattering != null)
 			{
-				component.enabled = ActiveSettings.LightScattering;
-				component.GlobalDensity = num;
+				scattering.enabled = ActiveSettings.LightScattering;
+				scattering.GlobalDensity = fogDensity;
 			}
-			PostProcessingBehaviour component2 = camera.GetComponent<PostProcessingBehaviour>();
-			if (component2 != null)
+			PostProcessingBehaviour postProcessing = camera.GetComponent<PostProcessingBehaviour>();
+			if (postProcessing != null)
 			{
 				// A copy of the profile is edited so the shared asset is left unchanged.
-				PostProcessingProfile postProcessingProfile = UnityEngine.Object.Instantiate(component2.profile);
+				PostProcessingProfile postProcessingProfile = UnityEngine.Object.Instantiate(postProcessing.profile);
 				postProcessingProfile.ambientOcclusion.enabled = ActiveSettings.AmbientOcclusion;
-				AmbientOcclusionModel.Settings settings = postProcessingProfile.ambientOcclusion.settings;
-				settings.intensity = GameManager.Instance.ClientSettings.AdvancedVideo.AmbientOcclusionIntensity;
+				AmbientOcclusionModel.Settings ambientOcclusionSettings = postProcessingProfile.ambientOcclusion.settings;
+				ambientOcclusionSettings.intensity = GameManager.Instance.ClientSettings.AdvancedVideo.AmbientOcclusionIntensity;
 				// These settings are value copies, so they must be assigned back for the change to
 				// take effect.
-				postProcessingProfile.ambientOcclusion.settings = settings;
+				postProcessingProfile.ambientOcclusion.settings = ambientOcclusionSettings;
 				postProcessingProfile.eyeAdaptation.enabled = ActiveSettings.EyeAdaptation;
 				postProcessingProfile.bloom.enabled = ActiveSettings.Bloom;
-				BloomModel.Settings settings2 = postProcessingProfile.bloom.settings;
-				BloomModel.BloomSettings bloom = settings2.bloom;
+				BloomModel.Settings bloomSettings = postProcessingProfile.bloom.settings;
+				BloomModel.BloomSettings bloom = bloomSettings.bloom;
 				bloom.intensity = GameManager.Instance.ClientSettings.AdvancedVideo.BloomIntensity;
-				settings2.bloom = bloom;
-				postProcessingProfile.bloom.settings = settings2;
+				bloomSettings.bloom = bloom;
+				postProcessingProfile.bloom.settings = bloomSettings;
 				postProcessingProfile.depthOfField.enabled = ActiveSettings.DepthOfField;
 				if (ActiveSettings.AntiAliasing == EAntiAliasingType.None)
 				{
@@ -375,15 +375,15 @@ namespace Welremex.UI.SettingsMenu
 				else
 				{
 					postProcessingProfile.antialiasing.enabled = true;
-					AntialiasingModel.Settings settings3 = postProcessingProfile.antialiasing.settings;
+					AntialiasingModel.Settings antialiasingSettings = postProcessingProfile.antialiasing.settings;
 					if (ActiveSettings.AntiAliasing == EAntiAliasingType.TAA)
 					{
-						settings3.method = AntialiasingModel.Method.Taa;
+						antialiasingSettings.method = AntialiasingModel.Method.Taa;
 					}
 					else
 					{
-						settings3.method = AntialiasingModel.Method.Fxaa;
-						AntialiasingModel.FxaaSettings fxaaSettings = settings3.fxaaSettings;
+						antialiasingSettings.method = AntialiasingModel.Method.Fxaa;
+						AntialiasingModel.FxaaSettings fxaaSettings = antialiasingSettings.fxaaSettings;
 						switch (ActiveSettings.AntiAliasing)
 						{
 							case EAntiAliasingType.FXAALow:
@@ -396,23 +396,23 @@ namespace Welremex.UI.SettingsMenu
 								fxaaSettings.preset = AntialiasingModel.FxaaPreset.ExtremeQuality;
 								break;
 						}
-						settings3.fxaaSettings = fxaaSettings;
+						antialiasingSettings.fxaaSettings = fxaaSettings;
 					}
-					postProcessingProfile.antialiasing.settings = settings3;
+					postProcessingProfile.antialiasing.settings = antialiasingSettings;
 				}
-				component2.profile = postProcessingProfile;
+				postProcessing.profile = postProcessingProfile;
 			}
-			TOD_Sky inst = TOD_Sky.Instance;
-			if (inst == null)
+			TOD_Sky sky = TOD_Sky.Instance;
+			if (sky == null)
 			{
-				inst = UnityEngine.Object.FindObjectOfType<TOD_Sky>();
+				sky = UnityEngine.Object.FindObjectOfType<TOD_Sky>();
 			}
-			if (inst != null)
+			if (sky != null)
 			{
 				// The sky dome is scaled to just inside the far plane so it is not clipped.
-				inst.transform.localScale = Vector3.one * (camera.farClipPlane - 5f);
+				sky.transform.localScale = Vector3.one * (camera.farClipPlane - 5f);
 				GraphicsSettings.SetShaderMode(BuiltinShaderType.DeferredReflections, BuiltinShaderMode.Disabled);
-				inst.Reflection.Mode = TOD_ReflectionType.None;
+				sky.Reflection.Mode = TOD_ReflectionType.None;
 			}
 		}
 
@@ -530,19 +530,19 @@ namespace Welremex.UI.SettingsMenu
 		/// <summary>
 		/// Two cascades: the value is the fraction of shadow distance covered by the near cascade.
 		/// </summary>
-		static void SetCascades(float a)
+		static void SetCascades(float split)
 		{
 			QualitySettings.shadowCascades = 2;
-			QualitySettings.shadowCascade2Split = a;
+			QualitySettings.shadowCascade2Split = split;
 		}
 
 		/// <summary>
 		/// Four cascades: the three values are increasing split fractions of the shadow distance.
 		/// </summary>
-		static void SetCascades(float a, float b, float c)
+		static void SetCascades(float split1, float split2, float split3)
 		{
 			QualitySettings.shadowCascades = 4;
-			QualitySettings.shadowCascade4Split = new Vector3(a, b, c);
+			QualitySettings.shadowCascade4Split = new Vector3(split1, split2, split3);
 		}
 	}
 }
