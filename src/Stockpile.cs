@@ -58,16 +58,16 @@ public class Stockpile
 		{
 			return;
 		}
-		int num;
-		if (this.Spots.Contains(toAdd.Type, out num))
+		int index;
+		if (this.Spots.Contains(toAdd.Type, out index))
 		{
 			// Contains returns the match index, or the insertion index that keeps Spots sorted
 			// when the type is absent.
-			this.Spots.SetValueAtIndex(num, this.Spots.GetValueAtIndex(num) + toAdd.Amount);
+			this.Spots.SetValueAtIndex(index, this.Spots.GetValueAtIndex(index) + toAdd.Amount);
 		}
 		else
 		{
-			this.Spots.Add(toAdd.Type, toAdd.Amount, num);
+			this.Spots.Add(toAdd.Type, toAdd.Amount, index);
 		}
 		this.DataVersion++;
 	}
@@ -81,20 +81,20 @@ public class Stockpile
 		int index;
 		if (this.Spots.Contains(item.Type, out index))
 		{
-			int valueAtIndex = this.Spots.GetValueAtIndex(index);
+			int currentAmount = this.Spots.GetValueAtIndex(index);
 			// Amounts are clamped at zero and the entry stays in the list instead of being
 			// removed.
-			this.Spots.SetValueAtIndex(index, Welremex.Math.Max(0, valueAtIndex - item.Amount));
+			this.Spots.SetValueAtIndex(index, Welremex.Math.Max(0, currentAmount - item.Amount));
 		}
 		this.DataVersion++;
 	}
 
 	public int GetAmount(ushort type)
 	{
-		int num = 0;
-		if (this.Spots.TryGetValue(type, out num))
+		int amount = 0;
+		if (this.Spots.TryGetValue(type, out amount))
 		{
-			return num;
+			return amount;
 		}
 		return 0;
 	}
@@ -130,9 +130,9 @@ public class Stockpile
 		// Spots entries that have never appeared in any message are also set to 0.
 		for (int l = 0; l < this.Spots.Count; l++)
 		{
-			ushort keyAtIndex = this.Spots.GetKeyAtIndex(l);
+			ushort type = this.Spots.GetKeyAtIndex(l);
 			int oldValue = this.Spots.GetValueAtIndex(l);
-			if (!this.newSpots.TryGetValue(keyAtIndex, out oldValue))
+			if (!this.newSpots.TryGetValue(type, out oldValue))
 			{
 				this.Spots.SetValueAtIndex(l, 0);
 			}
