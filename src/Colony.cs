@@ -51,10 +51,10 @@ public class Colony
 			{
 				Cycles.Clear(false);
 			}
-			uint num;
+			uint remaining;
 			// A count followed by that many (key, progress) pairs. The list is rebuilt from
 			// scratch on each packet.
-			for (num = reader.ReadVariableUInt(); num-- > 0u; Cycles[new Client.Science.ScienceKey(reader.ReadVariableUInt())] = reader.ReadF32())
+			for (remaining = reader.ReadVariableUInt(); remaining-- > 0u; Cycles[new Client.Science.ScienceKey(reader.ReadVariableUInt())] = reader.ReadF32())
 			{
 			}
 			if (Completed == null)
@@ -67,7 +67,7 @@ public class Colony
 			}
 			// A count followed by that many completed keys. Duplicates in the packet are kept
 			// once.
-			for (num = reader.ReadVariableUInt(); num-- > 0u; Completed.AddIfUnique(new Client.Science.ScienceKey(reader.ReadVariableUInt())))
+			for (remaining = reader.ReadVariableUInt(); remaining-- > 0u; Completed.AddIfUnique(new Client.Science.ScienceKey(reader.ReadVariableUInt())))
 			{
 			}
 			CheckAchievements();
@@ -244,14 +244,14 @@ public class Colony
 		Name = packet.ReadString();
 		// Fields must be read in the order the server writes them. A count of 0 reuses the shared
 		// empty array.
-		int num = packet.ReadVariableInt();
-		if (num == 0)
+		int bannerCount = packet.ReadVariableInt();
+		if (bannerCount == 0)
 		{
 			Banners = EmptyBannerList;
 			return;
 		}
-		Banners = new Banner[num];
-		for (int i = 0; i < num; i++)
+		Banners = new Banner[bannerCount];
+		for (int i = 0; i < bannerCount; i++)
 		{
 			Banners[i] = new Banner(packet.ReadVector3Int());
 		}
@@ -298,115 +298,115 @@ public class Colony
 
 		for (int i = 0; i < Stockpile.Spots.Count; i++)
 		{
-			InventoryItem itemAt = Stockpile.GetAt(i);
-			int amount = itemAt.Amount;
+			InventoryItem item = Stockpile.GetAt(i);
+			int amount = item.Amount;
 			// Empty slots set no stat. A type matches only its first branch and then moves to the
 			// next slot.
 			if (amount != 0)
 			{
-				if (itemAt.Type == BuiltinBlocks.Indices.flax)
+				if (item.Type == BuiltinBlocks.Indices.flax)
 				{
 					SteamManager.StatsManager.SetStat("StockpileFlax", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.goldcoin)
+				if (item.Type == BuiltinBlocks.Indices.goldcoin)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCoinsGold", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.snow)
+				if (item.Type == BuiltinBlocks.Indices.snow)
 				{
 					SteamManager.StatsManager.SetStat("StockpileSnow", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.coatedplanks)
+				if (item.Type == BuiltinBlocks.Indices.coatedplanks)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCoatedPlanks", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.cherrysapling)
+				if (item.Type == BuiltinBlocks.Indices.cherrysapling)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCherrySapling", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.sciencelab)
+				if (item.Type == BuiltinBlocks.Indices.sciencelab)
 				{
 					SteamManager.StatsManager.SetStat("StockpileScienceLab", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.carpetblue || itemAt.Type == BuiltinBlocks.Indices.carpetred || itemAt.Type == BuiltinBlocks.Indices.carpetyellow || itemAt.Type == BuiltinBlocks.Indices.carpetwhite)
+				if (item.Type == BuiltinBlocks.Indices.carpetblue || item.Type == BuiltinBlocks.Indices.carpetred || item.Type == BuiltinBlocks.Indices.carpetyellow || item.Type == BuiltinBlocks.Indices.carpetwhite)
 				{
 					carpetTotal += amount;
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.sciencebagbasic || itemAt.Type == BuiltinBlocks.Indices.sciencebaglife)
+				if (item.Type == BuiltinBlocks.Indices.sciencebagbasic || item.Type == BuiltinBlocks.Indices.sciencebaglife)
 				{
 					scienceBagTotal += amount;
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.bronzearrow)
+				if (item.Type == BuiltinBlocks.Indices.bronzearrow)
 				{
 					SteamManager.StatsManager.SetStat("StockpileBronzeArrows", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.crossbowbolt)
+				if (item.Type == BuiltinBlocks.Indices.crossbowbolt)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCrossbowBolts", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.gunpowderpouch)
+				if (item.Type == BuiltinBlocks.Indices.gunpowderpouch)
 				{
 					SteamManager.StatsManager.SetStat("StockpileGunpowderPouch", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.lanternred || itemAt.Type == BuiltinBlocks.Indices.lanterngreen || itemAt.Type == BuiltinBlocks.Indices.lanternblue)
+				if (item.Type == BuiltinBlocks.Indices.lanternred || item.Type == BuiltinBlocks.Indices.lanterngreen || item.Type == BuiltinBlocks.Indices.lanternblue)
 				{
 					// This counts kinds of lantern present, not their amount. The stat is set only
 					// when all three colours are present, and always with the value 3.
 					lanternKinds++;
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.olive)
+				if (item.Type == BuiltinBlocks.Indices.olive)
 				{
 					SteamManager.StatsManager.SetStat("StockpileOlives", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.cookedfish)
+				if (item.Type == BuiltinBlocks.Indices.cookedfish)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCookedFish", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.luxurymeal)
+				if (item.Type == BuiltinBlocks.Indices.luxurymeal)
 				{
 					SteamManager.StatsManager.SetStat("StockpileLuxuryMeal", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.jewelry)
+				if (item.Type == BuiltinBlocks.Indices.jewelry)
 				{
 					SteamManager.StatsManager.SetStat("StockpileJewelry", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.colonykit)
+				if (item.Type == BuiltinBlocks.Indices.colonykit)
 				{
 					SteamManager.StatsManager.SetStat("StockpileColonyKit", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.chocolate)
+				if (item.Type == BuiltinBlocks.Indices.chocolate)
 				{
 					SteamManager.StatsManager.SetStat("StockpileChocolate", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.silkpillow)
+				if (item.Type == BuiltinBlocks.Indices.silkpillow)
 				{
 					SteamManager.StatsManager.SetStat("StockpileSilkPillow", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.cottontowel)
+				if (item.Type == BuiltinBlocks.Indices.cottontowel)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCottonTowel", amount);
 					continue;
 				}
-				if (itemAt.Type == BuiltinBlocks.Indices.coffee)
+				if (item.Type == BuiltinBlocks.Indices.coffee)
 				{
 					SteamManager.StatsManager.SetStat("StockpileCoffee", amount);
 					continue;
