@@ -57,10 +57,10 @@ public static class SteamManager
 
 		public static void SetStat(string stat, int value)
 		{
-			int num;
+			int currentValue;
 			// Stats only ever rise: a value not greater than the current one is ignored, and
 			// nothing is written before the stats have been received.
-			if (DataReady && SteamManager.IsSteam && SteamUserStats.GetStat(stat, out num) && value > num)
+			if (DataReady && SteamManager.IsSteam && SteamUserStats.GetStat(stat, out currentValue) && value > currentValue)
 			{
 				SteamUserStats.SetStat(stat, value);
 				if (stat == "ColonistsAlive")
@@ -105,10 +105,10 @@ public static class SteamManager
 
 		public static void SetStat(string stat, float value)
 		{
-			float num;
+			float currentValue;
 			// Unlike the int overload this does not check IsSteam, so it relies on DataReady
 			// staying false when the API is not running.
-			if (DataReady && SteamUserStats.GetStat(stat, out num) && value > num)
+			if (DataReady && SteamUserStats.GetStat(stat, out currentValue) && value > currentValue)
 			{
 				SteamUserStats.SetStat(stat, value);
 				IsDirty = true;
@@ -354,11 +354,11 @@ public static class SteamManager
 		{
 			return;
 		}
-		string[] array = t.m_rgchServer.Split(new char[]
+		string[] hostAndPort = t.m_rgchServer.Split(new char[]
 		{
 			':'
 		});
-		GameManager.QueuedServerIP = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(array[0]), (int)array[1].ChangeType<ushort>());
+		GameManager.QueuedServerIP = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(hostAndPort[0]), (int)hostAndPort[1].ChangeType<ushort>());
 		if (GameSceneManager.IsMainMenuLoaded)
 		{
 			GameManager.StartNetworking(ConnectionScreen.EConnectionType.Steam);
