@@ -32,10 +32,10 @@ namespace ColonySurvival.Client.UI.Ingame
 		{
 			// Children are removed from last to first. Destroy is deferred, so childCount does not
 			// change during the loop.
-			int num = this.ContentParent.childCount - 1;
-			while (num >= 0)
+			int childIndex = this.ContentParent.childCount - 1;
+			while (childIndex >= 0)
 			{
-				UnityEngine.Object.Destroy(this.ContentParent.GetChild(num--).gameObject);
+				UnityEngine.Object.Destroy(this.ContentParent.GetChild(childIndex--).gameObject);
 			}
 		}
 
@@ -45,8 +45,8 @@ namespace ColonySurvival.Client.UI.Ingame
 			// screen.
 			NetworkMenu networkMenu = NetworkMenu.Deserialize(identifier, reader);
 			this.ClearChildren();
-			float num;
-			networkMenu.Spawn(this.ContentParent, out num, true);
+			float height;
+			networkMenu.Spawn(this.ContentParent, out height, true);
 		}
 
 		[SerializeField]
