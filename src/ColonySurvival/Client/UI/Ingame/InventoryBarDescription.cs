@@ -13,7 +13,7 @@ namespace ColonySurvival.Client.UI.Ingame
 				// A null text moves the start time back at least 3 seconds, which skips the full
 				// display and starts the one-second fade. It never extends a fade that has already
 				// begun.
-				this.TimeEnabled = Math.Min(Welremex.Time.SecondsSinceStartDoubleThisFrame - 3.0, this.TimeEnabled);
+				this.TimeEnabled = Math.Min(Welremex.Time.SecondsSinceStartDoubleThisFrame - VisualTime, this.TimeEnabled);
 				return;
 			}
 			base.gameObject.SetActive(true);
@@ -31,16 +31,16 @@ namespace ColonySurvival.Client.UI.Ingame
 		[SerializeField]
 		private void Update()
 		{
-			float num = (float)(Welremex.Time.SecondsSinceStartDoubleThisFrame - this.TimeEnabled);
-			if (num < 3f)
+			float elapsed = (float)(Welremex.Time.SecondsSinceStartDoubleThisFrame - this.TimeEnabled);
+			if (elapsed < VisualTime)
 			{
 				return;
 			}
-			if (num < 4f)
+			if (elapsed < VisualTotalTime)
 			{
 				// The alpha goes linearly from 1 at 3 seconds to 0 at 4 seconds; after that the
 				// object is deactivated.
-				this.SetAlpha(1f - (num - 3f) / 1f);
+				this.SetAlpha(1f - (elapsed - VisualTime) / FadeOutTime);
 				return;
 			}
 			base.gameObject.SetActive(false);
