@@ -14,10 +14,10 @@ namespace ColonySurvival.Client.UI.Ingame
 			}
 			// The value is a percentage clamped to 0..100; a zero max is skipped above to avoid
 			// dividing by zero.
-			float num = Mathf.Clamp(HealthBar.Health / HealthBar.HealthMax * 100f, 0f, 100f);
-			if (this.activePercentage != num)
+			float percentage = Mathf.Clamp(HealthBar.Health / HealthBar.HealthMax * 100f, 0f, 100f);
+			if (this.activePercentage != percentage)
 			{
-				this.activePercentage = num;
+				this.activePercentage = percentage;
 				this.percentageText.text = string.Format("{0:F0} / {1:F0}", HealthBar.Health, HealthBar.HealthMax);
 				// The bar width is 1.25 units per percent, so a full bar is 125 units wide.
 				this.existingHealth.offsetMax = new Vector2(this.activePercentage * 1.25f, 0f);
