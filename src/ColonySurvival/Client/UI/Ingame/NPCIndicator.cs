@@ -292,7 +292,7 @@ namespace ColonySurvival.Client.UI.Ingame
                                 NPCIndicator indicatorObject = GetIndicatorObject(npcID);
                                 IndicatorState state = new IndicatorState(indicatorType, data);
                                 indicatorObject.Set(npcID, npc, state.TimeToShowIndicator);
-                                if (indicatorObject.indicatorNPC.IsValid)
+                                if (indicatorObject.indicatorNPC.ID != 0)
                                 {
                                     indicatorObject.SetIconShared(state, indicatorType);
                                 }
@@ -308,7 +308,7 @@ namespace ColonySurvival.Client.UI.Ingame
                                 // Health payload order: the display duration first, then the bar
                                 // value.
                                 indicatorObject.Set(npcID, npc, data.ReadF32());
-                                if (indicatorObject.indicatorNPC.IsValid)
+                                if (indicatorObject.indicatorNPC.ID != 0)
                                 {
                                     indicatorObject.SetHealthShared(data.ReadF32());
                                 }
