@@ -38,12 +38,9 @@ public class TimeCycle : MonoBehaviour
     //some settings do not take effect instantly
     //so we keep track in this class if they should get a specific update
     private static bool ShouldUpdateSettings;
-    private static LightShadowResolution NewShadowResolution;
-    private static LightShadows NewShadowsState;
-    private static float NewShadowBias;
-    private static bool HasNewShadowResolution;
-    private static bool HasNewShadowsState;
-    private static bool HasNewShadowBias;
+    private static LightShadowResolution? NewShadowResolution;
+    private static LightShadows? NewShadowsState;
+    private static float? NewShadowBias;
 
     /// <summary>
     /// If the sky does not exist yet, the value is stored and applied on the next Update.
@@ -54,7 +51,6 @@ public class TimeCycle : MonoBehaviour
         {
             ShouldUpdateSettings = true;
             NewShadowResolution = shadowRes;
-            HasNewShadowResolution = true;
         }
         else
         {
@@ -68,7 +64,6 @@ public class TimeCycle : MonoBehaviour
         {
             ShouldUpdateSettings = true;
             NewShadowsState = state;
-            HasNewShadowsState = true;
         }
         else
         {
@@ -82,7 +77,6 @@ public class TimeCycle : MonoBehaviour
         {
             ShouldUpdateSettings = true;
             NewShadowBias = bias;
-            HasNewShadowBias = true;
         }
         else
         {
@@ -131,16 +125,16 @@ public class TimeCycle : MonoBehaviour
         if(ShouldUpdateSettings)
         {
             // Writes only the values that were set while there was no sky.
-            if (HasNewShadowResolution)
-                TOD_Sky.Instance.Components.LightSource.shadowResolution = NewShadowResolution;
-            if (HasNewShadowsState)
-                TOD_Sky.Instance.Components.LightSource.shadows = NewShadowsState;
-            if (HasNewShadowBias)
-                TOD_Sky.Instance.Components.LightSource.shadowBias = NewShadowBias;
+            if (NewShadowResolution.HasValue)
+                TOD_Sky.Instance.Components.LightSource.shadowResolution = NewShadowResolution.Value;
+            if (NewShadowsState.HasValue)
+                TOD_Sky.Instance.Components.LightSource.shadows = NewShadowsState.Value;
+            if (NewShadowBias.HasValue)
+                TOD_Sky.Instance.Components.LightSource.shadowBias = NewShadowBias.Value;
 
-            HasNewShadowResolution = false;
-            HasNewShadowsState = false;
-            HasNewShadowBias = false;
+            NewShadowResolution = null;
+            NewShadowsState = null;
+            NewShadowBias = null;
             ShouldUpdateSettings = false;
         }
 
