@@ -61,6 +61,7 @@ namespace Client.Tests
 				Assert.Equal(compact, JSON.SerializeToString(root));
 				JSONNode clone = JSON.DeserializeString("{\"n\": null}").DeepClone()["n"];
 				Assert.True(clone.NodeType == NodeType.Value && clone.BareObject == null);
+				Assert.Equal("{\"n\":null}", JSON.SerializeToString(JSON.DeserializeString("{\"n\": null}")));
 
 				// The second save replaces the first through a side file and keeps a backup.
 				JSON.Serialize("gamedata/test.json", new JSONNode().SetAs("old", 1));

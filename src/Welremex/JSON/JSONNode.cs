@@ -508,7 +508,11 @@ namespace Welremex.JSON
                     }
                 case NodeType.Value:
                     {
-                        // A Value node holding null throws here, since GetType is called on data.
+                        if (data == null)
+                        {
+                            writer.Write("null");
+                            break;
+                        }
                         Type t = data.GetType();
                         if (t == typeof(string))
                         {
