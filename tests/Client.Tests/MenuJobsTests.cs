@@ -113,6 +113,8 @@ namespace Client.Tests
 			Assert.True(settings.interactable);
 
 			settings.onClick.Invoke();
+			// The menu is at Settings only once its scene has loaded.
+			Assert.Equal(SceneStateMainMenu.Base, ManagementObject.GetState());
 			Engine.Step();
 			Assert.False(menu.MainMenuButtons.activeSelf);
 			Assert.True(SceneManager.GetSceneByName("MainMenuSettings").isLoaded);

@@ -214,9 +214,6 @@ namespace ColonySurvival.Client.Scenes.MainMenu.Base
                     Log.WriteError ("Can't load sub menu that isn't a sub menu: {0}", newState);
                     break;
             }
-            // This runs after the switch, so currentState becomes newState even for scene loads
-            // that are still pending, and even for the default error case.
-            currentState = newState;
         }
 
         public static void TryClearMainMenuSub ()
