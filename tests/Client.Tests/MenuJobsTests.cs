@@ -185,6 +185,12 @@ namespace Client.Tests
 			// Reopened, the item's tag selects the world type again.
 			Assert.Equal(6, editor.ContentTypeDropdown.value);
 			Assert.True(editor.ContentWorldInfo.activeSelf);
+			// Closed with the world panel shown and opened again, it lists the worlds anew.
+			content.ResetMenus();
+			Frame();
+			Frame();
+			list.ListParent.GetChild(0).GetComponent<Button>().onClick.Invoke();
+			Assert.Equal(1, editor.WorldListParent.childCount);
 			Assert.Empty(errors);
 		}
 

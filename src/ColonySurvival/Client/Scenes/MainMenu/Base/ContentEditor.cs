@@ -71,6 +71,8 @@ namespace ColonySurvival.Client.Scenes.MainMenu.Base
             activeDetails = new SteamUGCDetails_t ();
             ClearModInfoList ();
             ClearWorldList ();
+            ContentModInfo.SetActive (false);
+            ContentWorldInfo.SetActive (false);
 
             // Cancelling the pending call result means a submit still in flight never runs its
             // completion delegate once the editor closes.
